@@ -1,0 +1,68 @@
+using TorraLin.CustomControls;
+using System;
+using System.Net.Http;
+using System.Runtime.CompilerServices;
+using System.Threading.Tasks;
+using Plugin.Hud;
+using TorraLin.Controller;
+using Xamarin.Forms;
+
+namespace TorraLin.JsonClasses
+{
+	/// <summary>
+	/// Fills in the child controls for composite control types before they are rendered.
+	/// </summary>
+	public class ControlServiceNew
+	{
+		ControlNew controlNew;
+
+		public ControlServiceNew(ControlNew _controlNew)
+		{
+			// controlNew is always null here, so the argument is always stored.
+			if (controlNew == null)
+				controlNew = _controlNew;
+		}
+
+		public async Task<ControlNew> GetControlWithConfigAndStorageNew()
+		{
+			// Any failure is swallowed and the control is returned as it stands, possibly with
+			// partial or null child lists.
+			try
+			{
+				// Autocomplete Tags
+				if (controlNew.type == "inline_entity_form_simple")
+				{
+					var returnValue = await new AutocompleteTagsCustom().PopulateControlsList(controlNew);
+					controlNew.CollectionBaseControls = returnValue;
+
+					returnValue = null;
+				}
+				else if (controlNew.type == "entity_reference_paragraphs")
+				{
+					var paragraphCustomControl = new ParagraphCustom();
+
+					// Controls are loaded before mappings, and both use the same ParagraphCustom
+					// instance.
+					var returnValue = await paragraphCustomControl.PopulateParagraphControlsList(controlNew);
+
+					controlNew.CollectionBaseControls = returnValue;
+
+					returnValue = null;
+
+					var returnValue2 = await paragraphCustomControl.ReadMappings(controlNew);
+
+					controlNew.paragraphMappings = returnValue2;
+
+					returnValue2 = null;
+
+					paragraphCustomControl = null;
+				}
+			}
+			catch (Exception)
+			{
+			}
+
+			return controlNew;
+		}
+	}
+}
