@@ -68,8 +68,8 @@ namespace TorraLin
                 HorizontalOptions = LayoutOptions.FillAndExpand,
                 VerticalOptions = LayoutOptions.FillAndExpand,
                 FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label)),
-                FontFamily = Globals.fontFamilyRegular,
-                TextColor = Globals.colorBlackText
+                FontFamily = global.fontFamilyRegular,
+                TextColor = global.colorBlackText
             };
 
             lblLoggedUser = new Label
@@ -77,15 +77,15 @@ namespace TorraLin
                 HorizontalOptions = LayoutOptions.FillAndExpand,
                 VerticalOptions = LayoutOptions.FillAndExpand,
                 FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label)),
-                FontFamily = Globals.fontFamilyRegular,
-                TextColor = Globals.colorBlueText,
+                FontFamily = global.fontFamilyRegular,
+                TextColor = global.colorBlueText,
                 HorizontalTextAlignment = TextAlignment.Center,
                 Margin = new Thickness(0,40,0,5)
             };
 
             searchFormsIndicator = new ActivityIndicator
             {
-                Color = Globals.colorBlueGarvetec,
+                Color = global.colorBlueGarvetec,
                 IsRunning = false,
                 IsVisible = false,
                 HorizontalOptions = LayoutOptions.EndAndExpand
@@ -151,7 +151,7 @@ namespace TorraLin
                     // Remove users from the database
                     await database.DeleteUsers();
 
-                    await database.AddLogMessage("The user '" + Globals.loggedUser.Username + "' logged out.");
+                    await database.AddLogMessage("The user '" + global.loggedUser.Username + "' logged out.");
 
                     // Any failure before this line keeps the user on this page without any
                     // message, because the exception is swallowed.
@@ -229,11 +229,11 @@ namespace TorraLin
                 searchFormsLayout.IsVisible = false;
 
                 FormattedString wordString = new FormattedString();
-                wordString.Spans.Add(new Span { Text = "Hello ", FontSize = Device.GetNamedSize(NamedSize.Small, typeof(Label)), FontFamily = Globals.fontFamilyRegular, ForegroundColor = Globals.colorBlueText });
+                wordString.Spans.Add(new Span { Text = "Hello ", FontSize = Device.GetNamedSize(NamedSize.Small, typeof(Label)), FontFamily = global.fontFamilyRegular, ForegroundColor = global.colorBlueText });
                 // This throws if no user is logged in. The exception is caught below, so the list
                 // is then not built and the spinner is stopped.
-                wordString.Spans.Add(new Span { Text = Globals.loggedUser.Username.ToUpperFirstLetter(), FontSize = Device.GetNamedSize(NamedSize.Small, typeof(Label)), FontFamily = Globals.fontFamilyBold, ForegroundColor = Globals.colorBlueText });
-                wordString.Spans.Add(new Span { Text = "!", FontSize = Device.GetNamedSize(NamedSize.Small, typeof(Label)), FontFamily = Globals.fontFamilyRegular, ForegroundColor = Globals.colorBlueText });
+                wordString.Spans.Add(new Span { Text = global.loggedUser.Username.ToUpperFirstLetter(), FontSize = Device.GetNamedSize(NamedSize.Small, typeof(Label)), FontFamily = global.fontFamilyBold, ForegroundColor = global.colorBlueText });
+                wordString.Spans.Add(new Span { Text = "!", FontSize = Device.GetNamedSize(NamedSize.Small, typeof(Label)), FontFamily = global.fontFamilyRegular, ForegroundColor = global.colorBlueText });
                 lblLoggedUser.FormattedText = wordString;
 
                 lblStatusForms.Text = "Available forms";
@@ -265,15 +265,15 @@ namespace TorraLin
                 {
                     HorizontalOptions = LayoutOptions.FillAndExpand,
                     VerticalOptions = LayoutOptions.Start,
-                    ProgressColor = Globals.colorBlueGarvetec
+                    ProgressColor = global.colorBlueGarvetec
                 };
                 var progressText = new Label()
                 {
                     HorizontalOptions = LayoutOptions.FillAndExpand,
                     VerticalOptions = LayoutOptions.Start,
                     FontSize = Device.GetNamedSize(NamedSize.Small, typeof(Label)),
-                    FontFamily = Globals.fontFamilyBold,
-                    TextColor = Globals.colorBlueText,
+                    FontFamily = global.fontFamilyBold,
+                    TextColor = global.colorBlueText,
                     Text = "1%"
                 };
 
@@ -451,11 +451,11 @@ namespace TorraLin
                 // uses the current page state.
                 ButtonCustom refreshForms = new ButtonCustom
                 {
-                    BackgroundColor = Globals.colorOrangeTertiary,
+                    BackgroundColor = global.colorOrangeTertiary,
                     CornerRadius = 0,
                     FontAttributes = FontAttributes.Bold,
                     FontSize = Device.GetNamedSize(NamedSize.Large, typeof(Label)),
-                    FontFamily = Globals.fontFamilyBold,
+                    FontFamily = global.fontFamilyBold,
                     Text = "Refresh All",
                     TextColor = Color.White,
                     HeightRequest = 48,
@@ -475,7 +475,7 @@ namespace TorraLin
                             // row.
                             if (await JsonService.IsServerOnline())
                             {
-                                if (await JsonService.IsUserValid(Globals.loggedUser))
+                                if (await JsonService.IsUserValid(global.loggedUser))
                                 {
                                     // Setting this flag makes ShowForms do a full delete and
                                     // download before it rebuilds the list.
@@ -517,7 +517,7 @@ namespace TorraLin
             StackLayout mainStack = new StackLayout
             {
                 Orientation = StackOrientation.Horizontal,
-                BackgroundColor = Globals.colorWhiteWatermark
+                BackgroundColor = global.colorWhiteWatermark
             };
 
             StackLayout titleStack = new StackLayout
@@ -533,8 +533,8 @@ namespace TorraLin
                 HorizontalOptions = LayoutOptions.Start,
                 VerticalOptions = LayoutOptions.Start,
                 FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label)),
-                FontFamily = Globals.fontFamilyBold,
-                TextColor = Globals.colorBlackText,
+                FontFamily = global.fontFamilyBold,
+                TextColor = global.colorBlackText,
                 Margin = Device.RuntimePlatform == "iOS" ? new Thickness(10, 18, 0, 0) : new Thickness(10, 8, 0, 0)
             };
 
@@ -551,15 +551,15 @@ namespace TorraLin
                 Aspect = Aspect.AspectFit,
                 HorizontalOptions = LayoutOptions.End,
                 VerticalOptions = LayoutOptions.Center,
-                BackgroundColor = Globals.colorWhiteWatermark,
+                BackgroundColor = global.colorWhiteWatermark,
                 Margin = new Thickness(0, 0, 16, 0)
             };
 
             FormattedString wordString = new FormattedString();
-            wordString.Spans.Add(new Span { Text = "Last updated on: ", FontSize = Device.GetNamedSize(NamedSize.Small, typeof(Label)), FontFamily = Globals.fontFamilyRegular, ForegroundColor = Globals.colorBlackText });
+            wordString.Spans.Add(new Span { Text = "Last updated on: ", FontSize = Device.GetNamedSize(NamedSize.Small, typeof(Label)), FontFamily = global.fontFamilyRegular, ForegroundColor = global.colorBlackText });
             // The date is written in a fixed 24-hour format, so it reads the same whatever the
             // device culture is.
-            wordString.Spans.Add(new Span { Text = _formDetails.CreatedOn.ToString("yyyy-MM-dd HH:mm:ss"), FontSize = Device.GetNamedSize(NamedSize.Small, typeof(Label)), FontFamily = Globals.fontFamilyBold, ForegroundColor = Globals.colorBlackText });
+            wordString.Spans.Add(new Span { Text = _formDetails.CreatedOn.ToString("yyyy-MM-dd HH:mm:ss"), FontSize = Device.GetNamedSize(NamedSize.Small, typeof(Label)), FontFamily = global.fontFamilyBold, ForegroundColor = global.colorBlackText });
             lastUpdatedOn.FormattedText = wordString;
 
             titleStack.Children.Add(formTitle);
@@ -590,7 +590,7 @@ namespace TorraLin
 
                         if (await JsonService.IsServerOnline())
                         {
-                            if (await JsonService.IsUserValid(Globals.loggedUser))
+                            if (await JsonService.IsUserValid(global.loggedUser))
                             {
                                 // Only this template is downloaded again. ShowForms then reloads
                                 // every template from the database to rebuild the list.

@@ -1,4 +1,5 @@
 using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
 using Plugin.Hud;
 using Plugin.Hud.Abstractions;
 using TorraLin.Classes;

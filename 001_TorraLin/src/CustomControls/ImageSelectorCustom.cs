@@ -1,7 +1,6 @@
 using Plugin.Media;
 using Plugin.Media.Abstractions;
 using TorraLin.Classes;
-using TorraLin.Controls;
 using TorraLin.Interfaces;
 using TorraLin.JsonClasses;
 using TorraLin.Views;
@@ -54,7 +53,7 @@ namespace TorraLin.CustomControls
 
                 try
                 {
-                    imageSelectorCustomRef.BackgroundColor = App.colorWhiteWatermark;
+                    imageSelectorCustomRef.BackgroundColor = global.colorWhiteWatermark;
                     imageSelectorCustomRef.Padding = new Thickness(10, 12, 10, 10);
 
                     imageSelectorCustomRef.parentPage = _parentPage;
@@ -76,8 +75,8 @@ namespace TorraLin.CustomControls
 
                     Button btnAddNewImage = new ButtonCustom
                     {
-                        BackgroundColor = App.colorOrangeTertiary,
-                        FontFamily = App.fontFamilyBold,
+                        BackgroundColor = global.colorOrangeTertiary,
+                        FontFamily = global.fontFamilyBold,
                         Text = "Add New",
                         TextColor = Color.White,
                         HorizontalOptions = LayoutOptions.FillAndExpand,
@@ -90,8 +89,8 @@ namespace TorraLin.CustomControls
 
                     Button btnRemoveImage = new ButtonCustom
                     {
-                        BackgroundColor = App.colorOrangeTertiary,
-                        FontFamily = App.fontFamilyBold,
+                        BackgroundColor = global.colorOrangeTertiary,
+                        FontFamily = global.fontFamilyBold,
                         Text = "Remove Last",
                         TextColor = Color.White,
                         HorizontalOptions = LayoutOptions.FillAndExpand,
@@ -114,8 +113,8 @@ namespace TorraLin.CustomControls
                         var lblDescription = new Label
                         {
                             Text = _control.ConfigDetails.description,
-                            TextColor = App.colorPurpleText,
-                            FontFamily = App.fontFamilyRegular,
+                            TextColor = global.colorPurpleText,
+                            FontFamily = global.fontFamilyRegular,
                             FontSize = Device.GetNamedSize(NamedSize.Small, typeof(Label))
                         };
                         imageSelectorCustomRef.Children.Add(lblDescription);
@@ -148,11 +147,11 @@ namespace TorraLin.CustomControls
                 {
                     Text = "Pick " + (_index > 0 ? (_index + 1).ToString() : ""),
                     BackgroundColor = Color.White,
-                    FontFamily = App.fontFamilyBold,
-                    TextColor = App.colorOrangeTertiary,
+                    FontFamily = global.fontFamilyBold,
+                    TextColor = global.colorOrangeTertiary,
                     HorizontalOptions = LayoutOptions.FillAndExpand,
                     CornerRadius = 0,
-                    BorderColor = App.colorOrangeTertiary,
+                    BorderColor = global.colorOrangeTertiary,
                     BorderWidth = 1
                 };
 
@@ -160,11 +159,11 @@ namespace TorraLin.CustomControls
                 {
                     Text = "Take " + (_index > 0 ? (_index + 1).ToString() : ""),
                     BackgroundColor = Color.White,
-                    FontFamily = App.fontFamilyBold,
-                    TextColor = App.colorOrangeTertiary,
+                    FontFamily = global.fontFamilyBold,
+                    TextColor = global.colorOrangeTertiary,
                     HorizontalOptions = LayoutOptions.FillAndExpand,
                     CornerRadius = 0,
-                    BorderColor = App.colorOrangeTertiary,
+                    BorderColor = global.colorOrangeTertiary,
                     BorderWidth = 1
                 };
 
@@ -173,11 +172,11 @@ namespace TorraLin.CustomControls
                     IsEnabled = true,
                     Text = "Draw " + (_index > 0 ? (_index + 1).ToString() : ""),
                     BackgroundColor = Color.White,
-                    FontFamily = App.fontFamilyBold,
-                    TextColor = App.colorOrangeTertiary,
+                    FontFamily = global.fontFamilyBold,
+                    TextColor = global.colorOrangeTertiary,
                     HorizontalOptions = LayoutOptions.FillAndExpand,
                     CornerRadius = 0,
-                    BorderColor = App.colorOrangeTertiary,
+                    BorderColor = global.colorOrangeTertiary,
                     BorderWidth = 1
                 };
 
@@ -238,7 +237,7 @@ namespace TorraLin.CustomControls
                     cleanImageSelectorName = fieldCustom.Name.Remove(fieldCustom.Name.Length - count);
                 }
 
-                var dependee = App.IsConditionedFromMainForm((_parentPage as ControlListPage).controlsContainer, (_parentPage as ControlListPage).controlsList, cleanImageSelectorName);
+                var dependee = global.IsConditionedFromMainForm((_parentPage as ControlListPage).controlsContainer, (_parentPage as ControlListPage).controlsList, cleanImageSelectorName);
 
                 if (dependee != null)
                 {

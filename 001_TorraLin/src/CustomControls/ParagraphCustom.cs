@@ -17,7 +17,6 @@ using TorraLin.Data;
 using Plugin.Geolocator;
 using Plugin.Geolocator.Abstractions;
 using Xamarin.Forms.Maps;
-using TorraLin.Assets.Utils;
 using Newtonsoft.Json;
 using TorraLin.Model;
 

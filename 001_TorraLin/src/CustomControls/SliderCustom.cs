@@ -42,7 +42,7 @@ namespace TorraLin.CustomControls
                     HorizontalOptions = LayoutOptions.FillAndExpand,
                 };
 
-                sliderCustom.mainContainer.Children.Add(new LabelCustom().Create(_control, index: 0));
+                sliderCustom.mainContainer.Children.Add(new LabelCustom().Create(_control, _index: 0));
 
                 StackLayout horizontalStackLayout = new StackLayout
                 {

@@ -43,7 +43,7 @@ namespace TorraLin.CustomControls
                     Padding = new Thickness(10, 12, 10, 10)
                 };
 
-                switchCustom.mainContainer.Children.Add(new LabelCustom().Create(_control, index: 0));
+                switchCustom.mainContainer.Children.Add(new LabelCustom().Create(_control, _index: 0));
 
                 StackLayout horizontalStackLayout = new StackLayout
                 {

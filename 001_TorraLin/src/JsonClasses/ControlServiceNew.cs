@@ -4,7 +4,6 @@ using System.Net.Http;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using Plugin.Hud;
-using TorraLin.Controller;
 using Xamarin.Forms;
 
 namespace TorraLin.JsonClasses

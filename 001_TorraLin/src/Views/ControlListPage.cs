@@ -133,8 +133,8 @@ namespace TorraLin.Views
             pickerFilter = new Picker()
             {
                 Title = "Filter by sections",
-                BackgroundColor = Config.colorWhiteWatermark,
-                TextColor = Config.colorBlackText,
+                BackgroundColor = global.colorWhiteWatermark,
+                TextColor = global.colorBlackText,
                 VerticalOptions = LayoutOptions.Start
             };
 
@@ -308,8 +308,8 @@ namespace TorraLin.Views
                 Button btnSaveDraft = new ButtonCustom
                 {
                     CornerRadius = 0,
-                    BackgroundColor = Config.colorOrangeTertiary,
-                    FontFamily = Config.fontFamilyBold,
+                    BackgroundColor = global.colorOrangeTertiary,
+                    FontFamily = global.fontFamilyBold,
                     FontSize = Device.GetNamedSize(NamedSize.Large, typeof(Label)),
                     HorizontalOptions = LayoutOptions.FillAndExpand,
                     TextColor = Color.White,
@@ -320,8 +320,8 @@ namespace TorraLin.Views
                 Button btnSubmit = new ButtonCustom
                 {
                     CornerRadius = 0,
-                    BackgroundColor = Config.colorOrangeTertiary,
-                    FontFamily = Config.fontFamilyBold,
+                    BackgroundColor = global.colorOrangeTertiary,
+                    FontFamily = global.fontFamilyBold,
                     FontSize = Device.GetNamedSize(NamedSize.Large, typeof(Label)),
                     HorizontalOptions = LayoutOptions.FillAndExpand,
                     TextColor = Color.White,
@@ -336,20 +336,20 @@ namespace TorraLin.Views
                 {
 
                     //Add first GPS Stacklayout
-                    StackLayout stackLayout1 = new StackLayout { BackgroundColor = Config.colorWhiteWatermark, Padding = new Thickness(10, 12, 10, 10) };
+                    StackLayout stackLayout1 = new StackLayout { BackgroundColor = global.colorWhiteWatermark, Padding = new Thickness(10, 12, 10, 10) };
                     Label lblLocationTitle = new Label
                     {
                         FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label)),
-                        FontFamily = Config.fontFamilyRegular,
-                        TextColor = Config.colorBlackText,
+                        FontFamily = global.fontFamilyRegular,
+                        TextColor = global.colorBlackText,
                         Text = "GPS Location"
                     };
 
                     gpsDataLabel = new Label
                     {
                         FontSize = Device.GetNamedSize(NamedSize.Small, typeof(Label)),
-                        FontFamily = Config.fontFamilyRegular,
-                        TextColor = Config.colorBlackText
+                        FontFamily = global.fontFamilyRegular,
+                        TextColor = global.colorBlackText
                     };
 
                     stackLayout1.Children.Add(lblLocationTitle);
@@ -369,8 +369,8 @@ namespace TorraLin.Views
                 navigateSectionsContainer = new StackLayout { HorizontalOptions = LayoutOptions.FillAndExpand, VerticalOptions = LayoutOptions.StartAndExpand, Orientation = StackOrientation.Horizontal, Padding = new Thickness(0, 20, 0, 0) };
                 var btnSectionBack = new ButtonCustom
                 {
-                    BackgroundColor = Config.colorOrangeTertiary,
-                    FontFamily = Config.fontFamilyBold,
+                    BackgroundColor = global.colorOrangeTertiary,
+                    FontFamily = global.fontFamilyBold,
                     HorizontalOptions = LayoutOptions.FillAndExpand,
                     TextColor = Color.White,
                     FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label)),
@@ -381,8 +381,8 @@ namespace TorraLin.Views
 
                 var btnSectionForward = new ButtonCustom
                 {
-                    BackgroundColor = Config.colorOrangeTertiary,
-                    FontFamily = Config.fontFamilyBold,
+                    BackgroundColor = global.colorOrangeTertiary,
+                    FontFamily = global.fontFamilyBold,
                     HorizontalOptions = LayoutOptions.FillAndExpand,
                     TextColor = Color.White,
                     FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label)),
@@ -879,7 +879,7 @@ namespace TorraLin.Views
 
                         if (isServerOnline == true)
                         {
-                            bool isUserValid = await JsonService.IsUserValid(Config.loggedUser);
+                            bool isUserValid = await JsonService.IsUserValid(global.loggedUser);
 
                             if (isUserValid == true)
                             {
@@ -888,7 +888,7 @@ namespace TorraLin.Views
                                 // characters of the timestamp (the date only), joined by "-". For
                                 // example "inspecti-AcmeCorp-Main St -2024-05-01-Lead". A null
                                 // part becomes an empty string.
-                                string[] valuesForSubmitOfflineTitle = { TruncateLongString(formTypeDetails.MachineName, 8), "-", TruncateLongString(CustomerName, 8), "-", TruncateLongString(LocationName, 8), "-", TruncateLongString(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), 10), "-", TruncateLongString(Config.loggedUser.ProjectLeader, 8) };
+                                string[] valuesForSubmitOfflineTitle = { TruncateLongString(formTypeDetails.MachineName, 8), "-", TruncateLongString(CustomerName, 8), "-", TruncateLongString(LocationName, 8), "-", TruncateLongString(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), 10), "-", TruncateLongString(global.loggedUser.ProjectLeader, 8) };
                                 string submitOfflineTitle = string.Concat(valuesForSubmitOfflineTitle);
 
                                 SubmitNode submitNode = await ReadDataFromMobileControls(formTypeDetails.MachineName, submitOfflineTitle, _controlsList);
@@ -1276,7 +1276,7 @@ namespace TorraLin.Views
                             EntryCustom entryCustom = FindCustomControlByName<EntryCustom>(_container, control.ConfigDetails.field_name);
                             if (entryCustom.mainContainer.IsVisible && !entryCustom.IsValid())
                             {
-                                entryCustom.BackgroundColor = Config.customInvalidBackgroundColor;
+                                entryCustom.BackgroundColor = global.customInvalidBackgroundColor;
                                 isValid = false;
                                 invalidSectionName = control.SectionDetails;
                             }
@@ -1288,7 +1288,7 @@ namespace TorraLin.Views
                                 EntryCustom numericCustom = FindCustomControlByName<EntryCustom>(_container, control.ConfigDetails.field_name);
                                 if (numericCustom.mainContainer.IsVisible && !numericCustom.IsValid())
                                 {
-                                    numericCustom.BackgroundColor = Config.customInvalidBackgroundColor;
+                                    numericCustom.BackgroundColor = global.customInvalidBackgroundColor;
                                     isValid = false;
                                     invalidSectionName = control.SectionDetails;
                                 }
@@ -1298,7 +1298,7 @@ namespace TorraLin.Views
                             EditorCustom editorCustom = FindCustomControlByName<EditorCustom>(_container, control.ConfigDetails.field_name);
                             if (editorCustom.mainContainer.IsVisible && !editorCustom.IsValid())
                             {
-                                editorCustom.BackgroundColor = Config.customInvalidBackgroundColor;
+                                editorCustom.BackgroundColor = global.customInvalidBackgroundColor;
                                 isValid = false;
                                 invalidSectionName = control.SectionDetails;
                             }
@@ -1309,7 +1309,7 @@ namespace TorraLin.Views
                             {
                                 if (optionsCustom.mainContainer.IsVisible && !optionsCustom.IsValid())
                                 {
-                                    optionsCustom.BackgroundColor = Config.customInvalidBackgroundColor;
+                                    optionsCustom.BackgroundColor = global.customInvalidBackgroundColor;
                                     isValid = false;
                                     invalidSectionName = control.SectionDetails;
                                 }
@@ -1324,7 +1324,7 @@ namespace TorraLin.Views
                                         // field is required.
                                         if (((StackLayout)childPickerCustom.Parent).IsVisible && control.IsRequired() && childPickerCustom.SelectedIndex < 0)
                                         {
-                                            childPickerCustom.BackgroundColor = Config.customInvalidBackgroundColor;
+                                            childPickerCustom.BackgroundColor = global.customInvalidBackgroundColor;
                                             isValid = false;
                                             invalidSectionName = control.SectionDetails;
                                         }
@@ -1333,7 +1333,7 @@ namespace TorraLin.Views
                             }
                             else if (optionsCustom.mainContainer.IsVisible && !optionsCustom.IsValid())
                             {
-                                optionsCustom.BackgroundColor = Config.customInvalidBackgroundColor;
+                                optionsCustom.BackgroundColor = global.customInvalidBackgroundColor;
                                 isValid = false;
                                 invalidSectionName = control.SectionDetails;
                             }
@@ -1356,7 +1356,7 @@ namespace TorraLin.Views
                             CustomerName = autocompleteCustom.CustomerName;
                             if (autocompleteCustom.mainContainer.IsVisible && !autocompleteCustom.IsValid())
                             {
-                                autocompleteCustom.BackgroundColor = Config.customInvalidBackgroundColor;
+                                autocompleteCustom.BackgroundColor = global.customInvalidBackgroundColor;
                                 isValid = false;
                                 invalidSectionName = control.SectionDetails;
                             }
@@ -1365,7 +1365,7 @@ namespace TorraLin.Views
                             ComputedLocallyCustom computedLocallyCustom = FindCustomControlByName<ComputedLocallyCustom>(_container, control.ConfigDetails.field_name);
                             if (computedLocallyCustom.mainContainer.IsVisible && !computedLocallyCustom.IsValid())
                             {
-                                computedLocallyCustom.BackgroundColor = Config.customInvalidBackgroundColor;
+                                computedLocallyCustom.BackgroundColor = global.customInvalidBackgroundColor;
                                 isValid = false;
                                 invalidSectionName = control.SectionDetails;
                             }

@@ -15,8 +15,8 @@ namespace TorraLin.Views
         {
             var title = new Label
             {
-                TextColor = Constants.colorBlackText,
-                FontFamily = Constants.fontFamilyBold,
+                TextColor = global.colorBlackText,
+                FontFamily = global.fontFamilyBold,
                 FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label)),
             };
             title.SetBinding(Label.TextProperty, "Title");
@@ -28,8 +28,8 @@ namespace TorraLin.Views
 
             var date = new Label
             {
-                TextColor = Constants.colorBlackText,
-                FontFamily = Constants.fontFamilyRegular,
+                TextColor = global.colorBlackText,
+                FontFamily = global.fontFamilyRegular,
                 FontSize = Device.GetNamedSize(NamedSize.Small, typeof(Label)),
             };
             date.SetBinding(Label.TextProperty, "Guid");
@@ -40,7 +40,7 @@ namespace TorraLin.Views
 
             var viewCell = new StackLayout
             {
-                BackgroundColor = Constants.colorWhiteWatermark
+                BackgroundColor = global.colorWhiteWatermark
             };
 
             viewCell.Children.Add(title);

@@ -41,7 +41,7 @@ namespace TorraLin.Views
                 HorizontalOptions = LayoutOptions.FillAndExpand,
                 VerticalOptions = LayoutOptions.FillAndExpand,
                 FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label)),
-                FontFamily = Constants.fontFamilyRegular,
+                FontFamily = global.fontFamilyRegular,
                 TextColor = Color.White,
                 HorizontalTextAlignment = TextAlignment.Center,
                 Margin = new Thickness(0, 40, 0, 5)
@@ -86,11 +86,11 @@ namespace TorraLin.Views
 
                 btnAddNewForm = new ButtonCustom
                 {
-                    BackgroundColor = Constants.colorOrangeTertiary,
+                    BackgroundColor = global.colorOrangeTertiary,
                     CornerRadius = 0,
                     FontAttributes = FontAttributes.Bold,
                     FontSize = Device.GetNamedSize(NamedSize.Large, typeof(Label)),
-                    FontFamily = Constants.fontFamilyBold,
+                    FontFamily = global.fontFamilyBold,
                     Text = "Add New",
                     TextColor = Color.White,
 					HeightRequest = 48

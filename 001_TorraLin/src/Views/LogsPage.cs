@@ -3,9 +3,8 @@ using System.Collections.ObjectModel;
 using TorraLin.Data;
 using TorraLin.CustomControls;
 using TorraLin.Model;
-using TorraLin.ViewModel;
 using Xamarin.Forms;
-using static TorraLin.Views.LoginPage;
+using static TorraLin.LoginPage;
 
 namespace TorraLin.Views
 {
@@ -73,11 +72,11 @@ namespace TorraLin.Views
             {
                 HorizontalOptions = LayoutOptions.FillAndExpand,
                 Text = "CLEAR LOGS",
-                BackgroundColor = Global.colorOrangeTertiary,
+                BackgroundColor = global.colorOrangeTertiary,
                 CornerRadius = 0,
                 FontAttributes = FontAttributes.Bold,
                 FontSize = Device.GetNamedSize(NamedSize.Large, typeof(Label)),
-                FontFamily = Global.fontFamilyBold,
+                FontFamily = global.fontFamilyBold,
                 TextColor = Color.White,
                 Command = new Command(async () =>
                 {

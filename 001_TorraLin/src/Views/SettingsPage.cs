@@ -39,24 +39,24 @@ namespace TorraLin.Views
                 var serverUrlContainer = new StackLayout
                 {
                     VerticalOptions = LayoutOptions.Start,
-                    BackgroundColor = Global.colorWhiteWatermark,
+                    BackgroundColor = global.colorWhiteWatermark,
                     Padding = new Thickness(10, 12, 10, 10),
                     Children =
                     {
                         new Label
                         {
                             Text = "Server URL",
-                            TextColor = Global.colorBlackText,
-                            FontFamily = Global.fontFamilyRegular
+                            TextColor = global.colorBlackText,
+                            FontFamily = global.fontFamilyRegular
                         },
 
                         (txtServerUrl = new Entry
                         {
                             BackgroundColor = Color.White,
-                            TextColor = Global.colorBlackText,
+                            TextColor = global.colorBlackText,
                             Placeholder = "Type Server URL Here",
-                            PlaceholderColor = Global.colorPurpleText,
-                            FontFamily = Global.fontFamilyRegular
+                            PlaceholderColor = global.colorPurpleText,
+                            FontFamily = global.fontFamilyRegular
                         })
                     }
                 };
@@ -64,7 +64,7 @@ namespace TorraLin.Views
                 var versionContainer = new StackLayout
                 {
                     VerticalOptions = LayoutOptions.Start,
-                    BackgroundColor = Global.colorWhiteWatermark,
+                    BackgroundColor = global.colorWhiteWatermark,
                     Padding = new Thickness(10, 12, 10, 10),
                     Children =
                     {
@@ -73,8 +73,8 @@ namespace TorraLin.Views
                             // The version shown is fixed text and must be edited by hand to follow
                             // the app version.
                             Text = "Mobile app version - 4.2.7",
-                            TextColor = Global.colorBlackText,
-                            FontFamily = Global.fontFamilyRegular
+                            TextColor = global.colorBlackText,
+                            FontFamily = global.fontFamilyRegular
                         
                         }
                     }
@@ -83,7 +83,7 @@ namespace TorraLin.Views
                 var debugModeContainer = new Grid
                 {
                     VerticalOptions = LayoutOptions.Start,
-                    BackgroundColor = Global.colorWhiteWatermark,
+                    BackgroundColor = global.colorWhiteWatermark,
                     Padding = new Thickness(10, 12, 10, 10),
                     RowDefinitions =
                     {
@@ -100,10 +100,10 @@ namespace TorraLin.Views
                     new Label
                     {
                         Text = "Debug Mode",
-                        TextColor = Global.colorBlackText,
+                        TextColor = global.colorBlackText,
                         HorizontalOptions = LayoutOptions.StartAndExpand,
                         VerticalOptions = LayoutOptions.Center,
-                        FontFamily = Global.fontFamilyRegular
+                        FontFamily = global.fontFamilyRegular
 
                     }, 0, 0);
 
@@ -122,10 +122,10 @@ namespace TorraLin.Views
 
                 mainContainer.Children.Add(new ButtonCustom
                 {
-                    BackgroundColor = Global.colorOrangeTertiary,
+                    BackgroundColor = global.colorOrangeTertiary,
                     CornerRadius = 0,
                     FontSize = Device.GetNamedSize(NamedSize.Large, typeof(Label)),
-                    FontFamily = Global.fontFamilyBold,
+                    FontFamily = global.fontFamilyBold,
                     TextColor = Color.White,
                     Text = "Save Settings",
                     Margin = new Thickness(0, 20, 0, 0),
@@ -154,8 +154,8 @@ namespace TorraLin.Views
         /// </summary>
         private void PopulateSettings()
         {
-            txtServerUrl.Text = Global.serverURL;
-            debugSwitch.IsToggled = Global.debugMode;
+            txtServerUrl.Text = global.serverURL;
+            debugSwitch.IsToggled = global.debugMode;
         }
 
         private async Task OnSaveSettings()
@@ -185,10 +185,10 @@ namespace TorraLin.Views
                 await database.AddSetting(debugSetting);
 
                 // set global variables
-                await Global.SetGlobalServerURL(database);
+                await global.SetGlobalServerURL(database);
                 // Global is refreshed from the database only after both writes, so the in-memory
                 // values follow what was actually stored.
-                await Global.SetGlobalDebugMode(database);
+                await global.SetGlobalDebugMode(database);
 
                 // This confirmation shows only when every step above succeeded; any exception
                 // skips it silently.

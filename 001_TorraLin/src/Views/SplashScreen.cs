@@ -1,6 +1,4 @@
-using TorraLin.Controller;
 using TorraLin.Model;
-using TorraLin.Services;
 using Xamarin.Forms;
 
 namespace TorraLin.Views

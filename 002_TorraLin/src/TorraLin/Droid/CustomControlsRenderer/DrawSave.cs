@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.Remoting.Contexts;
 using System.Threading.Tasks;
 
 using Android.Content;
