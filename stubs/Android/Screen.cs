@@ -1,0 +1,320 @@
+// Stand-in for the phone's screen, touch and sensors: it prints the visible page as text and
+// takes the commands a person would give (see the README). Tests call the same operations.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using Android.Views;
+using Plugin.Geolocator;
+using Plugin.Geolocator.Abstractions;
+using Plugin.Hud;
+using Plugin.Media;
+using Xamarin.Forms.Internals;
+
+namespace Xamarin.Forms.Platform.Android
+{
+    public static class Screen
+    {
+        static Cell heldRow;
+
+        /// <summary>The visible page as text.</summary>
+        public static string Render() => Host.OnMainThread(RenderNow);
+
+        /// <summary>Runs one command of the text screen and returns the screen after it.</summary>
+        public static string Do(string command)
+        {
+            command = command.Trim();
+            int space = command.IndexOf(' ');
+            string verb = space < 0 ? command : command.Substring(0, space), argument = space < 0 ? "" : command.Substring(space + 1).Trim();
+            if (verb == "wait")
+            {
+                int last = argument.LastIndexOf(' ');
+                if (last > 0 && double.TryParse(argument.Substring(last + 1), NumberStyles.Float, CultureInfo.InvariantCulture, out double seconds))
+                    return WaitFor(argument.Substring(0, last), seconds);
+                return WaitFor(argument);
+            }
+            if (verb == "screen")
+                return Render();
+            Host.OnMainThread(() => { Run(verb, argument); return 0; });
+            Thread.Sleep(100);
+            return Render();
+        }
+
+        /// <summary>Blocks until the text shows on the screen.</summary>
+        public static string WaitFor(string text, double seconds = 20)
+        {
+            var until = DateTime.UtcNow.AddSeconds(seconds);
+            while (true)
+            {
+                var screen = Render();
+                if (screen.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0)
+                    return screen;
+                if (DateTime.UtcNow > until)
+                    throw new TimeoutException("'" + text + "' did not show in " + seconds + " s. The screen:\n" + screen);
+                Thread.Sleep(50);
+            }
+        }
+
+        /// <summary>Reads commands, one a line, until quit or the end of the input.</summary>
+        public static void RunTextScreen(TextReader input, TextWriter output)
+        {
+            Host.Output = output;
+            string line;
+            while ((line = input.ReadLine()) != null)
+            {
+                if (line.Trim() == "quit")
+                    break;
+                if (line.Trim().Length == 0)
+                    continue;
+                try
+                {
+                    int printed = Host.Printed;
+                    var screen = Do(line);
+                    if (Host.Printed == printed)
+                        output.WriteLine(screen);
+                }
+                catch (Exception e)
+                {
+                    output.WriteLine("! " + e.Message);
+                }
+            }
+            Host.Output = null;
+            Host.Stop();
+        }
+
+        static void Run(string verb, string argument)
+        {
+            var page = Host.VisiblePages().LastOrDefault() ?? throw new InvalidOperationException("No page is shown.");
+            switch (verb)
+            {
+                case "tap": Tap(page, argument); break;
+                case "type":
+                    var (field, value) = Pair(argument);
+                    var input = Field<InputView>(page, field);
+                    input.Focus();
+                    ((IVisualElementController)input).SetValueFromRenderer(VisualElement.IsFocusedPropertyKey, true);
+                    input.Text = value;
+                    (input as Entry)?.SendCompleted();
+                    ((IVisualElementController)input).SetValueFromRenderer(VisualElement.IsFocusedPropertyKey, false);
+                    break;
+                case "toggle":
+                    var toggle = Field<Switch>(page, argument);
+                    toggle.IsToggled = !toggle.IsToggled;
+                    break;
+                case "hold":
+                    heldRow = Rows(page).FirstOrDefault(r => Matches(r.text, argument)).cell ?? throw new InvalidOperationException("No row '" + argument + "'.");
+                    break;
+                case "back":
+                    var root = Host.ModalStack.LastOrDefault() ?? Application.Current.MainPage;
+                    if (root.SendBackButtonPressed())
+                        break;
+                    if (Host.ModalStack.Count > 0)
+                        Host.ModalStack.RemoveAt(Host.ModalStack.Count - 1);
+                    else
+                        Host.Stop();
+                    break;
+                case "photo":
+                    CrossMedia.Current.NextPhotoPath = Path.GetFullPath(argument);
+                    break;
+                case "gps":
+                    var parts = argument.Split(new[] { ' ' }, 2);
+                    var latLon = parts[0].Split(',').Select(p => double.Parse(p, CultureInfo.InvariantCulture)).ToArray();
+                    CrossGeolocator.Current.DevicePosition = new Position(latLon[0], latLon[1]);
+                    CrossGeolocator.Current.DeviceAddress = parts.Length > 1 ? parts[1] : null;
+                    break;
+                case "draw":
+                    var view = Screen.Visible(page).OfType<VisualElement>().Select(Host.RendererOf).FirstOrDefault(r => r?.View != null)?.View ?? throw new InvalidOperationException("Nothing to draw on.");
+                    var points = argument.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(p => p.Split(',').Select(n => float.Parse(n, CultureInfo.InvariantCulture)).ToArray()).ToList();
+                    for (int i = 0; i < points.Count; i++)
+                        view.OnTouchEvent(new MotionEvent(i == 0 ? MotionEventActions.Down : MotionEventActions.Move, points[i][0], points[i][1]));
+                    view.OnTouchEvent(new MotionEvent(MotionEventActions.Up, points.Last()[0], points.Last()[1]));
+                    break;
+                default: throw new InvalidOperationException("Unknown command '" + verb + "'.");
+            }
+        }
+
+        static void Tap(Page page, string text)
+        {
+            if (Host.Alerts.Count > 0)
+            {
+                var alert = Host.Alerts.Last();
+                if (!Matches(alert.Accept, text) && !Matches(alert.Cancel, text))
+                    throw new InvalidOperationException("An alert is open: tap one of its buttons.");
+                Host.Alerts.Remove(alert);
+                alert.SetResult(Matches(alert.Accept, text));
+                return;
+            }
+            if (heldRow != null)
+            {
+                var action = heldRow.ContextActions.FirstOrDefault(a => Matches(a.Text, text));
+                heldRow = null;
+                if (action != null)
+                {
+                    ((IMenuItemController)action).Activate();
+                    return;
+                }
+            }
+            var item = page.ToolbarItems.FirstOrDefault(t => Matches(t.Text, text));
+            if (item != null)
+            {
+                ((IMenuItemController)item).Activate();
+                return;
+            }
+            foreach (var element in Visible(page))
+            {
+                if (element is Button button && Matches(button.Text, text))
+                {
+                    ((IButtonController)button).SendClicked();
+                    return;
+                }
+                if ((element is Label label && Matches(LabelText(label), text)) || (element is Image image && Matches(ImageName(image), text)))
+                {
+                    for (Element owner = element; owner is View tappable; owner = owner.Parent)
+                    {
+                        var gesture = tappable.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault();
+                        if (gesture != null)
+                        {
+                            gesture.SendTapped(tappable);
+                            return;
+                        }
+                    }
+                }
+            }
+            foreach (var (list, index, cell, row) in Rows(page))
+                if (Matches(row, text))
+                {
+                    list.NotifyRowTapped(index, cell);
+                    return;
+                }
+            throw new InvalidOperationException("Nothing to tap shows '" + text + "'.");
+        }
+
+        static bool Matches(string shown, string wanted) => shown != null && string.Equals(shown.Trim(), wanted.Trim(), StringComparison.OrdinalIgnoreCase)
+            || shown != null && wanted.Length > 0 && shown.IndexOf(wanted.Trim(), StringComparison.OrdinalIgnoreCase) >= 0;
+
+        static (string, string) Pair(string argument)
+        {
+            int equals = argument.IndexOf('=');
+            if (equals < 0)
+                throw new InvalidOperationException("Give FIELD=VALUE.");
+            return (argument.Substring(0, equals).Trim(), argument.Substring(equals + 1));
+        }
+
+        /// <summary>The input found by its placeholder or title, or by the label just before it.</summary>
+        static T Field<T>(Page page, string name) where T : View
+        {
+            string lastLabel = null;
+            T byContains = null;
+            foreach (var element in Visible(page))
+            {
+                if (element is Label label)
+                    lastLabel = LabelText(label);
+                if (!(element is T field) || !field.IsEnabled)
+                    continue;
+                string own = (field as InputView)?.Placeholder ?? (field as Picker)?.Title;
+                if (string.Equals(own, name, StringComparison.OrdinalIgnoreCase) || string.Equals(lastLabel?.Trim(), name, StringComparison.OrdinalIgnoreCase))
+                    return field;
+                if (byContains == null && (Matches(own, name) || Matches(lastLabel, name)))
+                    byContains = field;
+            }
+            return byContains ?? throw new InvalidOperationException("No " + typeof(T).Name + " '" + name + "' shows.");
+        }
+
+        /// <summary>The visible elements of the page in the order they show.</summary>
+        internal static IEnumerable<Element> Visible(Element element)
+        {
+            if (element is VisualElement visual && !visual.IsVisible)
+                yield break;
+            yield return element;
+            if (element is ListView)
+                yield break;
+            IEnumerable<Element> children = element is Layout layout ? layout.Children : ((IElementController)element).LogicalChildren;
+            if (element is ContentPage content)
+                children = new[] { content.Content };
+            foreach (var child in children.Where(c => c != null))
+                foreach (var inner in Visible(child))
+                    yield return inner;
+        }
+
+        static IEnumerable<(ListView list, int index, Cell cell, string text)> Rows(Page page)
+        {
+            foreach (var list in Visible(page).OfType<ListView>())
+            {
+                var items = list.TemplatedItems;
+                for (int i = 0; i < items.Count; i++)
+                {
+                    var cell = items[i];
+                    string text = cell is ViewCell viewCell ? string.Join(" | ", Visible(viewCell.View).Select(Line).Where(l => l != null))
+                        : cell is TextCell textCell ? textCell.Text + " " + textCell.Detail : cell.ToString();
+                    yield return (list, i, cell, text);
+                }
+            }
+        }
+
+        static string LabelText(Label label) => label.FormattedText != null ? string.Concat(label.FormattedText.Spans.Select(s => s.Text)) : label.Text;
+
+        static string ImageName(Image image) => image.Source is FileImageSource file ? Path.GetFileName(file.File) : (image.Source as UriImageSource)?.Uri?.ToString();
+
+        static string Line(Element element)
+        {
+            switch (element)
+            {
+                case Label label: return string.IsNullOrWhiteSpace(LabelText(label)) ? null : LabelText(label);
+                case Entry entry when entry.IsPassword: return "[" + entry.Placeholder + ": " + new string('*', entry.Text?.Length ?? 0) + "]";
+                case InputView input: return "[" + (input as Entry)?.Placeholder + ": " + input.Text + "]" + (input.IsEnabled ? "" : " (read only)");
+                case Button button: return string.IsNullOrEmpty(button.Text) ? null : "<" + button.Text + ">";
+                case Switch toggle: return toggle.IsToggled ? "[x] on" : "[ ] off";
+                case Picker picker: return "[" + picker.Title + " v " + (picker.SelectedIndex >= 0 && picker.SelectedIndex < picker.Items.Count ? picker.Items[picker.SelectedIndex] : "") + "]";
+                case DatePicker date: return "[date: " + date.Date.ToString(date.Format ?? "d", CultureInfo.InvariantCulture) + "]";
+                case TimePicker time: return "[time: " + time.Time + "]";
+                case Slider slider: return "[slider " + slider.Minimum + ".." + slider.Maximum + ": " + slider.Value + "]";
+                case Stepper stepper: return "[stepper " + stepper.Minimum + ".." + stepper.Maximum + ": " + stepper.Value + "]";
+                case Image image: return ImageName(image) == null ? null : "{" + ImageName(image) + "}";
+                case WebView web: return WebLine(web);
+                default: return null;
+            }
+        }
+
+        static Func<WebView, string> webLine = web => null;
+
+        /// <summary>How a web view shows; set by the web view stand-in.</summary>
+        internal static Func<WebView, string> WebLine { get => webLine; set => webLine = value; }
+
+        static string RenderNow()
+        {
+            var pages = Host.VisiblePages();
+            var page = pages.LastOrDefault();
+            var text = new StringBuilder();
+            text.AppendLine("========== " + (page?.Title ?? "") + " ==========");
+            if (page == null)
+                return text.ToString();
+            if (page.ToolbarItems.Count > 0)
+                text.AppendLine("toolbar: " + string.Join(" | ", page.ToolbarItems.Select(t => t.Text)));
+            foreach (var element in Visible(page))
+            {
+                var line = Line(element);
+                if (line != null)
+                    text.AppendLine(line);
+                if (element is ListView)
+                    foreach (var row in Rows(page).Where(r => r.list == element))
+                        text.AppendLine("- " + row.text);
+            }
+            if (heldRow != null)
+                text.AppendLine("actions: " + string.Join(" | ", heldRow.ContextActions.Select(a => a.Text)));
+            var hud = CrossHud.Current.Message;
+            if (hud != null)
+                text.AppendLine("(( " + hud + " ))");
+            foreach (var alert in Host.Alerts)
+            {
+                text.AppendLine("+----- " + alert.Title + " -----");
+                text.AppendLine("| " + alert.Message);
+                text.AppendLine("| " + string.Join("  ", new[] { alert.Accept, alert.Cancel }.Where(b => b != null).Select(b => "<" + b + ">")));
+            }
+            return text.ToString();
+        }
+    }
+}
