@@ -39,6 +39,8 @@ namespace Xamarin.Forms.Platform.Android
         {
             var launcher = droid.GetTypes().First(t => t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true);
             Stop();
+            // On a phone SpecialFolder.Personal is the app's own folder; here it is $HOME.
+            Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", Environment.GetEnvironmentVariable("HOME"));
             Alerts.Clear();
             ModalStack.Clear();
             shownPages = new List<Page>();

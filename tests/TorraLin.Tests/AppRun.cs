@@ -32,6 +32,7 @@ namespace TorraLin.Tests
         public void Dispose()
         {
             Host.Stop();
+            Directory.Delete(Home, true);
             Assert.Empty(Host.Crashes);
         }
     }
