@@ -45,6 +45,8 @@ namespace Xamarin.Forms.Platform.Android
             ModalStack.Clear();
             shownPages = new List<Page>();
             created.Clear();
+            webPages.Clear();
+            Application.Current = null;
             loop = new MainLoop();
             loop.Post(_ => StartActivity(launcher, null), null);
         }
@@ -107,6 +109,7 @@ namespace Xamarin.Forms.Platform.Android
                 Print();
             }
             CreateRenderers();
+            LoadWebViews();
             if (Alerts.Count != lastAlertCount)
             {
                 if (Alerts.Count > lastAlertCount)
@@ -146,6 +149,46 @@ namespace Xamarin.Forms.Platform.Android
                 renderer.View?.Layout(RendererWidth, RendererHeight);
             }
         }
+
+        static readonly Dictionary<WebView, string> webPages = new Dictionary<WebView, string>();
+        static readonly HttpClient http = new HttpClient();
+
+        /// <summary>Loads the source of each visible web view once, and raises Navigated as a renderer does.</summary>
+        static void LoadWebViews()
+        {
+            var page = shownPages.LastOrDefault();
+            if (page == null)
+                return;
+            foreach (var web in Screen.Visible(page).OfType<WebView>().Where(w => !webPages.ContainsKey(w) && w.Source is UrlWebViewSource))
+            {
+                string url = ((UrlWebViewSource)web.Source).Url;
+                webPages[web] = url + " | loading";
+                Task.Run(async () =>
+                {
+                    var result = WebNavigationResult.Success;
+                    string shown;
+                    try
+                    {
+                        var response = await http.GetAsync(url);
+                        var html = await response.Content.ReadAsStringAsync();
+                        var title = System.Text.RegularExpressions.Regex.Match(html, "<title>(.*?)</title>", System.Text.RegularExpressions.RegexOptions.Singleline).Groups[1].Value.Trim();
+                        shown = url + " | " + (int)response.StatusCode + " " + response.ReasonPhrase + " | " + title;
+                    }
+                    catch (Exception e)
+                    {
+                        result = WebNavigationResult.Failure;
+                        shown = url + " | " + e.Message;
+                    }
+                    Post(() =>
+                    {
+                        webPages[web] = shown;
+                        ((IWebViewController)web).SendNavigated(new WebNavigatedEventArgs(WebNavigationEvent.NewPage, web.Source, url, result));
+                    });
+                });
+            }
+        }
+
+        internal static string WebPage(WebView web) => webPages.TryGetValue(web, out var shown) ? shown : "";
 
         internal const int RendererWidth = 360, RendererHeight = 480;
 

@@ -98,7 +98,6 @@ namespace Xamarin.Forms.Platform.Android
                     input.Focus();
                     ((IVisualElementController)input).SetValueFromRenderer(VisualElement.IsFocusedPropertyKey, true);
                     input.Text = value;
-                    (input as Entry)?.SendCompleted();
                     ((IVisualElementController)input).SetValueFromRenderer(VisualElement.IsFocusedPropertyKey, false);
                     break;
                 case "toggle":
@@ -150,7 +149,7 @@ namespace Xamarin.Forms.Platform.Android
             }
             if (heldRow != null)
             {
-                var action = heldRow.ContextActions.FirstOrDefault(a => Matches(a.Text, text));
+                var action = heldRow.ContextActions.FirstOrDefault(a => Matches(MenuText(a), text));
                 heldRow = null;
                 if (action != null)
                 {
@@ -190,7 +189,7 @@ namespace Xamarin.Forms.Platform.Android
                     list.NotifyRowTapped(index, cell);
                     return;
                 }
-            throw new InvalidOperationException("Nothing to tap shows '" + text + "'.");
+            throw new InvalidOperationException("Nothing to tap shows '" + text + "'. The screen:\n" + RenderNow());
         }
 
         static bool Matches(string shown, string wanted) => shown != null && string.Equals(shown.Trim(), wanted.Trim(), StringComparison.OrdinalIgnoreCase)
@@ -255,6 +254,9 @@ namespace Xamarin.Forms.Platform.Android
             }
         }
 
+        /// <summary>A menu item's text, or its icon's file name when the text is blank.</summary>
+        static string MenuText(MenuItem item) => string.IsNullOrWhiteSpace(item.Text) ? Path.GetFileName((item.IconImageSource as FileImageSource)?.File) : item.Text;
+
         static string LabelText(Label label) => label.FormattedText != null ? string.Concat(label.FormattedText.Spans.Select(s => s.Text)) : label.Text;
 
         static string ImageName(Image image) => image.Source is FileImageSource file ? Path.GetFileName(file.File) : (image.Source as UriImageSource)?.Uri?.ToString();
@@ -274,15 +276,10 @@ namespace Xamarin.Forms.Platform.Android
                 case Slider slider: return "[slider " + slider.Minimum + ".." + slider.Maximum + ": " + slider.Value + "]";
                 case Stepper stepper: return "[stepper " + stepper.Minimum + ".." + stepper.Maximum + ": " + stepper.Value + "]";
                 case Image image: return ImageName(image) == null ? null : "{" + ImageName(image) + "}";
-                case WebView web: return WebLine(web);
+                case WebView web: return "[web: " + Host.WebPage(web) + "]";
                 default: return null;
             }
         }
-
-        static Func<WebView, string> webLine = web => null;
-
-        /// <summary>How a web view shows; set by the web view stand-in.</summary>
-        internal static Func<WebView, string> WebLine { get => webLine; set => webLine = value; }
 
         static string RenderNow()
         {
@@ -304,7 +301,7 @@ namespace Xamarin.Forms.Platform.Android
                         text.AppendLine("- " + row.text);
             }
             if (heldRow != null)
-                text.AppendLine("actions: " + string.Join(" | ", heldRow.ContextActions.Select(a => a.Text)));
+                text.AppendLine("actions: " + string.Join(" | ", heldRow.ContextActions.Select(MenuText)));
             var hud = CrossHud.Current.Message;
             if (hud != null)
                 text.AppendLine("(( " + hud + " ))");

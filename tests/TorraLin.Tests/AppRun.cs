@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using DrupalStub;
+using SQLite;
 using Xamarin.Forms.Platform.Android;
 using Xunit;
 
@@ -7,31 +9,96 @@ using Xunit;
 
 namespace TorraLin.Tests
 {
-    /// <summary>Starts the app as the launcher does, with HOME in a fresh temp folder.</summary>
+    /// <summary>
+    /// Starts the app as the launcher does, with HOME in a fresh temp folder, and the server
+    /// replacement in-process on a free loopback port when a test needs it.
+    /// </summary>
     public class AppRun : IDisposable
     {
         public readonly string Home = Path.Combine(Path.GetTempPath(), "torralin-test-" + Guid.NewGuid().ToString("N"));
+        public RunningDrupalServer Server;
 
-        public AppRun()
+        public AppRun(bool withServer = false)
         {
             Directory.CreateDirectory(Home);
             Environment.SetEnvironmentVariable("HOME", Home);
+            if (withServer)
+            {
+                Server = DrupalServer.StartAsync().GetAwaiter().GetResult();
+                Server.Site.Log = TextWriter.Null;
+            }
         }
 
-        public string Start(string shows = "Login")
+        public string Start(string shows = "<Login>")
         {
             Host.Crashes.Clear();
             Host.Launch(typeof(TorraLin.Droid.MainActivity).Assembly);
             return Screen.WaitFor(shows);
         }
 
+        public void Restart(string shows = "<Login>")
+        {
+            Host.Stop();
+            Start(shows);
+        }
+
         public string Do(string command) => Screen.Do(command);
 
         public string WaitFor(string text) => Screen.WaitFor(text);
 
+        /// <summary>Saves the server's address through the Settings page, as a person does.</summary>
+        public void SetServerUrl(string url)
+        {
+            Do("tap Settings");
+            WaitFor("Save Settings");
+            Do("type Server URL=" + url);
+            Do("tap Save Settings");
+            WaitFor("The settings were saved.");
+            Do("tap OK");
+            Do("back");
+            WaitFor("<Login>");
+        }
+
+        /// <summary>Starts the app, points it at the server and logs in; returns the forms list.</summary>
+        public string LogIn(string user = "inspector", string password = "secret1")
+        {
+            Start();
+            SetServerUrl(Server.BaseUrl);
+            Do("type User name=" + user);
+            Do("type Password=" + password);
+            Do("tap Login");
+            return WaitFor("Last updated on");
+        }
+
+        /// <summary>Waits until the app's database answers the query with the value.</summary>
+        public void WaitForScalar<T>(T expected, string sql, params object[] args)
+        {
+            var until = DateTime.UtcNow.AddSeconds(20);
+            while (!Equals(Scalar<T>(sql, args), expected))
+            {
+                if (DateTime.UtcNow > until)
+                    Assert.Equal(expected, Scalar<T>(sql, args));
+                System.Threading.Thread.Sleep(50);
+            }
+        }
+
+        /// <summary>Reads the app's database as it stands.</summary>
+        public T Scalar<T>(string sql, params object[] args)
+        {
+            using (var db = new SQLiteConnection(Path.Combine(Home, "TorraLinDB.db3")))
+                return db.ExecuteScalar<T>(sql, args);
+        }
+
+        public void Execute(string sql, params object[] args)
+        {
+            using (var db = new SQLiteConnection(Path.Combine(Home, "TorraLinDB.db3")))
+                db.Execute(sql, args);
+        }
+
         public void Dispose()
         {
             Host.Stop();
+            Server?.DisposeAsync().AsTask().GetAwaiter().GetResult();
             Directory.Delete(Home, true);
             Assert.Empty(Host.Crashes);
         }
