@@ -46,6 +46,8 @@ namespace Xamarin.Forms.Platform.Android
             shownPages = new List<Page>();
             created.Clear();
             webPages.Clear();
+            focusable.Clear();
+            OpenPicker = null;
             Application.Current = null;
             loop = new MainLoop();
             loop.Post(_ => StartActivity(launcher, null), null);
@@ -110,6 +112,7 @@ namespace Xamarin.Forms.Platform.Android
             }
             CreateRenderers();
             LoadWebViews();
+            TakeFocusRequests();
             if (Alerts.Count != lastAlertCount)
             {
                 if (Alerts.Count > lastAlertCount)
@@ -149,6 +152,30 @@ namespace Xamarin.Forms.Platform.Android
                 renderer.View?.Layout(RendererWidth, RendererHeight);
             }
         }
+
+        static readonly HashSet<VisualElement> focusable = new HashSet<VisualElement>();
+
+        /// <summary>The picker whose dialog is open: a focused picker shows its items.</summary>
+        internal static Picker OpenPicker { get; private set; }
+
+        /// <summary>Answers Focus() and Unfocus() of every element of the page, as a renderer does.</summary>
+        static void TakeFocusRequests()
+        {
+            var page = shownPages.LastOrDefault();
+            if (page == null)
+                return;
+            foreach (var element in Descendants(page).OfType<VisualElement>().Where(focusable.Add))
+                element.FocusChangeRequested += (sender, request) =>
+                {
+                    ((IVisualElementController)element).SetValueFromRenderer(VisualElement.IsFocusedPropertyKey, request.Focus);
+                    request.Result = true;
+                    if (element is Picker picker)
+                        OpenPicker = request.Focus ? picker : null;
+                };
+        }
+
+        static IEnumerable<Element> Descendants(Element element) =>
+            new[] { element }.Concat(((IElementController)element).LogicalChildren.Concat(element is ContentPage page && page.Content != null ? new[] { page.Content } : new Element[0]).Distinct().SelectMany(Descendants));
 
         static readonly Dictionary<WebView, string> webPages = new Dictionary<WebView, string>();
         static readonly HttpClient http = new HttpClient();

@@ -94,15 +94,30 @@ namespace Xamarin.Forms.Platform.Android
                 case "tap": Tap(page, argument); break;
                 case "type":
                     var (field, value) = Pair(argument);
-                    var input = Field<InputView>(page, field);
+                    var input = (InputView)Field(page, field, v => v is InputView);
                     input.Focus();
                     ((IVisualElementController)input).SetValueFromRenderer(VisualElement.IsFocusedPropertyKey, true);
                     input.Text = value;
                     ((IVisualElementController)input).SetValueFromRenderer(VisualElement.IsFocusedPropertyKey, false);
                     break;
                 case "toggle":
-                    var toggle = Field<Switch>(page, argument);
+                    var toggle = (Switch)Field(page, argument, v => v is Switch);
                     toggle.IsToggled = !toggle.IsToggled;
+                    break;
+                case "pick":
+                    var (name, item) = Pair(argument);
+                    var chooser = Host.OpenPicker != null && name == "select" ? Host.OpenPicker : Field(page, name, v => v is Picker || v is DatePicker || v is TimePicker);
+                    if (chooser is Picker picker)
+                        Choose(picker, item);
+                    else if (chooser is DatePicker date)
+                        date.Date = DateTime.Parse(item, CultureInfo.InvariantCulture);
+                    else
+                        ((TimePicker)chooser).Time = TimeSpan.Parse(item, CultureInfo.InvariantCulture);
+                    break;
+                case "slide":
+                    var (slider, number) = Pair(argument);
+                    var bar = Field(page, slider, v => v is Slider || v is Stepper);
+                    bar.SetValue(bar is Slider ? Slider.ValueProperty : Stepper.ValueProperty, double.Parse(number, CultureInfo.InvariantCulture));
                     break;
                 case "hold":
                     heldRow = Rows(page).FirstOrDefault(r => Matches(r.text, argument)).cell ?? throw new InvalidOperationException("No row '" + argument + "'.");
@@ -147,6 +162,11 @@ namespace Xamarin.Forms.Platform.Android
                 alert.SetResult(Matches(alert.Accept, text));
                 return;
             }
+            if (Host.OpenPicker != null)
+            {
+                Choose(Host.OpenPicker, text);
+                return;
+            }
             if (heldRow != null)
             {
                 var action = heldRow.ContextActions.FirstOrDefault(a => Matches(MenuText(a), text));
@@ -163,33 +183,50 @@ namespace Xamarin.Forms.Platform.Android
                 ((IMenuItemController)item).Activate();
                 return;
             }
-            foreach (var element in Visible(page))
+            // What shows exactly that text is tapped before what only contains it.
+            foreach (var exact in new[] { true, false })
             {
-                if (element is Button button && Matches(button.Text, text))
+                bool match(string shown) => exact ? string.Equals(shown?.Trim(), text.Trim(), StringComparison.OrdinalIgnoreCase) : Matches(shown, text);
+                foreach (var element in Visible(page))
                 {
-                    ((IButtonController)button).SendClicked();
-                    return;
-                }
-                if ((element is Label label && Matches(LabelText(label), text)) || (element is Image image && Matches(ImageName(image), text)))
-                {
-                    for (Element owner = element; owner is View tappable; owner = owner.Parent)
+                    if (element is Button button && match(button.Text))
                     {
-                        var gesture = tappable.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault();
-                        if (gesture != null)
+                        ((IButtonController)button).SendClicked();
+                        return;
+                    }
+                    if ((element is Label label && match(LabelText(label))) || (element is Image image && match(ImageName(image))))
+                    {
+                        for (Element owner = element; owner is View tappable; owner = owner.Parent)
                         {
-                            gesture.SendTapped(tappable);
-                            return;
+                            var gesture = tappable.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault();
+                            if (gesture != null)
+                            {
+                                gesture.SendTapped(tappable);
+                                return;
+                            }
                         }
                     }
                 }
+                foreach (var (list, index, cell, row) in Rows(page))
+                    if (match(row))
+                    {
+                        list.NotifyRowTapped(index, cell);
+                        return;
+                    }
             }
-            foreach (var (list, index, cell, row) in Rows(page))
-                if (Matches(row, text))
-                {
-                    list.NotifyRowTapped(index, cell);
-                    return;
-                }
             throw new InvalidOperationException("Nothing to tap shows '" + text + "'. The screen:\n" + RenderNow());
+        }
+
+        /// <summary>Chooses the item as a person does in the picker's dialog, which then closes.</summary>
+        static void Choose(Picker picker, string item)
+        {
+            int index = picker.Items.IndexOf(picker.Items.FirstOrDefault(i => string.Equals(i, item, StringComparison.OrdinalIgnoreCase)) ?? picker.Items.FirstOrDefault(i => Matches(i, item)) ?? "");
+            if (index < 0 && !Matches("Cancel", item))
+                throw new InvalidOperationException("'" + picker.Title + "' has no item '" + item + "'.");
+            if (index >= 0)
+                picker.SelectedIndex = index;
+            if (Host.OpenPicker == picker)
+                picker.Unfocus();
         }
 
         static bool Matches(string shown, string wanted) => shown != null && string.Equals(shown.Trim(), wanted.Trim(), StringComparison.OrdinalIgnoreCase)
@@ -203,24 +240,28 @@ namespace Xamarin.Forms.Platform.Android
             return (argument.Substring(0, equals).Trim(), argument.Substring(equals + 1));
         }
 
-        /// <summary>The input found by its placeholder or title, or by the label just before it.</summary>
-        static T Field<T>(Page page, string name) where T : View
+        /// <summary>The input of that kind found by its placeholder or title, or by a label since the input before it.</summary>
+        static View Field(Page page, string name, Func<View, bool> kind)
         {
-            string lastLabel = null;
-            T byContains = null;
+            var labels = new List<string>();
+            View byContains = null;
             foreach (var element in Visible(page))
             {
                 if (element is Label label)
-                    lastLabel = LabelText(label);
-                if (!(element is T field) || !field.IsEnabled)
+                    labels.Add(LabelText(label));
+                if (!(element is InputView || element is Picker || element is DatePicker || element is TimePicker || element is Switch || element is Slider || element is Stepper))
                     continue;
-                string own = (field as InputView)?.Placeholder ?? (field as Picker)?.Title;
-                if (string.Equals(own, name, StringComparison.OrdinalIgnoreCase) || string.Equals(lastLabel?.Trim(), name, StringComparison.OrdinalIgnoreCase))
+                var field = (View)element;
+                var names = labels.Concat(new[] { (field as InputView)?.Placeholder ?? (field as Picker)?.Title }).ToList();
+                labels.Clear();
+                if (!kind(field) || !field.IsEnabled)
+                    continue;
+                if (names.Any(n => string.Equals(n?.Trim(), name, StringComparison.OrdinalIgnoreCase)))
                     return field;
-                if (byContains == null && (Matches(own, name) || Matches(lastLabel, name)))
+                if (byContains == null && names.Any(n => Matches(n, name)))
                     byContains = field;
             }
-            return byContains ?? throw new InvalidOperationException("No " + typeof(T).Name + " '" + name + "' shows.");
+            return byContains ?? throw new InvalidOperationException("No field '" + name + "' shows.");
         }
 
         /// <summary>The visible elements of the page in the order they show.</summary>
@@ -272,13 +313,20 @@ namespace Xamarin.Forms.Platform.Android
                 case Switch toggle: return toggle.IsToggled ? "[x] on" : "[ ] off";
                 case Picker picker: return "[" + picker.Title + " v " + (picker.SelectedIndex >= 0 && picker.SelectedIndex < picker.Items.Count ? picker.Items[picker.SelectedIndex] : "") + "]";
                 case DatePicker date: return "[date: " + date.Date.ToString(date.Format ?? "d", CultureInfo.InvariantCulture) + "]";
-                case TimePicker time: return "[time: " + time.Time + "]";
+                case TimePicker time: return "[time: " + time.Time.ToString(@"hh\:mm") + "]";
                 case Slider slider: return "[slider " + slider.Minimum + ".." + slider.Maximum + ": " + slider.Value + "]";
                 case Stepper stepper: return "[stepper " + stepper.Minimum + ".." + stepper.Maximum + ": " + stepper.Value + "]";
                 case Image image: return ImageName(image) == null ? null : "{" + ImageName(image) + "}";
                 case WebView web: return "[web: " + Host.WebPage(web) + "]";
                 default: return null;
             }
+        }
+
+        /// <summary>An input shown in red, as the app marks what fails its checks.</summary>
+        static bool Marked(Element element)
+        {
+            bool red(Color c) => c.R >= 0.6 && c.G < 0.4 && c.B < 0.2;
+            return (element is InputView || element is Picker || element is DatePicker) && (red(((View)element).BackgroundColor) || red((Color)element.GetValue(element is Picker ? Picker.TextColorProperty : element is DatePicker ? DatePicker.TextColorProperty : InputView.TextColorProperty)));
         }
 
         static string RenderNow()
@@ -295,7 +343,7 @@ namespace Xamarin.Forms.Platform.Android
             {
                 var line = Line(element);
                 if (line != null)
-                    text.AppendLine(line);
+                    text.AppendLine(line + (Marked(element) ? " (!)" : ""));
                 if (element is ListView)
                     foreach (var row in Rows(page).Where(r => r.list == element))
                         text.AppendLine("- " + row.text);
@@ -305,6 +353,11 @@ namespace Xamarin.Forms.Platform.Android
             var hud = CrossHud.Current.Message;
             if (hud != null)
                 text.AppendLine("(( " + hud + " ))");
+            if (Host.OpenPicker != null)
+            {
+                text.AppendLine("+----- " + Host.OpenPicker.Title + " -----");
+                text.AppendLine("| " + string.Join("  ", Host.OpenPicker.Items.Concat(new[] { "Cancel" }).Select(i => "<" + i + ">")));
+            }
             foreach (var alert in Host.Alerts)
             {
                 text.AppendLine("+----- " + alert.Title + " -----");

@@ -37,8 +37,9 @@ namespace TorraLin.CustomControls
         public StackLayout CreateMain(ControlNew _control, ContentPage _parentPage, TorraLinDB _database)
         {
             // The instance built here, not the one this method runs on, holds all the state; every
-            // handler below reads it through this.autocompleteTagsCustom, so state set on the
-            // outer instance directly is never seen by them.
+            // handler below reads it through this.autocompleteTagsCustom. Only parentPage is also
+            // kept on the outer instance, which the page holds and whose handlers show alerts.
+            this.parentPage = _parentPage;
             this.autocompleteTagsCustom = new AutocompleteTagsCustom() { mainContainer = new StackLayout() { HorizontalOptions = LayoutOptions.FillAndExpand } };
             this.autocompleteTagsCustom.database = _database;
 
@@ -626,6 +627,7 @@ namespace TorraLin.CustomControls
                                 if (autocompleteControl.mainContainer.IsVisible == true)
                                 {
                                     autocompleteControl.Text = control.Value.value;
+                                    autocompleteControl.SendCompleted();
                                 }
                             break;
 

@@ -283,9 +283,7 @@ namespace TorraLin.CustomControls
                     childStack.IsVisible = true;
 
                     string pickerSelectedTid = changedPicker.tidTerms[changedPicker.SelectedIndex];
-                    // Contains is a substring match, so a tid that is a substring of another
-                    // option's parent tid also matches.
-                    List<Hierarchical> childData = this.hierList.Where(c => c.parent.Contains(pickerSelectedTid)).ToList();
+                    List<Hierarchical> childData = this.hierList.Where(c => c.parent == pickerSelectedTid).ToList();
                     if (childData.Count != 0)
                     {
                         for (int i = 0; i < childData.Count; i++)

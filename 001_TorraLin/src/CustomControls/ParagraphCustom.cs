@@ -114,6 +114,8 @@ namespace TorraLin.CustomControls
                 // Starts empty. It is filled only when a category is picked.
                 paragraphCustom.dynamicContainer = CreateDynamic();
 
+                // The inner instance goes first, so the page finds this control by its Name.
+                paragraphCustom.mainContainer.Children.Add(paragraphCustom);
                 paragraphCustom.mainContainer.Children.Add(paragraphCustom.pickerContainer);
                 paragraphCustom.mainContainer.Children.Add(paragraphCustom.dynamicContainer);
                 // Points the inner instance at itself, so methods called on it find the same state
@@ -551,6 +553,7 @@ namespace TorraLin.CustomControls
                             if (customAutocompleteControl != null && customAutocompleteControl.mainContainer.IsVisible)
                             {
                                 customAutocompleteControl.Text = item.Value.value;
+                                customAutocompleteControl.SendCompleted();
                             }
                             break;
                         case "computed_field_widget_default":

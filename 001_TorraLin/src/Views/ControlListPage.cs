@@ -451,23 +451,14 @@ namespace TorraLin.Views
                 if (isFieldGPS)
                 {
                     // The GPS entry is taken out of the list so it never becomes a normal control;
-                    // its value is read from currentPosition at submit time instead. Removing it
-                    // first shifts every later index down by one, so the indexes in
-                    // emptyControlIndexes that were recorded after it no longer point at the same
-                    // items.
+                    // its value is read from currentPosition at submit time instead.
                     controlsList.RemoveAt(indexOfGpsControl);
                 }
 
                 //Remove empty controls that might have been included in the JSON config file that we received from the server
                 if (emptyControlIndexes.Count() > 0)
                 {
-                    // Each RemoveAt shifts the remaining items left, so with recorded indexes 2
-                    // and 5 the second removal takes what was originally at 6. The indexes are
-                    // taken in ascending order as recorded, not adjusted.
-                    for (int i = 0; i < emptyControlIndexes.Count(); i++)
-                    {
-                        controlsList.RemoveAt(emptyControlIndexes[i]);
-                    }
+                    controlsList.RemoveAll(control => control.ConfigDetails == null);
                 }
 
                 //Create section in the form
@@ -2004,6 +1995,8 @@ namespace TorraLin.Views
                                 if (autocompleteCustom != null)
                                 {
                                     autocompleteCustom.Text = item.Value.value;
+                                    // Runs the customer lookup, which sets nodeID and shows the details.
+                                    autocompleteCustom.SendCompleted();
                                 }
                                 break;
                             case "computed_field_widget_default":
