@@ -240,11 +240,14 @@ namespace Xamarin.Forms.Platform.Android
             return (argument.Substring(0, equals).Trim(), argument.Substring(equals + 1));
         }
 
-        /// <summary>The input of that kind found by its placeholder or title, or by a label since the input before it.</summary>
+        /// <summary>
+        /// The input of that kind found by its placeholder or title or the label just before it,
+        /// else by another label since the input before it, else by a part of one of those.
+        /// </summary>
         static View Field(Page page, string name, Func<View, bool> kind)
         {
             var labels = new List<string>();
-            View byContains = null;
+            var fields = new List<(View field, List<string> names)>();
             foreach (var element in Visible(page))
             {
                 if (element is Label label)
@@ -252,16 +255,13 @@ namespace Xamarin.Forms.Platform.Android
                 if (!(element is InputView || element is Picker || element is DatePicker || element is TimePicker || element is Switch || element is Slider || element is Stepper))
                     continue;
                 var field = (View)element;
-                var names = labels.Concat(new[] { (field as InputView)?.Placeholder ?? (field as Picker)?.Title }).ToList();
+                if (kind(field) && field.IsEnabled)
+                    fields.Add((field, new[] { (field as InputView)?.Placeholder ?? (field as Picker)?.Title, labels.LastOrDefault() }.Concat(labels).ToList()));
                 labels.Clear();
-                if (!kind(field) || !field.IsEnabled)
-                    continue;
-                if (names.Any(n => string.Equals(n?.Trim(), name, StringComparison.OrdinalIgnoreCase)))
-                    return field;
-                if (byContains == null && names.Any(n => Matches(n, name)))
-                    byContains = field;
             }
-            return byContains ?? throw new InvalidOperationException("No field '" + name + "' shows.");
+            bool same(string shown) => string.Equals(shown?.Trim(), name, StringComparison.OrdinalIgnoreCase);
+            return (fields.FirstOrDefault(f => f.names.Take(2).Any(same)).field ?? fields.FirstOrDefault(f => f.names.Any(same)).field ?? fields.FirstOrDefault(f => f.names.Any(n => Matches(n, name))).field)
+                ?? throw new InvalidOperationException("No field '" + name + "' shows.");
         }
 
         /// <summary>The visible elements of the page in the order they show.</summary>

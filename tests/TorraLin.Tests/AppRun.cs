@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using DrupalStub;
 using SQLite;
 using Xamarin.Forms.Platform.Android;
@@ -68,6 +69,30 @@ namespace TorraLin.Tests
             Do("type Password=" + password);
             Do("tap Login");
             return WaitFor("Last updated on");
+        }
+
+        /// <summary>Starts the server again at the same address, with the user's password changed there.</summary>
+        public void RestartServerWithPassword(string user, string password)
+        {
+            var site = Server.Site;
+            var data = Path.Combine(Home, "site.json");
+            var json = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(site.DataFile));
+            foreach (var entry in json["users"].AsArray().Where(u => (string)u["name"] == user))
+                entry["password"] = password;
+            File.WriteAllText(data, json.ToJsonString());
+            var url = Server.BaseUrl;
+            Server.DisposeAsync().AsTask().GetAwaiter().GetResult();
+            Server = DrupalServer.StartAsync(data, url.TrimEnd('/')).GetAwaiter().GetResult();
+            Server.Site.Log = TextWriter.Null;
+        }
+
+        /// <summary>Opens an empty form of that title from its drafts page; returns its first section.</summary>
+        public string OpenNewForm(string title, string shows = "Section>")
+        {
+            Do("tap " + title);
+            WaitFor("<Add New>");
+            Do("tap Add New");
+            return WaitFor(shows);
         }
 
         /// <summary>Waits until the app's database answers the query with the value.</summary>
