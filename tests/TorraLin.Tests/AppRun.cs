@@ -23,6 +23,8 @@ namespace TorraLin.Tests
         {
             Directory.CreateDirectory(Home);
             Environment.SetEnvironmentVariable("HOME", Home);
+            Plugin.Geolocator.CrossGeolocator.Current.DevicePosition = null;
+            Plugin.Media.CrossMedia.Current.NextPhotoPath = null;
             if (withServer)
             {
                 Server = DrupalServer.StartAsync().GetAwaiter().GetResult();
@@ -46,6 +48,17 @@ namespace TorraLin.Tests
         public string Do(string command) => Screen.Do(command);
 
         public string WaitFor(string text) => Screen.WaitFor(text);
+
+        /// <summary>Waits until the text no longer shows; returns the screen.</summary>
+        public string WaitGone(string text)
+        {
+            var until = DateTime.UtcNow.AddSeconds(20);
+            string screen;
+            while ((screen = Screen.Render()).Contains(text) && DateTime.UtcNow < until)
+                System.Threading.Thread.Sleep(50);
+            Assert.DoesNotContain(text, screen);
+            return screen;
+        }
 
         /// <summary>Saves the server's address through the Settings page, as a person does.</summary>
         public void SetServerUrl(string url)
@@ -123,6 +136,8 @@ namespace TorraLin.Tests
         public void Dispose()
         {
             Host.Stop();
+            // The next run starts as a new process would, with debug mode off until its settings say otherwise.
+            global.debugMode = false;
             Server?.DisposeAsync().AsTask().GetAwaiter().GetResult();
             Directory.Delete(Home, true);
             Assert.Empty(Host.Crashes);

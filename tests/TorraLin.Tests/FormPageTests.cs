@@ -82,7 +82,8 @@ namespace TorraLin.Tests
                 app.Do("tap Next Section");
                 app.Do("type Width=2.5");
                 app.Do("type Length=4");
-                Assert.Contains("Surface\n[: 10]", app.Do("tap Calculate Result"));
+                var calculated = app.Do("tap Calculate Result");
+                Assert.True(calculated.Contains("Surface\n[: 10]"), calculated);
                 app.Do("back");
                 app.WaitFor("<Add New>");
                 app.Do("back");
@@ -110,7 +111,8 @@ namespace TorraLin.Tests
                 Assert.Contains("Inspected item (2)\n<  Show  >", app.Do("tap OK"));
                 app.Do("tap Remove Last Inspected item");
                 app.WaitFor("Are you sure you want to remove the last repeated content?");
-                Assert.DoesNotContain("Inspected item (2)", app.Do("tap Yes"));
+                app.Do("tap Yes");
+                app.WaitGone("Inspected item (2)");
 
                 var safety = app.Do("pick Checklist=Safety");
                 Assert.Contains("Fire exits free", safety);
@@ -152,6 +154,7 @@ namespace TorraLin.Tests
                 app.Do("pick Area=South market");
                 app.Do("tap Show All");
                 app.Do("tap Show");
+                app.WaitFor("Item name *");
                 app.Do("type Item name=Ladder");
                 app.Do("tap Save");
                 app.WaitFor("The form was saved as draft");
@@ -170,9 +173,9 @@ namespace TorraLin.Tests
                 Assert.Contains("Springfield", general);
                 app.Do("tap Next Section");
                 app.Do("tap Show All");
-                var details = app.Do("tap Show");
+                app.Do("tap Show");
+                var details = app.WaitFor("[Item: Ladder]");
                 Assert.Contains("[ v South market]", details);
-                Assert.Contains("[Item: Ladder]", details);
                 Assert.Contains("[: all 4]", details);
             }
         }
@@ -192,6 +195,7 @@ namespace TorraLin.Tests
                 app.Do("type Width=2.5");
                 app.Do("tap Show All");
                 app.Do("tap Show");
+                app.WaitFor("Item name *");
                 app.Do("type Item name=Ladder");
                 app.Do("tap Save");
                 app.WaitFor("The form was saved as draft");
