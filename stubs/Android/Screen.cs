@@ -39,6 +39,9 @@ namespace Xamarin.Forms.Platform.Android
             }
             if (verb == "screen")
                 return Render();
+            // The progress overlay covers the screen: a person waits until it has gone.
+            for (var until = DateTime.UtcNow.AddSeconds(30); CrossHud.Current.Message != null && DateTime.UtcNow < until;)
+                Thread.Sleep(50);
             Host.OnMainThread(() => { Run(verb, argument); return 0; });
             Thread.Sleep(100);
             return Render();
