@@ -413,6 +413,9 @@ namespace Xamarin.Forms.Platform.Android
 
             public Task PushModalAsync(Page page, bool animated)
             {
+                // As on Android, the page below disappears before the push completes.
+                foreach (var below in Enumerable.Reverse(VisiblePages()))
+                    below.SendDisappearing();
                 ((NavigationProxy)page.Navigation).Inner = this;
                 page.Parent = Application.Current;
                 Host.ModalStack.Add(page);
@@ -424,6 +427,7 @@ namespace Xamarin.Forms.Platform.Android
             public Task<Page> PopModalAsync(bool animated)
             {
                 var page = Host.ModalStack.Last();
+                page.SendDisappearing();
                 Host.ModalStack.Remove(page);
                 return Task.FromResult(page);
             }

@@ -186,13 +186,17 @@ namespace Xamarin.Forms.Platform.Android
                 ((IMenuItemController)item).Activate();
                 return;
             }
-            // What shows exactly that text is tapped before what only contains it.
+            // What shows exactly that text is tapped before what only contains it; "TEXT #2" taps
+            // the second button that shows TEXT.
+            var ordinal = System.Text.RegularExpressions.Regex.Match(text, @"^(.*) #(\d+)$");
+            int skip = ordinal.Success ? int.Parse(ordinal.Groups[2].Value) - 1 : 0;
+            text = ordinal.Success ? ordinal.Groups[1].Value : text;
             foreach (var exact in new[] { true, false })
             {
                 bool match(string shown) => exact ? string.Equals(shown?.Trim(), text.Trim(), StringComparison.OrdinalIgnoreCase) : Matches(shown, text);
                 foreach (var element in Visible(page))
                 {
-                    if (element is Button button && match(button.Text))
+                    if (element is Button button && match(button.Text) && skip-- <= 0)
                     {
                         ((IButtonController)button).SendClicked();
                         return;

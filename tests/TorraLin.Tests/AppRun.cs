@@ -108,6 +108,19 @@ namespace TorraLin.Tests
             return WaitFor(shows);
         }
 
+        /// <summary>A small light-blue JPEG under HOME, as a camera would give.</summary>
+        public string MakeJpeg(string name)
+        {
+            var path = Path.Combine(Home, name);
+            using (var bitmap = new SkiaSharp.SKBitmap(400, 300))
+            {
+                using (var canvas = new SkiaSharp.SKCanvas(bitmap))
+                    canvas.Clear(new SkiaSharp.SKColor(200, 220, 240));
+                File.WriteAllBytes(path, bitmap.Encode(SkiaSharp.SKEncodedImageFormat.Jpeg, 90).ToArray());
+            }
+            return path;
+        }
+
         /// <summary>Waits until the app's database answers the query with the value.</summary>
         public void WaitForScalar<T>(T expected, string sql, params object[] args)
         {

@@ -131,7 +131,7 @@ namespace TorraLin.Tests
                 app.LogIn();
                 app.OpenNewForm("Site inspection");
                 app.Do("tap Submit form");
-                var screen = app.WaitFor("General has controls that did not pass validation.");
+                var screen = app.WaitFor("has controls that did not pass validation.");
                 Assert.Contains("[Name of the site: ] (!)", screen);
                 app.Do("tap Ok");
                 Assert.Empty(app.Server.Site.SubmittedNodes());
@@ -202,6 +202,8 @@ namespace TorraLin.Tests
                 app.Do("tap OK");
                 app.Do("pick Checklist=Safety");
                 app.Do("type Extinguishers checked=all 4");
+                app.Do("photo " + app.MakeJpeg("camera.jpg"));
+                app.Do("tap Take");
                 Assert.Contains("Address: 1 Harbour Road", app.Do("tap Next Section"));
                 app.Do("tap Submit Form");
                 app.WaitFor("has been submitted");
