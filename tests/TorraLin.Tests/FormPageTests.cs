@@ -205,6 +205,7 @@ namespace TorraLin.Tests
                 app.Do("photo " + app.MakeJpeg("camera.jpg"));
                 app.Do("tap Take");
                 Assert.Contains("Address: 1 Harbour Road", app.Do("tap Next Section"));
+                app.Do("type Site website=https://acme.example/yard");
                 app.Do("tap Submit Form");
                 app.WaitFor("has been submitted");
 
@@ -218,6 +219,7 @@ namespace TorraLin.Tests
                 Assert.Equal("100", (string)form["field_customer"][0]["target_id"]);
                 Assert.Equal("2.5", (string)form["field_width"][0]["value"]);
                 Assert.Equal("51.5, -0.12", (string)form["field_gps"][0]["value"]);
+                Assert.Equal("https://acme.example/yard", (string)form["field_website"][0]["uri"]);
                 Assert.Contains("all 4", (string)form["field_questions_data"][0]["value"]);
                 Assert.Contains("1 Harbou", (string)form["title"][0]["value"]);
             }
