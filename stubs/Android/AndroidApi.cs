@@ -29,7 +29,7 @@ namespace Android.App
 
         protected virtual void OnResume() { }
 
-        public void StartActivity(Intent intent) => Host.StartActivity(intent.ActivityType, this);
+        public void StartActivity(Intent intent) => Host.StartActivity(intent.ActivityType);
 
         internal void Create() => OnCreate(new Bundle(), null);
 

@@ -21,7 +21,6 @@ namespace Xamarin.Forms.Platform.Android
     public static partial class Host
     {
         static MainLoop loop;
-        static Activity currentActivity;
         static List<Page> shownPages = new List<Page>();
         static readonly Dictionary<Type, Type> renderers = new Dictionary<Type, Type>();
         static readonly Dictionary<VisualElement, IVisualElementRenderer> created = new Dictionary<VisualElement, IVisualElementRenderer>();
@@ -42,6 +41,7 @@ namespace Xamarin.Forms.Platform.Android
             // On a phone SpecialFolder.Personal is the app's own folder; here it is $HOME.
             Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", Environment.GetEnvironmentVariable("HOME"));
             Alerts.Clear();
+            lastAlertCount = 0;
             ModalStack.Clear();
             shownPages = new List<Page>();
             created.Clear();
@@ -50,7 +50,7 @@ namespace Xamarin.Forms.Platform.Android
             OpenPicker = null;
             Application.Current = null;
             loop = new MainLoop();
-            loop.Post(_ => StartActivity(launcher, null), null);
+            loop.Post(_ => StartActivity(launcher), null);
         }
 
         /// <summary>Ends the app and its main thread.</summary>
@@ -64,10 +64,9 @@ namespace Xamarin.Forms.Platform.Android
             loop = null;
         }
 
-        internal static void StartActivity(Type type, Activity from)
+        internal static void StartActivity(Type type)
         {
             var activity = (Activity)Activator.CreateInstance(type);
-            currentActivity = activity;
             activity.Create();
             activity.Resume();
         }
@@ -96,7 +95,6 @@ namespace Xamarin.Forms.Platform.Android
         static void AfterWork()
         {
             var visible = VisiblePages();
-            int alerts = Alerts.Count;
             if (!visible.SequenceEqual(shownPages))
             {
                 foreach (var page in Enumerable.Reverse(shownPages).Where(p => !visible.Contains(p)))
