@@ -108,6 +108,23 @@ namespace TorraLin.Tests
             return WaitFor(shows);
         }
 
+        /// <summary>Opens the first repeated-content item, names it, takes its photo if given, and saves it.</summary>
+        public void FillFirstItem(string name, string photo = null)
+        {
+            Do("tap Show All");
+            Do("tap Show");
+            WaitFor("Item name *");
+            Do("type Item name=" + name);
+            if (photo != null)
+            {
+                Do("photo " + photo);
+                Do("tap Take #2");
+            }
+            Do("tap Save");
+            WaitFor("The form was saved as draft");
+            Do("tap OK");
+        }
+
         /// <summary>A small light-blue JPEG under HOME, as a camera would give.</summary>
         public string MakeJpeg(string name)
         {

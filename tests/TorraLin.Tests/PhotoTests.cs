@@ -144,15 +144,7 @@ namespace TorraLin.Tests
                 app.Do("draw 10,100 300,100");
                 app.Do("tap Save");
                 app.WaitFor("{camera.jpg}");
-                app.Do("tap Show All");
-                app.Do("tap Show");
-                app.WaitFor("Item name *");
-                app.Do("type Item name=Ladder");
-                app.Do("photo " + app.MakeJpeg("item.jpg"));
-                app.Do("tap Take #2");
-                app.Do("tap Save");
-                app.WaitFor("The form was saved as draft");
-                app.Do("tap OK");
+                app.FillFirstItem("Ladder", app.MakeJpeg("item.jpg"));
                 app.Do("tap Previous Section");
                 app.Do("type Site name=Main yard");
                 app.Do("tap Submit form");
