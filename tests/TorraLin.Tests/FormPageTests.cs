@@ -36,7 +36,7 @@ namespace TorraLin.Tests
                 app.LogIn();
                 app.OpenNewForm("Site inspection");
                 Assert.Contains("[: bad] (!)", app.Do("type Contact email=bad"));
-                Assert.DoesNotContain("(!)", app.Do("type Contact email=site@example.com"));
+                Assert.DoesNotContain("(!)", app.Do("type Contact email=John@Example.com"));
                 Assert.Contains("[date: 12/01/2026]", app.Do("pick Inspection date=2026-12-01"));
                 Assert.DoesNotContain("What and where", app.Do("screen"));
                 var on = app.Do("toggle Hazards found");

@@ -115,12 +115,16 @@ namespace TorraLin.Tests
         }
 
         [Fact]
-        public void ADraftKeepsItsPhotosAndReopeningShowsThem()
+        public void ADraftKeepsItsPhotosInTheirOwnEntriesAndReopeningShowsThem()
         {
             using (var app = OpenPhotos())
             {
+                app.Do("tap Add New");
+                app.Do("tap Add New");
                 app.Do("photo " + app.MakeJpeg("camera.jpg"));
                 app.Do("tap Take");
+                app.Do("photo " + app.MakeJpeg("third.jpg"));
+                app.Do("tap Take 3");
                 app.Do("tap Save draft");
                 app.WaitFor("The form was saved as draft");
                 app.Do("tap OK");
@@ -128,7 +132,16 @@ namespace TorraLin.Tests
                 app.WaitFor("- Autosaved Draft");
                 app.Do("tap Autosaved Draft");
                 app.WaitFor("Next Section>");
-                Assert.Contains("<Draw >\n{camera.jpg}", app.Do("tap Next Section"));
+                Assert.Contains("<Draw >\n{camera.jpg}\nPhotos 2 *\n<Pick 2>\n<Take 2>\n<Draw 2>\nPhotos 3 *\n<Pick 3>\n<Take 3>\n<Draw 3>\n{third.jpg}\n<Add New>",
+                    app.Do("tap Next Section"));
+
+                app.Do("tap Previous Section");
+                app.Do("type Site name=Main yard");
+                app.Do("tap Submit form");
+                app.WaitFor("has been submitted");
+                var form = app.Server.Site.SubmittedNodes().Single(n => (string)n["type"][0]["target_id"] == "site_inspection");
+                Assert.Equal(2, form["field_photos"].AsArray().Count);
+                Assert.Equal(2, app.Server.Site.StoredFiles().Count);
             }
         }
 

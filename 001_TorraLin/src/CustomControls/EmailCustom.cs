@@ -174,7 +174,7 @@ namespace TorraLin.CustomControls
 
                 // The pattern is case-sensitive and only allows lower-case letters outside the
                 // word class, so the domain part rejects upper case.
-                Regex regex = new Regex(emailRegex);
+                Regex regex = new Regex(emailRegex, RegexOptions.IgnoreCase);
                 var result = regex.Match(content);
 
                 // A red text colour is the only invalid marker; IsValid reads it back, so changing

@@ -2038,18 +2038,18 @@ namespace TorraLin.Views
             {
                 if (mainFormImages != null)
                 {
-                    // Images are grouped per control. One extra slot is added for every image
-                    // beyond the first, because the control starts with a single slot: three saved
-                    // images means two clicks.
+                    // Images are grouped per control. The control starts with a single slot, so
+                    // slots are added up to the highest saved index: each image goes back into
+                    // its own slot, and empty slots between them stay empty.
                     foreach (List<DraftImage> item in mainFormImages.Item2.GroupBy(img => img.name).Select(img => img.ToList()).ToList())
                     {
                         ImageSelectorCustom imageSelectorCustom = FindCustomControlByName<ImageSelectorCustom>(this.controlsContainer, item[0].name);
 
                         if (imageSelectorCustom != null)
                         {
-                            if (item.Count > 1)
+                            if (item.Max(img => img.index) > 0)
                             {
-                                for (int i = 1; i < item.Count; i++)
+                                for (int i = 1; i <= item.Max(img => img.index); i++)
                                 {
                                     imageSelectorCustom.BtnAddNewImage_Clicked(null, null);
                                 }
