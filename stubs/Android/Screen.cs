@@ -126,6 +126,20 @@ namespace Xamarin.Forms.Platform.Android
                     heldRow = Rows(page).FirstOrDefault(r => Matches(r.text, argument)).cell ?? throw new InvalidOperationException("No row '" + argument + "'.");
                     break;
                 case "back":
+                    // The back key closes an open dialog first: an alert answers its cancel button
+                    // and a picker's dialog closes unchanged. Only with none open does the page go.
+                    if (Host.Alerts.Count > 0)
+                    {
+                        var alert = Host.Alerts.Last();
+                        Host.Alerts.Remove(alert);
+                        alert.SetResult(false);
+                        break;
+                    }
+                    if (Host.OpenPicker != null)
+                    {
+                        Host.OpenPicker.Unfocus();
+                        break;
+                    }
                     var root = Host.ModalStack.LastOrDefault() ?? Application.Current.MainPage;
                     if (root.SendBackButtonPressed())
                         break;
@@ -187,16 +201,17 @@ namespace Xamarin.Forms.Platform.Android
                 return;
             }
             // What shows exactly that text is tapped before what only contains it; "TEXT #2" taps
-            // the second button that shows TEXT.
+            // the second button, tappable label or image, or list row that shows TEXT.
             var ordinal = System.Text.RegularExpressions.Regex.Match(text, @"^(.*) #(\d+)$");
             int skip = ordinal.Success ? int.Parse(ordinal.Groups[2].Value) - 1 : 0;
             text = ordinal.Success ? ordinal.Groups[1].Value : text;
             foreach (var exact in new[] { true, false })
             {
+                int left = skip;
                 bool match(string shown) => exact ? string.Equals(shown?.Trim(), text.Trim(), StringComparison.OrdinalIgnoreCase) : Matches(shown, text);
                 foreach (var element in Visible(page))
                 {
-                    if (element is Button button && match(button.Text) && skip-- <= 0)
+                    if (element is Button button && match(button.Text) && left-- <= 0)
                     {
                         ((IButtonController)button).SendClicked();
                         return;
@@ -208,6 +223,8 @@ namespace Xamarin.Forms.Platform.Android
                             var gesture = tappable.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault();
                             if (gesture != null)
                             {
+                                if (left-- > 0)
+                                    break;
                                 gesture.SendTapped(tappable);
                                 return;
                             }
@@ -215,7 +232,7 @@ namespace Xamarin.Forms.Platform.Android
                     }
                 }
                 foreach (var (list, index, cell, row) in Rows(page))
-                    if (match(row))
+                    if (match(row) && left-- <= 0)
                     {
                         list.NotifyRowTapped(index, cell);
                         return;

@@ -1,6 +1,10 @@
 // Stand-in for the Plugin.Media package (not served here): the camera and the gallery of the
-// device stand-in. The picture they give is the file set by the device (the `photo PATH` command);
-// with none set, the user cancelled and the call returns null. Called members only.
+// device stand-in. The picture they give is the file set by the device (the `photo PATH` command):
+// the gallery returns that file as it is, the camera saves a copy of it as a new file in the app's
+// own folder under the name the app asks for. With none set, the user cancelled and the call
+// returns null. Called members only.
+using System;
+using System.IO;
 using System.Threading.Tasks;
 using Plugin.Media.Abstractions;
 
@@ -22,7 +26,18 @@ namespace Plugin.Media
 
         public Task<bool> Initialize() => Task.FromResult(true);
 
-        public Task<MediaFile> TakePhotoAsync(StoreCameraMediaOptions options) => Task.FromResult(Next());
+        public Task<MediaFile> TakePhotoAsync(StoreCameraMediaOptions options)
+        {
+            var picture = Next();
+            if (picture == null)
+                return Task.FromResult<MediaFile>(null);
+            var folder = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
+            var path = Path.Combine(folder, options.Name);
+            for (int n = 1; File.Exists(path); n++)
+                path = Path.Combine(folder, Path.GetFileNameWithoutExtension(options.Name) + "_" + n + Path.GetExtension(options.Name));
+            File.Copy(picture.Path, path);
+            return Task.FromResult(new MediaFile(path));
+        }
 
         public Task<MediaFile> PickPhotoAsync(PickMediaOptions options = null) => Task.FromResult(Next());
 

@@ -31,7 +31,10 @@ namespace TorraLin.Tests
             {
                 var photo = app.MakeJpeg("camera.jpg");
                 app.Do("photo " + photo);
-                Assert.Contains("<Draw >\n{camera.jpg}", app.Do("tap Take"));
+                var screen = app.Do("tap Take");
+                var taken = Directory.GetFiles(app.Home, "torralin_img_*.jpg").Single();
+                Assert.Contains("<Draw >\n{" + Path.GetFileName(taken) + "}", screen);
+                Assert.Equal(File.ReadAllBytes(photo), File.ReadAllBytes(taken));
                 app.Do("tap Save draft");
                 app.WaitFor("The form was saved as draft");
                 var stored = app.Scalar<string>("select JsonControlsListWithData from DraftTypes where isMainFormImage = 1");
@@ -59,27 +62,30 @@ namespace TorraLin.Tests
             using (var app = OpenPhotos())
             {
                 var photo = app.MakeJpeg("camera.jpg");
+                var device = File.ReadAllBytes(photo);
                 app.Do("photo " + photo);
                 app.Do("tap Take");
+                var taken = Directory.GetFiles(app.Home, "torralin_img_*.jpg").Single();
                 app.Do("tap Draw");
                 app.WaitFor("<Cancel>");
                 app.Do("draw 10,100 300,100");
                 app.Do("tap Cancel");
-                app.WaitFor("<Take >\n<Draw >\n{camera.jpg}");
-                using (var untouched = SKBitmap.Decode(photo))
+                app.WaitFor("<Take >\n<Draw >\n{torralin_img_");
+                using (var untouched = SKBitmap.Decode(taken))
                     Assert.Equal(400, untouched.Width);
 
                 app.Do("tap Draw");
                 app.WaitFor("<Cancel>");
                 app.Do("draw 10,100 300,100");
                 app.Do("tap Save");
-                app.WaitFor("<Take >\n<Draw >\n{camera.jpg}");
-                using (var drawn = SKBitmap.Decode(photo))
+                app.WaitFor("<Take >\n<Draw >\n{torralin_img_");
+                using (var drawn = SKBitmap.Decode(taken))
                 {
                     Assert.Equal(360, drawn.Width);
                     Assert.True(Brightness(drawn, 150, 100) < 60);
                     Assert.True(Brightness(drawn, 150, 200) > 180);
                 }
+                Assert.Equal(device, File.ReadAllBytes(photo));
             }
         }
 
@@ -123,8 +129,10 @@ namespace TorraLin.Tests
                 app.Do("tap Add New");
                 app.Do("photo " + app.MakeJpeg("camera.jpg"));
                 app.Do("tap Take");
+                var first = Directory.GetFiles(app.Home, "torralin_img_*.jpg").Single();
                 app.Do("photo " + app.MakeJpeg("third.jpg"));
                 app.Do("tap Take 3");
+                var third = Directory.GetFiles(app.Home, "torralin_img_*.jpg").Single(f => f != first);
                 app.Do("tap Save draft");
                 app.WaitFor("The form was saved as draft");
                 app.Do("tap OK");
@@ -132,7 +140,7 @@ namespace TorraLin.Tests
                 app.WaitFor("- Autosaved Draft");
                 app.Do("tap Autosaved Draft");
                 app.WaitFor("Next Section>");
-                Assert.Contains("<Draw >\n{camera.jpg}\nPhotos 2 *\n<Pick 2>\n<Take 2>\n<Draw 2>\nPhotos 3 *\n<Pick 3>\n<Take 3>\n<Draw 3>\n{third.jpg}\n<Add New>",
+                Assert.Contains("<Draw >\n{" + Path.GetFileName(first) + "}\nPhotos 2 *\n<Pick 2>\n<Take 2>\n<Draw 2>\nPhotos 3 *\n<Pick 3>\n<Take 3>\n<Draw 3>\n{" + Path.GetFileName(third) + "}\n<Add New>",
                     app.Do("tap Next Section"));
 
                 app.Do("tap Previous Section");
@@ -156,7 +164,7 @@ namespace TorraLin.Tests
                 app.WaitFor("<Cancel>");
                 app.Do("draw 10,100 300,100");
                 app.Do("tap Save");
-                app.WaitFor("{camera.jpg}");
+                app.WaitFor("<Take >\n<Draw >\n{torralin_img_");
                 app.FillFirstItem("Ladder", app.MakeJpeg("item.jpg"));
                 app.Do("tap Previous Section");
                 app.Do("type Site name=Main yard");
