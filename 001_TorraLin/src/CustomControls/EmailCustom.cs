@@ -172,8 +172,7 @@ namespace TorraLin.CustomControls
                 var emailControl = sender as Entry;
                 var content = emailControl.Text;
 
-                // The pattern is case-sensitive and only allows lower-case letters outside the
-                // word class, so the domain part rejects upper case.
+                // The pattern is written with lower-case letters and matched ignoring case.
                 Regex regex = new Regex(emailRegex, RegexOptions.IgnoreCase);
                 var result = regex.Match(content);
 
