@@ -290,8 +290,10 @@ namespace TorraLin
 
                 await PopulateOnlineFormsList();
 
-                // The online list is never null here, because PopulateOnlineFormsList creates it
-                // before the server call that can fail.
+                // The online list is null only when its download failed; the stored templates are
+                // then kept.
+                if (onlineFormsList == null)
+                    return;
                 double size = onlineFormsList.Count;
 
                 // Each template adds an equal share of the remaining 90%, so the bar ends near
@@ -308,9 +310,7 @@ namespace TorraLin
                 // example 32.5% or 77.49999999%.
                 progressText.Text = (progressPercent * 100).ToString() + "%";
 
-                // The local templates are deleted before the new ones are saved. If the online
-                // list came back empty because the download failed, this still runs and leaves the
-                // device with no templates.
+                // The local templates are deleted before the new ones are saved.
                 await database.DeleteAllFormTypes();
                 await database.AddLogMessage("delete all content types from local DB.");
 
@@ -349,8 +349,10 @@ namespace TorraLin
                 await database.AddLogMessage("delete content type '"+ _formTypeDetails.MachineName + "' from local DB.");
 
                 // The new row is built from the details already shown in the list, so its Title
-                // and Department come from the local copy and not from the server.
-                await SaveToLocalDB(_formTypeDetails);
+                // and Department come from the local copy and not from the server. If the new
+                // definition cannot be downloaded, the stored row is put back as it was.
+                if (await SaveToLocalDB(_formTypeDetails) == false)
+                    await database.AddFormType(_formTypeDetails);
             }
             catch (Exception) {}
         }
@@ -369,7 +371,7 @@ namespace TorraLin
                         Title = pair.Value
                     });
             }
-            catch (Exception) {}
+            catch (Exception) { onlineFormsList = null; }
         }
 
         private async Task PopulateLocalFormsList()
@@ -384,12 +386,13 @@ namespace TorraLin
             catch (Exception) {}
         }
 
-        private async Task SaveToLocalDB(FormTypes _formTypeDetails)
+        private async Task<bool> SaveToLocalDB(FormTypes _formTypeDetails)
         {
             try
             {
-                // A failure at any step in this method is swallowed, and no row is added. After a
-                // delete, that template is then missing from the device until the next refresh.
+                // A failure at any step in this method is swallowed, no row is added and false is
+                // returned. After a delete, that template is then missing from the device unless
+                // the caller puts it back.
                 var jsonControlList = await JsonService.GetContentTypeControlsNew(_formTypeDetails.MachineName);
                 
                 IDictionary<string, ControlNew> dictControls = JsonService.FilterAndOrderControlsNew(jsonControlList, false);
@@ -414,8 +417,10 @@ namespace TorraLin
                 await database.AddFormType(formType);
 
                 await database.AddLogMessage("content type '" + _formTypeDetails.MachineName + "' was saved in local DB.");
+                return true;
             }
             catch(Exception){}
+            return false;
         }
 
         private async Task<List<ControlNew>> GetFormControlsList(string _formMachineName, IDictionary<string,ControlNew> _controls)
@@ -424,8 +429,8 @@ namespace TorraLin
 
             try
             {
-                // If one control fails, the loop stops and the controls gathered so far are
-                // returned, so a saved template can hold only part of its controls.
+                // If one control fails, the loop stops and the failure goes to the caller, so no
+                // template is saved with only part of its controls.
                 foreach (var kvp in _controls)
                 {
                     var control = new ControlServiceNew(kvp.Value);
@@ -433,7 +438,7 @@ namespace TorraLin
                     controlsListNew.Add(controlNew);
                 }
             }
-            catch (Exception){}
+            catch (Exception){ throw; }
 
             return controlsListNew;
         }

@@ -32,7 +32,7 @@ namespace TorraLin
         {
             try
             {
-                HttpClient httpClient = new HttpClient();
+                using HttpClient httpClient = new HttpClient();
                 httpClient.Timeout = TimeSpan.FromSeconds(timeoutSeconds);
                 var httpResponse = await httpClient.GetAsync(@global.isServerOnlineURL);
 				if (httpResponse != null)

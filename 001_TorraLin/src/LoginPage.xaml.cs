@@ -461,7 +461,7 @@ namespace TorraLin
 
                 string errorMessage = this.GetType().FullName + ".OnLogin - " + ex.Message;
 
-                throw (new Exception("Error occurred: " + ex.Message));
+                await database.AddLogError(errorMessage);
             }
             finally
             {

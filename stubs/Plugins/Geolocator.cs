@@ -23,7 +23,7 @@ namespace Plugin.Geolocator
         /// <summary>The address the geocoder gives for the device's position (set by the device).</summary>
         public string DeviceAddress { get; set; }
 
-        public Task<Position> GetPositionAsync(TimeSpan timeout, CancellationToken? token = null, bool includeHeading = false)
+        public Task<Position> GetPositionAsync(TimeSpan? timeout, CancellationToken? token = null, bool includeHeading = false)
         {
             token?.ThrowIfCancellationRequested();
             if (DevicePosition == null)

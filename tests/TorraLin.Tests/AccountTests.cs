@@ -1,3 +1,7 @@
+using System.Linq;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+using Xamarin.Forms.Platform.Android;
 using Xunit;
 
 namespace TorraLin.Tests
@@ -39,6 +43,16 @@ namespace TorraLin.Tests
                 app.Do("type Password=secret1");
                 app.Do("tap Login");
                 app.WaitFor("The server is unreachable. Check internet connection.");
+
+                using (var website = WebApplication.Create(new[] { "--urls", "http://127.0.0.1:0" }))
+                {
+                    website.MapFallback(() => Results.Content("<html><body>Welcome</body></html>", "text/html"));
+                    website.StartAsync().GetAwaiter().GetResult();
+                    app.SetServerUrl(website.Urls.First() + "/");
+                    app.Do("tap Login");
+                    app.WaitFor("The server is unreachable. Check internet connection.");
+                    Assert.Empty(Host.Crashes);
+                }
 
                 app.SetServerUrl(app.Server.BaseUrl);
                 app.Do("type Password=");

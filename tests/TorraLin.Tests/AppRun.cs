@@ -85,13 +85,16 @@ namespace TorraLin.Tests
         }
 
         /// <summary>Starts the server again at the same address, with the user's password changed there.</summary>
-        public void RestartServerWithPassword(string user, string password)
+        public void RestartServerWithPassword(string user, string password) =>
+            RestartServer(json => json["users"].AsArray().Single(u => (string)u["name"] == user)["password"] = password);
+
+        /// <summary>Starts the server again at the same address, with its data changed as given.</summary>
+        public void RestartServer(Action<System.Text.Json.Nodes.JsonNode> change)
         {
             var site = Server.Site;
             var data = Path.Combine(Home, "site.json");
             var json = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(site.DataFile));
-            foreach (var entry in json["users"].AsArray().Where(u => (string)u["name"] == user))
-                entry["password"] = password;
+            change(json);
             File.WriteAllText(data, json.ToJsonString());
             var url = Server.BaseUrl;
             Server.DisposeAsync().AsTask().GetAwaiter().GetResult();

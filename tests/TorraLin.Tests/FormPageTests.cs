@@ -51,6 +51,32 @@ namespace TorraLin.Tests
         }
 
         [Fact]
+        public void AFieldShowsAtOnceWhenItsDependeesStartingValueMeetsItsConditionAndASliderSaysWhyItCannotBeBuilt()
+        {
+            using (var app = new AppRun(withServer: true))
+            {
+                app.LogIn("auditor", "secret2");
+                var audit = app.OpenNewForm("Audit visit", "<Submit Form>");
+                Assert.Contains("Follow-up visit needed", audit);
+                Assert.Contains("Rating\nValue is an invalid value for Minimum", audit);
+                Assert.DoesNotContain("Follow-up visit needed", app.Do("toggle Audit passed"));
+            }
+        }
+
+        [Fact]
+        public void ASelectWithoutOptionsKeepsTheFieldsAfterItAndADateTakesItsConfiguredDefault()
+        {
+            using (var app = new AppRun(withServer: true))
+            {
+                app.LogIn();
+                var report = app.OpenNewForm("Daily report", "<Submit Form>");
+                Assert.Contains("Weather\n[ v ]", report);
+                Assert.Contains("Summary", report);
+                Assert.Contains("Next visit\n[date: 12/24/2026]\n[time: 14:30]", report);
+            }
+        }
+
+        [Fact]
         public void SelectsListTheirOptionsAndACustomerNumberShowsTheCustomer()
         {
             using (var app = new AppRun(withServer: true))
@@ -61,6 +87,8 @@ namespace TorraLin.Tests
                 app.Do("type Enter customer number=101");
                 var customer = app.WaitFor("Bakery Brown");
                 Assert.Contains("Shelbyville", customer);
+                app.Do("type Enter customer number=102");
+                Assert.Contains("Ogdenville", app.WaitFor("Corner Shop"));
 
                 app.Do("tap Next Section");
                 app.Do("pick Region=North");
@@ -105,7 +133,7 @@ namespace TorraLin.Tests
                 app.Do("tap Next Section");
                 app.Do("tap Show All");
                 app.Do("tap Add New Inspected item");
-                Assert.Contains("Inspected item (2)\n<  Save  >\nItem name *", app.Do("type Item name=Ladder"));
+                Assert.Contains("Inspected item (2)\n<  Save  >\nItem location", app.Do("type Item name=Ladder"));
                 app.Do("tap Save");
                 app.WaitFor("The form was saved as draft");
                 Assert.Contains("Inspected item (2)\n<  Show  >", app.Do("tap OK"));
@@ -120,6 +148,13 @@ namespace TorraLin.Tests
                 var hygiene = app.Do("pick Checklist=Hygiene");
                 Assert.Contains("Hygiene notes", hygiene);
                 Assert.DoesNotContain("Fire exits free", hygiene);
+                app.Do("toggle Protective equipment worn");
+                app.Do("pick Checklist=Safety");
+                app.WaitFor("The controls that did not pass validation were marked");
+                var kept = app.Do("tap Ok");
+                Assert.Contains("[ v Hygiene]", kept);
+                Assert.Contains("Protective equipment worn\nYes\n[x] on", kept);
+                Assert.DoesNotContain("Fire exits free", kept);
             }
         }
 
@@ -152,8 +187,17 @@ namespace TorraLin.Tests
                 app.WaitForScalar(2, "select count(*) from Logs where ActionMessage like ?", "%saved as draft%");
                 app.Do("pick Region=South");
                 app.Do("pick Area=South market");
-                app.FillFirstItem("Ladder");
+                app.Do("tap Show All");
+                app.Do("tap Show");
+                app.Do("pick Item location=Building A");
+                app.Do("pick Floor=Ground floor");
+                app.Do("type Item name=Ladder");
+                app.Do("tap Save");
+                app.WaitFor("The form was saved as draft");
+                app.Do("tap OK");
                 app.Do("pick Checklist=Safety");
+                app.Do("pick Exit location=Building A");
+                app.Do("pick Floor=Ground floor");
                 app.Do("type Extinguishers checked=all 4");
                 app.Do("tap Save draft");
                 app.WaitFor("The form was saved as draft");
@@ -168,9 +212,14 @@ namespace TorraLin.Tests
                 app.Do("tap Next Section");
                 app.Do("tap Show All");
                 app.Do("tap Show");
-                var details = app.WaitFor("[Item: Ladder]");
-                Assert.Contains("[ v South market]", details);
-                Assert.Contains("[: all 4]", details);
+                var item = app.WaitFor("[Item: Ladder]");
+                Assert.Contains("[ v South market]", item);
+                Assert.Contains("Item location\nBuilding\n[ v Building A]\nFloor\n[ v Ground floor]", item);
+                app.Do("tap Save");
+                app.WaitFor("The form was saved as draft");
+                var questions = app.Do("tap OK");
+                Assert.Contains("Exit location\nBuilding\n[ v Building A]\nFloor\n[ v Ground floor]", questions);
+                Assert.Contains("[: all 4]", questions);
             }
         }
 
@@ -189,6 +238,8 @@ namespace TorraLin.Tests
                 app.Do("type Width=2.5");
                 app.FillFirstItem("Ladder");
                 app.Do("pick Checklist=Safety");
+                app.Do("pick Exit location=Building A");
+                app.Do("pick Floor=Ground floor");
                 app.Do("type Extinguishers checked=all 4");
                 app.Do("photo " + app.MakeJpeg("camera.jpg"));
                 app.Do("tap Take");
@@ -209,6 +260,7 @@ namespace TorraLin.Tests
                 Assert.Equal("51.5, -0.12", (string)form["field_gps"][0]["value"]);
                 Assert.Equal("https://acme.example/yard", (string)form["field_website"][0]["uri"]);
                 Assert.Contains("all 4", (string)form["field_questions_data"][0]["value"]);
+                Assert.Contains("\"target_id\": \"51\"", (string)form["field_questions_data"][0]["value"]);
                 Assert.Contains("1 Harbou", (string)form["title"][0]["value"]);
             }
         }

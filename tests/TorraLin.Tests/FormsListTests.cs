@@ -40,6 +40,32 @@ namespace TorraLin.Tests
         }
 
         [Fact]
+        public void ARefreshTheServerCannotAnswerKeepsTheStoredForms()
+        {
+            using (var app = new AppRun(withServer: true))
+            {
+                app.LogIn();
+                app.WaitForScalar(1, Saved, "%content type 'daily_report' was saved%");
+                string stored = app.Scalar<string>("select JsonControlsList from FormTypes where MachineName = 'daily_report'");
+                app.RestartServer(json => json["users"][0]["uid"] = 7);
+                app.Do("tap Refresh All");
+                app.Do("tap Yes");
+                app.WaitFor("Last updated on");
+                Assert.Equal(2, app.Scalar<int>("select count(*) from FormTypes"));
+
+                app.RestartServer(json =>
+                {
+                    json["bundles"].AsObject().Remove("daily_report");
+                    json["users"][0]["content_types"].AsObject().Remove("Reports");
+                });
+                app.Do("tap Refresh.png");
+                app.Do("tap Yes");
+                Assert.Contains("Daily report", app.WaitFor("Last updated on"));
+                Assert.Equal(stored, app.Scalar<string>("select JsonControlsList from FormTypes where MachineName = 'daily_report'"));
+            }
+        }
+
+        [Fact]
         public void LogsShowNewestFirstAndClearEmptiesThem()
         {
             using (var app = new AppRun(withServer: true))

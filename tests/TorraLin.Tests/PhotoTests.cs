@@ -154,6 +154,29 @@ namespace TorraLin.Tests
         }
 
         [Fact]
+        public void APhotoTheServerRefusesStopsTheSubmitAndKeepsTheFormReadyToSend()
+        {
+            using (var app = OpenPhotos())
+            {
+                app.Do("photo " + app.MakeJpeg("camera.jpg"));
+                app.Do("tap Take");
+                var webp = Path.Combine(app.Home, "item.webp");
+                using (var bitmap = new SKBitmap(40, 30))
+                    File.WriteAllBytes(webp, bitmap.Encode(SKEncodedImageFormat.Webp, 90).ToArray());
+                app.FillFirstItem("Ladder", webp);
+                app.Do("tap Previous Section");
+                app.Do("type Site name=Main yard");
+                app.Do("tap Submit form");
+                app.WaitFor("There were errors when trying to submit the form. The form will be saved as draft");
+                app.Do("tap OK");
+                app.WaitFor("The form was saved as draft");
+                app.Do("tap OK");
+                Assert.Empty(app.Server.Site.SubmittedNodes());
+                Assert.Equal(1, app.Scalar<int>("select count(*) from DraftTypes where isMainForm = 1 and isReadyForSubmision = 1"));
+            }
+        }
+
+        [Fact]
         public void SubmitUploadsEachPhotoWithItsStrokesAndTheNodesReferToThem()
         {
             using (var app = OpenPhotos())
@@ -165,7 +188,15 @@ namespace TorraLin.Tests
                 app.Do("draw 10,100 300,100");
                 app.Do("tap Save");
                 app.WaitFor("<Take >\n<Draw >\n{torralin_img_");
-                app.FillFirstItem("Ladder", app.MakeJpeg("item.jpg"));
+                // The second item is filled and the first never opened.
+                app.Do("tap Show All");
+                app.Do("tap Add New Inspected item");
+                app.Do("type Item name=Ladder");
+                app.Do("photo " + app.MakeJpeg("item.jpg"));
+                app.Do("tap Take #2");
+                app.Do("tap Save");
+                app.WaitFor("The form was saved as draft");
+                app.Do("tap OK");
                 app.Do("tap Previous Section");
                 app.Do("type Site name=Main yard");
                 app.Do("tap Submit form");

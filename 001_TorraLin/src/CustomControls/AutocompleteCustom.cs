@@ -135,11 +135,11 @@ namespace TorraLin.CustomControls
 
         /// <summary>
         /// Visibility is off unless a matching condition on the dependee turns it on. With no
-        /// collection name, or no dependee found, the field stays hidden.
+        /// dependee found, the field stays hidden.
         /// </summary>
         public static void ShowHideFieldBasedOnDependee(AutocompleteCustom fieldCustom, ContentPage _parentPage)
         {
-            if (fieldCustom.fieldCollectionName != null)
+            if (_parentPage is ControlListPage)
             {
                 string customName = fieldCustom.Name;
                 // Collection items carry their index appended to the name. Stripping that many
@@ -175,7 +175,7 @@ namespace TorraLin.CustomControls
                         {
                             if (value.FirstOrDefault().Key == customName)
                             {
-                                if (dependeeCustom.Text == value.FirstOrDefault().Value)
+                                if (dependeeCustom.Text.ToUpper() == value.FirstOrDefault().Value.ToUpper())
                                 {
                                     fieldCustom.mainContainer.IsVisible = true;
                                 }
@@ -205,7 +205,7 @@ namespace TorraLin.CustomControls
                             {
                                 // The combo's selected term id is compared, not its displayed
                                 // text.
-                                if (dependeeCustom.tidTerms[dependeeCustom.SelectedIndex] == value.FirstOrDefault().Value)
+                                if (dependeeCustom.SelectedIndex >= 0 && dependeeCustom.tidTerms[dependeeCustom.SelectedIndex] == value.FirstOrDefault().Value)
                                 {
                                     fieldCustom.mainContainer.IsVisible = true;
                                 }
@@ -391,10 +391,9 @@ namespace TorraLin.CustomControls
                                 });
 
                             // When the record has no entry under this field name, this yields a
-                            // default pair with a null Value, and the next line throws into the
-                            // catch.
+                            // default pair with a null Value, which shows as an empty value.
                             var _fieldList = _autocompleteTypeAndFields.Where(c => c.Key == autocompleteControl.ConfigDetails.field_name).FirstOrDefault();
-                            string fieldResult = _fieldList.Value.Count > 0 ? _fieldList.Value.FirstOrDefault().value: "";
+                            string fieldResult = _fieldList.Value?.Count > 0 ? _fieldList.Value.FirstOrDefault().value: "";
 
                             autocompleteCustom.autocompleteContainer.Children.Add(
                                 new Label
@@ -424,9 +423,9 @@ namespace TorraLin.CustomControls
                                 });
 
                             // Select fields store the chosen term id, which is mapped to its
-                            // display name through the control's options. An id with no matching
-                            // option gives a null label.
-                            string optionId = _autocompleteTypeAndFields[autocompleteControl.ConfigDetails.field_name][0].target_id;
+                            // display name through the control's options. A record with no value
+                            // for the field, or an id with no matching option, gives a null label.
+                            string optionId = _autocompleteTypeAndFields.TryGetValue(autocompleteControl.ConfigDetails.field_name, out var optionValues) && optionValues.Count > 0 ? optionValues[0].target_id : "";
                             string optionLabel =
                             autocompleteControl.ConfigOptions
                             .Where(option => option.tid == optionId)

@@ -572,10 +572,11 @@ namespace TorraLin.CustomControls
                                     if (control.Value.listValues != null)
                                     {
                                         // For hierarchical lists, listValues[0] is the top
-                                        // picker's selection and listValues[i + 1] belongs to
-                                        // child picker i, the order
+                                        // picker's selection and the rest are the chosen
+                                        // children, which
                                         // ReadDraftFieldCollectionDataFromMobileControls writes
-                                        // them in.
+                                        // only for children with a selection; each child picker
+                                        // takes the one whose tid it lists.
                                         for (int i = 0; i < comboControl.Items.Count(); i++)
                                         {
                                             if (comboControl.Items[i] == control.Value.listValues[0].Item1)
@@ -593,7 +594,7 @@ namespace TorraLin.CustomControls
                                                 ComboCustom childPicker = comboControl.onlyChildPickers[i];
                                                 for (int j = 0; j < childPicker.Items.Count(); j++)
                                                 {
-                                                    if (childPicker.Items[j] == control.Value.listValues[i + 1].Item1)
+                                                    if (control.Value.listValues.Skip(1).Any(v => v.Item2 == childPicker.tidTerms[j]))
                                                     {
                                                         childPicker.SelectedIndex = j;
                                                         ((StackLayout)childPicker.Parent).IsVisible = true;

@@ -149,13 +149,12 @@ namespace TorraLin.CustomControls
         }
 
         /// <summary>
-        /// Outside a field collection this always hides the field; inside one, the field is shown
-        /// only when some dependee condition for its base name matches the dependee's current
-        /// value.
+        /// The field is shown only when some dependee condition for its base name matches the
+        /// dependee's current value.
         /// </summary>
         public static void ShowHideFieldBasedOnDependee(ComboCustom fieldCustom, ContentPage _parentPage)
         {
-            if (fieldCustom.fieldCollectionName != null)
+            if (_parentPage is ControlListPage)
             {
                 var name = fieldCustom.Name;
                 //Check field collection fields
@@ -193,7 +192,7 @@ namespace TorraLin.CustomControls
                         {
                             if (conditionDictionary.FirstOrDefault().Key == name)
                             {
-                                if (dependeeControl.Text == conditionDictionary.FirstOrDefault().Value)
+                                if (dependeeControl.Text.ToUpper() == conditionDictionary.FirstOrDefault().Value.ToUpper())
                                 {
                                     fieldCustom.mainContainer.IsVisible = true;
                                 }
@@ -222,8 +221,8 @@ namespace TorraLin.CustomControls
                             if (conditionDictionary.FirstOrDefault().Key == name)
                             {
                                 // Combo conditions compare the selected option's tid; a dependee
-                                // with nothing selected throws on index -1.
-                                if (dependeeControl.tidTerms[dependeeControl.SelectedIndex] == conditionDictionary.FirstOrDefault().Value)
+                                // with nothing selected matches none.
+                                if (dependeeControl.SelectedIndex >= 0 && dependeeControl.tidTerms[dependeeControl.SelectedIndex] == conditionDictionary.FirstOrDefault().Value)
                                 {
                                     fieldCustom.mainContainer.IsVisible = true;
                                 }

@@ -117,7 +117,7 @@ namespace TorraLin.CustomControls
         /// </summary>
         public static void ShowHideFieldBasedOnDependee(ComputedLocallyCustom fieldCustom, ContentPage _parentPage)
         {
-            if (fieldCustom.fieldCollectionName != null)
+            if (_parentPage is ControlListPage)
             {
                 string machineNameWithoutIndex = fieldCustom.Name;
 
@@ -162,7 +162,7 @@ namespace TorraLin.CustomControls
                         {
                             if (conditional.FirstOrDefault().Key == machineNameWithoutIndex)
                             {
-                                if (entryControl.Text == conditional.FirstOrDefault().Value)
+                                if (entryControl.Text.ToUpper() == conditional.FirstOrDefault().Value.ToUpper())
                                 {
                                     fieldCustom.mainContainer.IsVisible = true;
                                 }
@@ -190,7 +190,7 @@ namespace TorraLin.CustomControls
                         {
                             if (conditional.FirstOrDefault().Key == machineNameWithoutIndex)
                             {
-                                if (comboControl.tidTerms[comboControl.SelectedIndex] == conditional.FirstOrDefault().Value)
+                                if (comboControl.SelectedIndex >= 0 && comboControl.tidTerms[comboControl.SelectedIndex] == conditional.FirstOrDefault().Value)
                                 {
                                     fieldCustom.mainContainer.IsVisible = true;
                                 }
@@ -207,7 +207,7 @@ namespace TorraLin.CustomControls
             }
             else
             {
-                // Fields outside a field collection are always hidden when this runs.
+                // Without the list page no dependee can be looked up, so the field is hidden.
                 fieldCustom.mainContainer.IsVisible = false;
             }
         }
@@ -239,7 +239,11 @@ namespace TorraLin.CustomControls
                     await aux.entryCustom.parentPage.DisplayAlert("Error calculating", "No valid variables were found", "OK");
                 }
             }
-            catch (Exception) { }
+            catch (Exception)
+            {
+                // A variable without its field or value cannot be calculated either.
+                await this.entryCustom.parentPage.DisplayAlert("Error calculating", "No valid variables were found", "OK");
+            }
         }
 
         /// <summary>
@@ -270,7 +274,7 @@ namespace TorraLin.CustomControls
                 }
 
                 // Only EntryCustom fields are searched. If none matches, the lookup result is
-                // dereferenced and the click handler swallows the exception, so nothing is shown.
+                // dereferenced and the click handler says no valid variables were found.
                 EntryCustom replacerControl = @global.FindCustomControlByName<EntryCustom>(page.controlsContainer, clearVariable);
                 // Replaces every occurrence of the quoted token in one pass, so a repeated
                 // variable needs no second match.

@@ -105,12 +105,12 @@ namespace TorraLin.CustomControls
         }
 
         /// <summary>
-        /// Visibility is decided only for fields inside a field collection; a field with no
-        /// collection name is always hidden here.
+        /// Visibility follows the current value of the field's dependee; with no dependee found
+        /// the field is hidden.
         /// </summary>
         public static void ShowHideFieldBasedOnDependee(DateTimeCustom fieldCustom, ContentPage _parentPage)
         {
-            if (fieldCustom.fieldCollectionName != null)
+            if (_parentPage is ControlListPage)
             {
                 string conditionedFieldName = fieldCustom.Name;
 
@@ -154,7 +154,7 @@ namespace TorraLin.CustomControls
                         {
                             if (item.FirstOrDefault().Key == conditionedFieldName)
                             {
-                                if (controlCustomConditioned.Text == item.FirstOrDefault().Value)
+                                if (controlCustomConditioned.Text.ToUpper() == item.FirstOrDefault().Value.ToUpper())
                                 {
                                     fieldCustom.IsVisible = true;
                                 }
@@ -184,9 +184,9 @@ namespace TorraLin.CustomControls
                         {
                             if (item.FirstOrDefault().Key == conditionedFieldName)
                             {
-                                // Compares the term at the selected index; with no selection the
-                                // index is -1 and the lookup throws.
-                                if (controlCustomConditioned.tidTerms[controlCustomConditioned.SelectedIndex] == item.FirstOrDefault().Value)
+                                // Compares the term at the selected index; with no selection
+                                // nothing matches.
+                                if (controlCustomConditioned.SelectedIndex >= 0 && controlCustomConditioned.tidTerms[controlCustomConditioned.SelectedIndex] == item.FirstOrDefault().Value)
                                 {
                                     fieldCustom.IsVisible = true;
                                 }
@@ -215,18 +215,18 @@ namespace TorraLin.CustomControls
             string[] formats = {
                             "M/d/yyyy h:mm:ss tt",
                             "M/d/yyyy h:mm tt",
-                            "MM/dd/yyyy hh:mm:ss",
-                            "M/d/yyyy h:mm:ss",
+                            "MM/dd/yyyy HH:mm:ss",
+                            "M/d/yyyy H:mm:ss",
                             "M/d/yyyy hh:mm tt",
                             "M/d/yyyy hh tt",
-                            "M/d/yyyy h:mm",
-                            "M/d/yyyy h:mm",
-                            "MM/dd/yyyy hh:mm",
-                            "M/dd/yyyy hh:mm",
-                            "dd.MM.yyyy hh:mm",
-                            "dd.MM.yyyy hh:mm:ss",
-                            "dd.MM.yyyy hh.mm",
-                            "dd.MM.yyyy hh.mm.ss"
+                            "M/d/yyyy H:mm",
+                            "M/d/yyyy H:mm",
+                            "MM/dd/yyyy HH:mm",
+                            "M/dd/yyyy HH:mm",
+                            "dd.MM.yyyy HH:mm",
+                            "dd.MM.yyyy HH:mm:ss",
+                            "dd.MM.yyyy HH.mm",
+                            "dd.MM.yyyy HH.mm.ss"
                         };
 
             try

@@ -108,7 +108,7 @@ namespace TorraLin.CustomControls
 
         public static void ShowHideFieldBasedOnDependee(EditorCustom fieldCustom, ContentPage _parentPage)
         {
-            if (fieldCustom.fieldCollectionName != null)
+            if (_parentPage is ControlListPage)
             {
                 string conditionedFieldName = fieldCustom.Name;
 
@@ -150,7 +150,7 @@ namespace TorraLin.CustomControls
                         {
                             if (item.FirstOrDefault().Key == conditionedFieldName)
                             {
-                                if (controlCustomConditioned.Text == item.FirstOrDefault().Value)
+                                if (controlCustomConditioned.Text.ToUpper() == item.FirstOrDefault().Value.ToUpper())
                                 {
                                     fieldCustom.mainContainer.IsVisible = true;
                                 }
@@ -180,7 +180,7 @@ namespace TorraLin.CustomControls
                         {
                             if (item.FirstOrDefault().Key == conditionedFieldName)
                             {
-                                if (controlCustomConditioned.tidTerms[controlCustomConditioned.SelectedIndex] == item.FirstOrDefault().Value)
+                                if (controlCustomConditioned.SelectedIndex >= 0 && controlCustomConditioned.tidTerms[controlCustomConditioned.SelectedIndex] == item.FirstOrDefault().Value)
                                 {
                                     fieldCustom.mainContainer.IsVisible = true;
                                 }

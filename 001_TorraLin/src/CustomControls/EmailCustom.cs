@@ -73,7 +73,7 @@ namespace TorraLin.CustomControls
         /// </summary>
         public static void ShowHideFieldBasedOnDependee(EmailCustom fieldCustom, ContentPage _parentPage)
         {
-            if (fieldCustom.fieldCollectionName != null)
+            if (_parentPage is ControlListPage)
             {
                 string name = fieldCustom.Name;
                 // Fields inside a collection carry their index as a suffix, so "phone2" at index 2
@@ -109,7 +109,7 @@ namespace TorraLin.CustomControls
                         {
                             if (cd.FirstOrDefault().Key == name)
                             {
-                                if (entrycustom.Text == cd.FirstOrDefault().Value)
+                                if (entrycustom.Text.ToUpper() == cd.FirstOrDefault().Value.ToUpper())
                                 {
                                     fieldCustom.mainContainer.IsVisible = true;
                                 }
@@ -138,8 +138,8 @@ namespace TorraLin.CustomControls
                             if (cd.FirstOrDefault().Key == name)
                             {
                                 // This indexes the selected term directly; with no selection
-                                // SelectedIndex is -1 and the lookup throws.
-                                if (comboCustom.tidTerms[comboCustom.SelectedIndex] == cd.FirstOrDefault().Value)
+                                // nothing matches.
+                                if (comboCustom.SelectedIndex >= 0 && comboCustom.tidTerms[comboCustom.SelectedIndex] == cd.FirstOrDefault().Value)
                                 {
                                     fieldCustom.mainContainer.IsVisible = true;
                                 }

@@ -82,8 +82,8 @@ namespace TorraLin.CustomControls
                     this.entryCustom.mainContainer.Children.Add(descriptionLabel);
                 }
                 // Every target named by this control's conditions is recorded on the page so those
-                // fields start hidden when they are created later. Only fields created after this
-                // one see these names.
+                // fields take their starting visibility from it when they are created later. Only
+                // fields created after this one see these names.
                 if (_control.HasConditionalDetails())
                 {
                     ((ControlListPage)_parentPage).conditionedControlList.AddRange(_control.ConditionalDetails.Select(cd => cd.Keys.First()));
@@ -109,9 +109,9 @@ namespace TorraLin.CustomControls
         /// </summary>
         public static void ShowHideFieldBasedOnDependee(EntryCustom fieldCustom, ContentPage _parentPage)
         {
-            // Fields outside a collection are always hidden here; ManipulateConditionals shows
-            // them later when their parent's value matches.
-            if (fieldCustom.fieldCollectionName != null)
+            // Main-form and collection fields alike start from their parent's current value;
+            // ManipulateConditionals follows its later changes.
+            if (_parentPage is ControlListPage)
             {
                 string name = fieldCustom.Name;
                 if (fieldCustom.fieldCollectionIndex > 0)
@@ -144,10 +144,9 @@ namespace TorraLin.CustomControls
                         {
                             if (cd.FirstOrDefault().Key == name)
                             {
-                                // The comparison is case-sensitive. ManipulateConditionals ignores
-                                // case, so the two can disagree, for example on "Yes" versus
-                                // "yes".
-                                if (entrycustom.Text == cd.FirstOrDefault().Value)
+                                // Case is ignored, as in ManipulateConditionals, so "Yes" and
+                                // "yes" agree.
+                                if (entrycustom.Text.ToUpper() == cd.FirstOrDefault().Value.ToUpper())
                                 {
                                     fieldCustom.mainContainer.IsVisible = true;
                                 }
@@ -175,7 +174,7 @@ namespace TorraLin.CustomControls
                         {
                             if (cd.FirstOrDefault().Key == name)
                             {
-                                if (comboCustom.tidTerms[comboCustom.SelectedIndex] == cd.FirstOrDefault().Value)
+                                if (comboCustom.SelectedIndex >= 0 && comboCustom.tidTerms[comboCustom.SelectedIndex] == cd.FirstOrDefault().Value)
                                 {
                                     fieldCustom.mainContainer.IsVisible = true;
                                 }

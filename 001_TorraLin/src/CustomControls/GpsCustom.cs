@@ -142,9 +142,9 @@ namespace TorraLin.CustomControls
                     var locator = CrossGeolocator.Current;
                     // Desired accuracy in metres for the position request.
                     locator.DesiredAccuracy = 100;
-                    // A zero timeout passes no time limit; the search ends only on a fix, an error
+                    // A null timeout passes no time limit; the search ends only on a fix, an error
                     // or cancellation.
-                    var position = await locator.GetPositionAsync(TimeSpan.Zero, this.gpsCustom.cts.Token, false);
+                    var position = await locator.GetPositionAsync(null, this.gpsCustom.cts.Token, false);
                     Position p = new Position(position.Latitude, position.Longitude);
 
                     // show map

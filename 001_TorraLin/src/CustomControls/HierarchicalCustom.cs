@@ -66,6 +66,7 @@ namespace TorraLin.CustomControls
                         // is kept.
                         this.hierarchicalCustom.customControl = _control;
                     }
+                    this.hierarchicalCustom.Name = _name != string.Empty ? _name : _control.ConfigDetails.field_name;
                     // One picker per config option; the first is filled with all options and the
                     // rest start hidden.
                     for (int i = 0; i < _control.ConfigOptions.Count; i++)
@@ -74,8 +75,10 @@ namespace TorraLin.CustomControls
                         secPicker.Name = "Picker " + i.ToString();
                         secPicker.ParentName = "";
                         secPicker.Tag = i;
-                        // The layout Create returns is not added to any container here.
+                        // The layout Create returns is not added to any container here; the picker
+                        // itself is, at its Tag's position.
                         secPicker.Create();
+                        this.hierarchicalCustom.Children.Add(secPicker);
 
                         if (i == 0)
                         {
@@ -99,6 +102,8 @@ namespace TorraLin.CustomControls
 
                     // add self
                     this.hierarchicalCustom.mainContainer.Children.Add(this.hierarchicalCustom);
+                    // The inner instance points at itself, so IsValid finds the same state on either.
+                    this.hierarchicalCustom.hierarchicalCustom = this.hierarchicalCustom;
 
                     // add descriptionLabel
                     if (_control.HasDescriptionValue())
@@ -139,8 +144,8 @@ namespace TorraLin.CustomControls
         /// </summary>
         public static void ShowHideFieldBasedOnDependee(HierarchicalCustom fieldCustom, ContentPage _parentPage)
         {
-            // inside fieldcollection
-            if (fieldCustom.fieldCollectionName != null)
+            // on the list page, in or outside a field collection
+            if (_parentPage is ControlListPage)
             {
                 // combine current field name to field collection name
                 string currentFieldNameForFieldCollection = fieldCustom.Name;
@@ -181,7 +186,7 @@ namespace TorraLin.CustomControls
                         {
                             if (cDetails.FirstOrDefault().Key == currentFieldNameForFieldCollection)
                             {
-                                if (ec.Text == cDetails.FirstOrDefault().Value)
+                                if (ec.Text.ToUpper() == cDetails.FirstOrDefault().Value.ToUpper())
                                 {
                                     fieldCustom.mainContainer.IsVisible = true;
                                 }
@@ -210,7 +215,7 @@ namespace TorraLin.CustomControls
                             if (cDetails.FirstOrDefault().Key == currentFieldNameForFieldCollection)
                             {
                                 // Compares the selected option's tid, not its display name.
-                                if (cc.tidTerms[cc.SelectedIndex] == cDetails.FirstOrDefault().Value)
+                                if (cc.SelectedIndex >= 0 && cc.tidTerms[cc.SelectedIndex] == cDetails.FirstOrDefault().Value)
                                 {
                                     fieldCustom.mainContainer.IsVisible = true;
                                 }
@@ -220,8 +225,7 @@ namespace TorraLin.CustomControls
                 }
                 else
                 {
-                    // Hidden when no dependee is found, and also when the field is outside a field
-                    // collection.
+                    // Hidden when no dependee is found.
                     fieldCustom.mainContainer.IsVisible = false;
                 }
             }
@@ -240,9 +244,9 @@ namespace TorraLin.CustomControls
             try
             {
                 SecPickerCustom secPicker = (SecPickerCustom)sender;
-                // The next picker is found by position in mainContainer using the Tag, so the
+                // The next picker is found by position among the pickers using the Tag, so the
                 // child order there must match the tags.
-                SecPickerCustom secPickerNext = (SecPickerCustom)this.hierarchicalCustom.mainContainer.Children[secPicker.Tag + 1];
+                SecPickerCustom secPickerNext = (SecPickerCustom)this.hierarchicalCustom.Children[secPicker.Tag + 1];
                 ShowNextPicker(secPickerNext);
             }
             catch (Exception ex)
@@ -251,16 +255,18 @@ namespace TorraLin.CustomControls
         }
 
         /// <summary>
-        /// Each call appends all option names again, so repeated selections add duplicate items.
+        /// Each call fills the picker again from the options, so repeated selections add no
+        /// duplicate items.
         /// </summary>
         private void ShowNextPicker(SecPickerCustom secPickerCustom)
         {
             secPickerCustom.IsVisible = true;
+            secPickerCustom.Items.Clear();
+            secPickerCustom.tidTerms.Clear();
             for (int i = 0; i < this.hierarchicalCustom.customControl.ConfigOptions.Count; i++)
             {
-                // Items go to the inner pickerCustom, which is the picker shown in the layout from
-                // Create.
-                secPickerCustom.pickerCustom.Items.Add(this.hierarchicalCustom.customControl.ConfigOptions[i].name);
+                // Items go to the picker itself, which is the one shown among the pickers.
+                secPickerCustom.Items.Add(this.hierarchicalCustom.customControl.ConfigOptions[i].name);
                 secPickerCustom.tidTerms.Add(this.hierarchicalCustom.customControl.ConfigOptions[i].tid);
             }
         }
@@ -274,12 +280,12 @@ namespace TorraLin.CustomControls
             bool isValid = true;
             try
             {
-                if (this.customControl.IsRequired())
+                if (this.hierarchicalCustom.customControl.IsRequired())
                 {
                     for (int i = 0; i < this.hierarchicalCustom.Children.Count; i++)
                     {
                         var desired = (SecPickerCustom)this.hierarchicalCustom.Children[i];
-                        if (desired.pickerCustom.SelectedIndex < 0)
+                        if (desired.SelectedIndex < 0)
                         {
                             return false;
                         }

@@ -220,12 +220,11 @@ namespace TorraLin.CustomControls
 
         /// <summary>
         /// Hides the field unless the field it depends on currently holds a value listed for it.
-        /// The field starts hidden and becomes visible if any matching condition entry holds. A
-        /// field outside a field collection is always hidden here.
+        /// The field starts hidden and becomes visible if any matching condition entry holds.
         /// </summary>
         public static void ShowHideFieldBasedOnDependee(ImageSelectorCustom fieldCustom, ContentPage _parentPage)
         {
-            if (fieldCustom.fieldCollectionName != null)
+            if (_parentPage is ControlListPage)
             {
                 string cleanImageSelectorName = fieldCustom.Name;
                 // Repeated fields carry their collection index as a name suffix, and the suffix is
@@ -269,7 +268,7 @@ namespace TorraLin.CustomControls
                         {
                             if (item.FirstOrDefault().Key == cleanImageSelectorName)
                             {
-                                if (entryCustom.Text == item.FirstOrDefault().Value)
+                                if (entryCustom.Text.ToUpper() == item.FirstOrDefault().Value.ToUpper())
                                 {
                                     fieldCustom.IsVisible = true;
                                 }
@@ -301,7 +300,7 @@ namespace TorraLin.CustomControls
                             {
                                 // Combos are compared by the term at the selected index, not by
                                 // the shown text.
-                                if (comboCustom.tidTerms[comboCustom.SelectedIndex] == item.FirstOrDefault().Value)
+                                if (comboCustom.SelectedIndex >= 0 && comboCustom.tidTerms[comboCustom.SelectedIndex] == item.FirstOrDefault().Value)
                                 {
                                     fieldCustom.IsVisible = true;
                                 }

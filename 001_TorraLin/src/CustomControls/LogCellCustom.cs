@@ -60,25 +60,19 @@ namespace TorraLin.CustomControls
         }
 
         /// <summary>
-        /// Hiding is never undone, so a recycled cell keeps a label hidden even when the next entry
-        /// needs it.
+        /// Each change sets the other label's visibility again, so a recycled cell shows the label
+        /// its new entry needs.
         /// </summary>
         private void LblActionMessage_BindingContextChanged(object sender, System.EventArgs e)
         {
-            // Text may still hold the previous entry when the context-changed event fires, since
-            // the binding updates it too.
-            if (!string.IsNullOrEmpty(((Label)sender).Text))
-            {
-                this.lblErrorMessage.IsVisible = false;
-            }
+            // The bindings are applied before the context-changed event fires, so Text holds the
+            // new entry.
+            this.lblErrorMessage.IsVisible = string.IsNullOrEmpty(((Label)sender).Text);
         }
 
         private void LblErrorMessage_BindingContextChanged(object sender, System.EventArgs e)
         {
-            if (!string.IsNullOrEmpty(((Label)sender).Text))
-            {
-                this.lblActionMessage.IsVisible = false;
-            }
+            this.lblActionMessage.IsVisible = string.IsNullOrEmpty(((Label)sender).Text);
         }
     }
 }

@@ -192,15 +192,24 @@ namespace TorraLin.CustomControls
         {
             try
             {
+                // Picking the category already shown changes nothing.
+                if (paragraphCustom.tidTerms[paragraphCustom.paragraphPicker.SelectedIndex] == paragraphCustom.selectedTid)
+                {
+                    return;
+                }
                 // The order matters here. The previous category is saved while its fields are
                 // still on screen and selectedTid still names it. Clearing first would lose the
                 // answers, and updating selectedTid first would file them under the new category.
                 if (paragraphCustom.selectedTid != null)
                 { 
-                    // If validation fails, this returns after showing the alert and writes
-                    // nothing. The steps below still run, so the previous category's unsaved
-                    // answers are dropped from the screen.
-                    await SaveParagraphDraftFields(); //save draft for previous selected value
+                    // If validation fails, this returns false after showing the alert and writes
+                    // nothing; the picker goes back to the previous category, whose answers stay
+                    // on the screen.
+                    if (await SaveParagraphDraftFields() == false) //save draft for previous selected value
+                    {
+                        paragraphCustom.paragraphPicker.SelectedIndex = paragraphCustom.tidTerms.IndexOf(paragraphCustom.selectedTid);
+                        return;
+                    }
                 }
 
                 // The container holds only one category at a time. Old fields must be removed so
@@ -505,9 +514,9 @@ namespace TorraLin.CustomControls
                                             break;
                                         }
                                     }
-                                    // Entry k + 1 is read for child picker k. This assumes the
-                                    // saved list has one entry for each child picker, in the same
-                                    // order.
+                                    // The entries after the first are the chosen children; each
+                                    // child picker takes the one whose tid it lists, so children
+                                    // left unchosen are skipped.
                                     if (item.Value.listValues.Count > 1)
                                     {
                                         //Set selected value for child selects
@@ -517,7 +526,7 @@ namespace TorraLin.CustomControls
                                             ComboCustom customComboBox = customSelectOptionsControl.onlyChildPickers[k];
                                             for (int i = 0; i < customComboBox.Items.Count; i++)
                                             {
-                                                if (customComboBox.Items[i] == item.Value.listValues[k + 1].Item1)
+                                                if (item.Value.listValues.Skip(1).Any(v => v.Item2 == customComboBox.tidTerms[i]))
                                                 {
                                                     customComboBox.SelectedIndex = i;
 
@@ -574,15 +583,15 @@ namespace TorraLin.CustomControls
 
 
         /// <summary>
-        /// Validation comes first, so invalid answers never reach the draft store. The HUD blocks
-        /// input during the async write.
+        /// Validation comes first, so invalid answers never reach the draft store; false tells the
+        /// caller that nothing was saved. The HUD blocks input during the async write.
         /// </summary>
-        public async Task SaveParagraphDraftFields()
+        public async Task<bool> SaveParagraphDraftFields()
         {
             if (!ValidateParagraphControls(paragraphCustom.customControl.CollectionBaseControls, paragraphCustom.dynamicContainer))
             {
                 await paragraphCustom.parentPage.DisplayAlert("Validation", "The controls that did not pass validation were marked with the color red. Please validate your entry.", "Ok");
-                return;
+                return false;
             }
 
             var hud = CrossHud.Current;
@@ -591,6 +600,7 @@ namespace TorraLin.CustomControls
             // selectedTid.
             await SaveDraftParagraph(paragraphCustom.dynamicContainer, paragraphCustom.parentClass.draftTypeDetails);
             hud.Dismiss();
+            return true;
         }
         private async Task SaveDraftParagraph(StackLayout _container, DraftTypes _draft)
         {
@@ -777,8 +787,8 @@ namespace TorraLin.CustomControls
                                         var tid = customSelectOptionsControl.tidTerms[customSelectOptionsControl.SelectedIndex];
                                         hierarchicalSelectDraft.type = _control.type;
                                         // The top-level (label, tid) comes first. Each visible
-                                        // child with a selection is then appended in child order,
-                                        // which is the order the restore step expects.
+                                        // child with a selection is then appended in child order;
+                                        // the restore step finds each child by its tid.
                                         hierarchicalSelectDraft.listValues = new List<Tuple<string, string>>() { new Tuple<string, string>(pickerVal, tid) };
                                         //iterate first over our newly created list of child pickers
                                         for (int i = 0; i < customSelectOptionsControl.onlyChildPickers.Count; i++)
@@ -1033,8 +1043,8 @@ namespace TorraLin.CustomControls
 
         /// <summary>
         /// Converts the first draft record into a submit node. Each field becomes a list with one
-        /// value object under the "und" key. Only the value is carried, so tids and hierarchical
-        /// lists are dropped. An empty list makes FirstOrDefault return null, and the catch then
+        /// value object under the "und" key. A select carries its tid, the deepest chosen one of a
+        /// hierarchical list. An empty list makes FirstOrDefault return null, and the catch then
         /// returns an empty node.
         /// </summary>
         public SubmitNode ReadSubmitParagraphDataForTid(List<Tuple<DraftTypes, DraftNode>> data)
@@ -1046,7 +1056,9 @@ namespace TorraLin.CustomControls
                 foreach (var item in draftNode.Item2.draftControls)
                 {
                     // Each field holds one value, so the list always has exactly one element.
-                    List<object> submitValueList = new List<object>() { new SubmitNodeControlDetails() { value = item.Value.value } };
+                    List<object> submitValueList = new List<object>() { item.Value.type == "options_select"
+                        ? new SubmitNodeControlDetails() { target_id = item.Value.listValues != null ? item.Value.listValues.Last().Item2 : item.Value.target_id }
+                        : new SubmitNodeControlDetails() { value = item.Value.value } };
                     var valueDetails = new Dictionary<string, List<object>>();
                     valueDetails.Add("und", submitValueList);
                     _nodeControlList.submitedControls.Add(item.Key, valueDetails);

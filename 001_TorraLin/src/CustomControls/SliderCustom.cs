@@ -72,7 +72,7 @@ namespace TorraLin.CustomControls
 
                 // Maximum is set before Minimum; a configured minimum above the slider's default
                 // maximum would throw, and the catch below would then return a half-built
-                // container.
+                // container that shows the error.
                 if (_control.HasMaxValue())
                 {
                     sliderCustom.Maximum = Convert.ToDouble(_control.ConfigDetails.settings[0].max);
@@ -126,14 +126,18 @@ namespace TorraLin.CustomControls
                 }
 
                 // The cast assumes the parent page is a ControlListPage; with the default null
-                // page it throws and the catch returns the container without visibility rules
-                // applied.
+                // page it throws and the catch returns the container, with the error, without
+                // visibility rules applied.
                 if (((ControlListPage)_parentPage).conditionedControlList.Contains(_control.ConfigDetails.field_name))
                 {
                     ShowHideFieldBasedOnDependee(sliderCustom, _parentPage);
                 }
             }
-            catch (Exception ex) { }
+            catch (Exception ex)
+            {
+                // The field shows why it could not be built.
+                sliderCustom.mainContainer.Children.Add(new Label { Text = ex.Message, TextColor = global.customInvalidTextColor });
+            }
 
             // If the slider could not be built, sliderCustom may still be null here and this line
             // throws outside the try.
@@ -147,7 +151,7 @@ namespace TorraLin.CustomControls
         /// </summary>
         public static void ShowHideFieldBasedOnDependee(SliderCustom fieldCustom, ContentPage _parentPage)
         {
-            if (fieldCustom.fieldCollectionName != null)
+            if (_parentPage is ControlListPage)
             {
                 string controlNameNoSuffix = fieldCustom.Name;
                 // Collection fields are named with their index appended, e.g. "age" at index 12 is
@@ -186,7 +190,7 @@ namespace TorraLin.CustomControls
                         {
                             if (cd.FirstOrDefault().Key == controlNameNoSuffix)
                             {
-                                if (entryCustom.Text == cd.FirstOrDefault().Value)
+                                if (entryCustom.Text.ToUpper() == cd.FirstOrDefault().Value.ToUpper())
                                 {
                                     fieldCustom.mainContainer.IsVisible = true;
                                 }
@@ -215,8 +219,8 @@ namespace TorraLin.CustomControls
                             if (cd.FirstOrDefault().Key == controlNameNoSuffix)
                             {
                                 // Combo conditions compare the term id of the selected entry; with
-                                // nothing selected the index is -1 and the lookup throws.
-                                if (comboCustom.tidTerms[comboCustom.SelectedIndex] == cd.FirstOrDefault().Value)
+                                // nothing selected none matches.
+                                if (comboCustom.SelectedIndex >= 0 && comboCustom.tidTerms[comboCustom.SelectedIndex] == cd.FirstOrDefault().Value)
                                 {
                                     fieldCustom.mainContainer.IsVisible = true;
                                 }
@@ -233,8 +237,7 @@ namespace TorraLin.CustomControls
             }
             else
             {
-                // Fields outside a field collection are hidden here; showing them is left to the
-                // dependee's own change handling.
+                // Without the list page no dependee can be looked up, so the field is hidden.
                 fieldCustom.mainContainer.IsVisible = false;
             }
         }

@@ -52,17 +52,16 @@ namespace TorraLin.CustomControls
                     stepper.customControl = _control;
                 }
 
-                // Here Minimum is set before Maximum, the reverse of the slider; a configured
-                // minimum above the default maximum of 100 throws and the catch returns only the
-                // caption.
-                if (_control.HasMinValue())
-                {
-                    stepper.Minimum = Convert.ToDouble(_control.ConfigDetails.settings[0].min);
-                }
-
+                // As for the slider, Maximum is set before Minimum, so a configured minimum above
+                // the default maximum of 100 fits in the configured range.
                 if (_control.HasMaxValue())
                 {
                     stepper.Maximum = Convert.ToDouble(_control.ConfigDetails.settings[0].max);
+                }
+
+                if (_control.HasMinValue())
+                {
+                    stepper.Minimum = Convert.ToDouble(_control.ConfigDetails.settings[0].min);
                 }
 
 
@@ -111,7 +110,11 @@ namespace TorraLin.CustomControls
                     mainContainer.Children.Add(lblDescription);
                 }
             }
-            catch (Exception ex) { }
+            catch (Exception ex)
+            {
+                // The field shows why it could not be built.
+                mainContainer.Children.Add(new Label { Text = ex.Message, TextColor = global.customInvalidTextColor });
+            }
 
             return mainContainer;
         }

@@ -141,7 +141,7 @@ namespace TorraLin.CustomControls
 
         public static void ShowHideFieldBasedOnDependee(SwitchCustom fieldCustom, ContentPage _parentPage)
         {
-            if (fieldCustom.fieldCollectionName != null)
+            if (_parentPage is ControlListPage)
             {
                 string controlNameNoSuffix = fieldCustom.Name;
                 if (fieldCustom.fieldCollectionIndex > 0)
@@ -175,7 +175,7 @@ namespace TorraLin.CustomControls
                         {
                             if (cd.FirstOrDefault().Key == controlNameNoSuffix)
                             {
-                                if (entryCustom.Text == cd.FirstOrDefault().Value)
+                                if (entryCustom.Text.ToUpper() == cd.FirstOrDefault().Value.ToUpper())
                                 {
                                     fieldCustom.mainContainer.IsVisible = true;
                                 }
@@ -205,7 +205,7 @@ namespace TorraLin.CustomControls
                         {
                             if (cd.FirstOrDefault().Key == controlNameNoSuffix)
                             {
-                                if (comboCustom.tidTerms[comboCustom.SelectedIndex] == cd.FirstOrDefault().Value)
+                                if (comboCustom.SelectedIndex >= 0 && comboCustom.tidTerms[comboCustom.SelectedIndex] == cd.FirstOrDefault().Value)
                                 {
                                     fieldCustom.mainContainer.IsVisible = true;
                                 }

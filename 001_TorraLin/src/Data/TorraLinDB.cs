@@ -315,8 +315,8 @@ namespace TorraLin.Data
             return 0;
         }
         /// <summary>
-        /// Uses the same prefix rule as AddLogMessage. The text goes into ActionMessage, and
-        /// ErrorMessage is set to an empty string.
+        /// Uses the same prefix rule as AddLogMessage. The text goes into ErrorMessage, and
+        /// ActionMessage is set to an empty string.
         /// </summary>
         public async Task<int> AddLogError(string _errorMessage)
         {
@@ -325,15 +325,15 @@ namespace TorraLin.Data
                 Logs _log = new Logs();
                 if (@global.loggedUser != null)
                 {
-                    _log.ActionMessage = "User '" + @global.loggedUser.Username + "' : " + _errorMessage;
+                    _log.ErrorMessage = "User '" + @global.loggedUser.Username + "' : " + _errorMessage;
                 }
                 else
                 {
-                    _log.ActionMessage = "No User : " + _errorMessage;
+                    _log.ErrorMessage = "No User : " + _errorMessage;
                 }
 
                 _log.CreatedOn = DateTime.Now;
-                _log.ErrorMessage = "";
+                _log.ActionMessage = "";
 
                 return await _connection.InsertAsync(_log);
             }

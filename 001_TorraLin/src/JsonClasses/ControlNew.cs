@@ -26,7 +26,7 @@ namespace TorraLin.JsonClasses
 		[JsonConverter(typeof(SingleValueArrayConverter<ThirdPartySettings>))]
 		public List<ThirdPartySettings> third_party_settings { get; set; }
 		public ControlConfig ConfigDetails { get; set; }
-		public List<OptionsValues> ConfigOptions { get; set; }
+		public List<OptionsValues> ConfigOptions { get; set; } = new List<OptionsValues>(); // stays empty for a definition without options
 		public int ConfigOptionsCardinality { get; set; }
 		public List<Dictionary<string, string>> ConditionalDetails { get; set; }
 		public List<ControlNew> CollectionBaseControls { get; set; }
@@ -53,8 +53,8 @@ namespace TorraLin.JsonClasses
 
 		public bool HasDefaultDate()
 		{
-			// Unlike HasDefaultValue, this does not check default_value for null first.
-			return ConfigDetails.default_value.Count > 0 && ConfigDetails.default_value[0].default_date != string.Empty && ConfigDetails.default_value[0].default_date_type != string.Empty;
+			// Like HasDefaultValue, a missing default_value list means no default.
+			return ConfigDetails.default_value != null && ConfigDetails.default_value.Count > 0 && ConfigDetails.default_value[0].default_date != string.Empty && ConfigDetails.default_value[0].default_date_type != string.Empty;
 		}
 
 		public bool HasOnOffLabel()
@@ -94,7 +94,7 @@ namespace TorraLin.JsonClasses
 
 		public bool HasGeneralSettings()
 		{
-			return settings.Count > 0;
+			return settings != null && settings.Count > 0;
 		}
 
 		public bool HasThirdPartySettings()

@@ -25,9 +25,9 @@ namespace TorraLin.JsonClasses
                                         object existingValue,
                                         JsonSerializer serializer)
         {
-            // On null, scalar tokens or a failure, a bare object is returned; assigning it to a
-            // List property then throws outside this converter.
-            object result = new object();
+            // On null, scalar tokens or a failure, an empty list is returned, so the List
+            // property reads as having no entries.
+            object result = new List<T>();
             try
             {
                 if (reader.TokenType == JsonToken.StartObject)

@@ -31,7 +31,7 @@ namespace TorraLin.JsonClasses
                 // "_roof_2.jpg". The index separates same-named photos taken in the same second.
                 string imgName = DateTime.Now.ToString("yyyyMMdd_HHmmss") + "_"
                                 + _name + "_" + _index.ToString() + ".jpg";
-                string imgValue = "public://" + DateTime.Now.ToString("yyyy-MM") + "//" + imgName;
+                string imgValue = "public://" + DateTime.Now.ToString("yyyy-MM") + "/" + imgName;
 
                 uri = new SubmitImageDetails() { value = imgValue };
                 filename = new SubmitImageDetails() { value = imgName };

@@ -5,16 +5,15 @@ namespace TorraLin.JsonClasses
     public class UserInfo
     {
         /// <summary>
-        /// The converter is typed string, but the property holds Value; a single-object payload
-        /// would fail the string cast, and the converter then returns a bare object.
+        /// Each list also accepts a single value object.
         /// </summary>
-        [JsonConverter(typeof(SingleValueArrayConverter<string>))]
+        [JsonConverter(typeof(SingleValueArrayConverter<Value>))]
         public List<Value> uid { get; set; }
-        [JsonConverter(typeof(SingleValueArrayConverter<string>))]
+        [JsonConverter(typeof(SingleValueArrayConverter<Value>))]
         public List<Value> uuid { get; set; }
-        [JsonConverter(typeof(SingleValueArrayConverter<string>))]
+        [JsonConverter(typeof(SingleValueArrayConverter<Value>))]
         public List<Value> mail { get; set; }
-        [JsonConverter(typeof(SingleValueArrayConverter<string>))]
+        [JsonConverter(typeof(SingleValueArrayConverter<Value>))]
         public List<Value> field_project_leader_s_name { get; set; }
     }
 

@@ -408,9 +408,9 @@ namespace TorraLin.Views
             catch (Exception) { }
             finally
             {
-                // GPS lookup starts only after the page is built, so gpsDataLabel exists, and it
-                // also starts if building failed.
-                if (isFieldGPS)
+                // GPS lookup starts only after the page is built, so gpsDataLabel exists; if
+                // building failed before the label was made, there is nowhere to show it.
+                if (isFieldGPS && gpsDataLabel != null)
                 {
                     ReadGPSData();
                 }
@@ -889,7 +889,8 @@ namespace TorraLin.Views
                                 {
                                     submitResponse = await JsonService.SubmitImage(submitImage);
                                     // The first returned fid is used as the file reference; a
-                                    // response with no fid throws and stops the whole submit.
+                                    // response with no fid throws, and the catch below keeps the
+                                    // form as a draft.
                                     List<ImageResponseDetails> fids = JsonService.GetImageResponse(submitResponse).fid;
                                     
                                     ((List<SubmitNodeControlDetails>)submitNode.submitedControls[submitImage.Name]).Add(
@@ -954,7 +955,12 @@ namespace TorraLin.Views
                     }
                 }
             }
-            catch (Exception) { } 
+            catch (Exception)
+            {
+                hud.Dismiss();
+                await DisplayAlert("Warning", "There were errors when trying to submit the form. The form will be saved as draft", "OK");
+                await SaveDraftForm(_controlsList, true, true);
+            }
             finally
             {
                hud.Dismiss();
@@ -1195,12 +1201,15 @@ namespace TorraLin.Views
                                     // The paragraph data is sent as one JSON string wrapped in
                                     // literal quotes under the fixed key field_questions_data, not
                                     // under the control's own name. A second paragraph control
-                                    // would add a duplicate key and throw.
+                                    // adds its string to the same list.
                                     dataValue.Add("value", "\"" + jsonString + "\"");
                                     List<object> listJson = new List<object>();
                                     listJson.Add(dataValue);
 
-                                    submitNode.submitedControls.Add("field_questions_data", listJson);
+                                    if (submitNode.submitedControls.ContainsKey("field_questions_data"))
+                                        ((List<object>)submitNode.submitedControls["field_questions_data"]).Add(dataValue);
+                                    else
+                                        submitNode.submitedControls.Add("field_questions_data", listJson);
                                 }
                             }
                             break;
@@ -1209,7 +1218,8 @@ namespace TorraLin.Views
                     }
                 }
             }
-            catch (Exception) { }
+            // A control that cannot be read stops the submit, so no partial node is sent.
+            catch (Exception) { throw; }
 
             return submitNode;
         }
@@ -1366,7 +1376,8 @@ namespace TorraLin.Views
                     }
                 }
             }
-            catch (Exception) { }
+            // A control that cannot be checked does not pass.
+            catch (Exception) { isValid = false; }
 
             return new Tuple<bool, string>(isValid, invalidSectionName);
         }
@@ -1397,24 +1408,25 @@ namespace TorraLin.Views
 
                 foreach (List<ControlNew> fieldCollection in _ctrlitemsListAutocompleteTag)
                 {
+                    // Items that were never opened have no draft and nothing to send, so the loop
+                    // ends when the drafts do.
+                    if (counter >= collectionData.Count)
+                        break;
+
                     // The bundle of the first control names the node type of the collection item;
                     // an empty collection would throw here.
                     string fieldCollectionType = fieldCollection[0].ConfigDetails.bundle;
 
                     // collectionData[counter] pairs the Nth on-screen collection with the Nth
-                    // stored draft ordered by FieldCollectionItemIndex. If fewer drafts exist than
-                    // collections, the index throws and the outer catch returns the ids gathered
-                    // so far.
+                    // stored draft ordered by FieldCollectionItemIndex.
                     SubmitNode submitNode = ReadFieldCollectionDataFromMobileControls(fieldCollectionType + " - " + counter, fieldCollectionType, collectionData[counter]); 
 
                     ///Images
                     if (collectionImages.Count > 0)
                     {
-                        // Field collection images are looked up by counter + 1, while
-                        // collectionData is read at counter. This assumes FieldCollectionItemIndex
-                        // values for images start at 1 and follow the order of the collection
-                        // items.
-                        List<SubmitImage> imagesFromMobileControls = ReadFieldCollectionImagesFromMobileControls(counter + 1, collectionImages);
+                        // Field collection images are looked up by the FieldCollectionItemIndex of
+                        // the draft read at counter, so each item gets its own images.
+                        List<SubmitImage> imagesFromMobileControls = ReadFieldCollectionImagesFromMobileControls(collectionData[counter].Item1.FieldCollectionItemIndex, collectionImages);
                      
                         if (imagesFromMobileControls != null)
                         {
@@ -1457,15 +1469,15 @@ namespace TorraLin.Views
                     string responseSubmit = await JsonService.SubmitNode(submitNode);
                     List<NodeResponseDetails> fid = JsonService.GetNodeResponse(responseSubmit).nid;
                     // The server node id of each created collection item becomes a target_id in
-                    // the main node. If the response has no nid, this throws and the remaining
-                    // items are skipped.
+                    // the main node. If the response has no nid, this throws and the submit stops.
                     autocompleteTagControlTids.Add(fid[0].value);
 
                     hud.Show("Submitting Repeated Content: " + (counter + 1).ToString() + " of " + _ctrlitemsListAutocompleteTag.Count().ToString(), -1f, MaskType.Black);
                     counter++;
                 }
             }
-            catch (Exception) { }
+            // An item that is not sent stops the submit, so the form is not sent without it.
+            catch (Exception) { throw; }
 
             return autocompleteTagControlTids;
         }
@@ -2131,7 +2143,8 @@ namespace TorraLin.Views
             catch (Exception) { }
 
             // Returns null for reference types when nothing matches. Callers that read members
-            // without checking will throw, and their outer catch then drops the rest of the loop.
+            // without checking will throw, and their outer catch then drops the rest of the loop,
+            // or stops the submit.
             return default(T);
         }
 

@@ -163,8 +163,8 @@ namespace TorraLin.Views
             try
             {
                 // The address is stored lower-cased, so mixed-case input comes back lower-case. An
-                // empty Entry can have null Text, making ToLower throw; the catch below then hides
-                // the failure and nothing is saved.
+                // empty Entry can have null Text, making ToLower throw; the catch below then says
+                // that nothing was saved.
                 Settings ServerUrlSetting = new Settings()
                 {
                     Key = "serverURL",
@@ -180,7 +180,7 @@ namespace TorraLin.Views
                 };
 
                 // The server address is written before the debug flag; if the second write fails,
-                // the first is already stored and no message is shown.
+                // the first is already stored and the catch below says so.
                 await database.AddSetting(ServerUrlSetting);
                 await database.AddSetting(debugSetting);
 
@@ -191,12 +191,12 @@ namespace TorraLin.Views
                 await global.SetGlobalDebugMode(database);
 
                 // This confirmation shows only when every step above succeeded; any exception
-                // skips it silently.
+                // shows why instead.
                 await this.DisplayAlert("Save settings", "The settings were saved.", "OK");
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-               
+                await this.DisplayAlert("Save settings", "The settings were not all saved: " + ex.Message, "OK");
             }
         }
 

@@ -15,8 +15,8 @@ namespace TorraLin.Droid
     class FileHelper_Droid : IFileHelper
     {
         /// <summary>
-        /// Returns an empty string when the source is missing, and the destination path even if the
-        /// copy itself fails.
+        /// Returns an empty string when the source is missing or the copy fails, else the
+        /// destination path.
         /// </summary>
         public string CopyFile(string sourceFile, string destinationFilename, bool overwrite = true)
         {
@@ -33,6 +33,7 @@ namespace TorraLin.Droid
             }
             catch (Exception)
             {
+                path = string.Empty;
             }
             return path;
         }
