@@ -34,7 +34,7 @@ namespace TorraLin
             {
                 using HttpClient httpClient = new HttpClient();
                 httpClient.Timeout = TimeSpan.FromSeconds(timeoutSeconds);
-                var httpResponse = await httpClient.GetAsync(@global.isServerOnlineURL);
+                var httpResponse = await httpClient.GetAsync(global.isServerOnlineURL);
 				if (httpResponse != null)
 				{
 					string isOnline = await httpResponse.Content.ReadAsStringAsync();
@@ -68,7 +68,7 @@ namespace TorraLin
                     var authToken = Encoding.UTF8.GetBytes(_user.Username + ":" + _user.Password);
                     httpClient.DefaultRequestHeaders.Add("Accept", "application/json");
                     httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(authToken));
-                    var httpResponse = await httpClient.GetAsync(@global.GetLoggedUserInfoURL());
+                    var httpResponse = await httpClient.GetAsync(global.GetLoggedUserInfoURL());
 
                     if (httpResponse != null)
 				    {
@@ -106,9 +106,9 @@ namespace TorraLin
 
                     httpClient.Timeout = TimeSpan.FromSeconds(timeoutSeconds);
 
-                    // Uses the logged-in user, so @global.loggedUser must be set before any call
+                    // Uses the logged-in user, so global.loggedUser must be set before any call
                     // here. Otherwise the exception is caught and "" is returned.
-                    var authToken = Encoding.UTF8.GetBytes(@global.loggedUser.Username + ":" + @global.loggedUser.Password);
+                    var authToken = Encoding.UTF8.GetBytes(global.loggedUser.Username + ":" + global.loggedUser.Password);
                     httpClient.DefaultRequestHeaders.Add("Accept", "application/json");
                     httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(authToken));
 
@@ -135,7 +135,7 @@ namespace TorraLin
         {
             try
             {
-                string _userInfoBasic = await GetDataFromDrupalService(@global.GetLoggedUserInfoURL());
+                string _userInfoBasic = await GetDataFromDrupalService(global.GetLoggedUserInfoURL());
 
                 if (_userInfoBasic != string.Empty)
                 {
@@ -156,7 +156,7 @@ namespace TorraLin
         {
             try
             {
-                string _userInfoBasic = await GetDataFromDrupalService(@global.GetUserInfoURL(_uid));
+                string _userInfoBasic = await GetDataFromDrupalService(global.GetUserInfoURL(_uid));
 
                 if (_userInfoBasic != string.Empty)
                 {
@@ -177,7 +177,7 @@ namespace TorraLin
 		{
 			try
 			{
-				string jsonContent = await GetDataFromDrupalService(@global.GetContentTypesURL(@global.loggedUser.Uid));
+				string jsonContent = await GetDataFromDrupalService(global.GetContentTypesURL(global.loggedUser.Uid));
 
 				// The server returns groups of forms. For example, {"g1":{"a":"A"},"g2":{"b":"B"}}
 				// flattens to {a:A, b:B}.
@@ -215,7 +215,7 @@ namespace TorraLin
         {
             try
             {
-                string _controlsRaw = await GetDataFromDrupalService(@global.GetContentTypeControlsURL(_contentTypeMachineName));
+                string _controlsRaw = await GetDataFromDrupalService(global.GetContentTypeControlsURL(_contentTypeMachineName));
 
                 // If "content" is missing, GetValue returns null and ToString throws. The catch
                 // then turns this into a null result.
@@ -264,7 +264,7 @@ namespace TorraLin
             try
             {
                 IDictionary<string, List<DrupalNodeDetails>> _controlValues = null;
-                string nodeContent = await GetDataFromDrupalService(@global.GetDrupalNodeURL(_nodeID));
+                string nodeContent = await GetDataFromDrupalService(global.GetDrupalNodeURL(_nodeID));
                 // An empty body leaves the result null without trying to parse it.
                 if (nodeContent != string.Empty)
                 {
@@ -296,13 +296,13 @@ namespace TorraLin
 
                     httpClient.Timeout = TimeSpan.FromSeconds(timeoutSeconds);
 
-                    var authToken = Encoding.UTF8.GetBytes(@global.loggedUser.Username + ":" + @global.loggedUser.Password);
+                    var authToken = Encoding.UTF8.GetBytes(global.loggedUser.Username + ":" + global.loggedUser.Password);
                     httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
                     httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(authToken));
 
                     // SubmitImage posts with the same Basic credentials but does not set the
                     // timeout.
-                    var httpResponse = await httpClient.PostAsync(@global.submitNodeURL, content);
+                    var httpResponse = await httpClient.PostAsync(global.submitNodeURL, content);
                     // The body is returned for error statuses too. Callers should parse it with
                     // GetNodeResponse to tell success from failure.
                     if (httpResponse.Content != null)
@@ -353,14 +353,14 @@ namespace TorraLin
 
                 using (HttpClient httpClient = new HttpClient())
                 {
-                    var authToken = Encoding.UTF8.GetBytes(@global.loggedUser.Username + ":" + @global.loggedUser.Password);
+                    var authToken = Encoding.UTF8.GetBytes(global.loggedUser.Username + ":" + global.loggedUser.Password);
                     // Here the hal+json type is kept for both the body and Accept, unlike
                     // SubmitNode.
                     content.Headers.ContentType = new MediaTypeHeaderValue("application/hal+json");
                     httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/hal+json"));
                     httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(authToken));
 
-                    var httpResponse = await httpClient.PostAsync(@global.submitImageURL, content);
+                    var httpResponse = await httpClient.PostAsync(global.submitImageURL, content);
                     if (httpResponse.Content != null)
                     {
                         string strResponse = await httpResponse.Content.ReadAsStringAsync();
@@ -438,7 +438,7 @@ namespace TorraLin
         {
             try
             {
-                string _terms = await GetDataFromDrupalService(@global.GetContentTermsURL(_contentTypeMachineName));
+                string _terms = await GetDataFromDrupalService(global.GetContentTermsURL(_contentTypeMachineName));
 
                 // An empty or non-array body gives null, either from the deserializer or from the
                 // catch.

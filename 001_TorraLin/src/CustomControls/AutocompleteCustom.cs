@@ -150,7 +150,7 @@ namespace TorraLin.CustomControls
                     int indexLength = fieldCustom.fieldCollectionIndex.ToString().ToCharArray().Count();
                     customName = fieldCustom.Name.Remove(fieldCustom.Name.Length - indexLength);
                 }
-                object dependee = @global.IsConditionedFromMainForm((_parentPage as ControlListPage).controlsContainer, (_parentPage as ControlListPage).controlsList, customName);
+                object dependee = global.IsConditionedFromMainForm((_parentPage as ControlListPage).controlsContainer, (_parentPage as ControlListPage).controlsList, customName);
                 if (dependee != null)
                 {
                     fieldCustom.mainContainer.IsVisible = false;
@@ -233,7 +233,7 @@ namespace TorraLin.CustomControls
             try
             {
                 Xamarin.Forms.Entry view = sender as Xamarin.Forms.Entry;
-                if (view.BackgroundColor == @global.customInvalidBackgroundColor)
+                if (view.BackgroundColor == global.customInvalidBackgroundColor)
                 {
                     view.BackgroundColor = Color.White;
                 }

@@ -85,12 +85,12 @@ namespace TorraLin.CustomControls
         /// </summary>
         public StackLayout CreateMainHeader(ControlNew _control)
         {
-            StackLayout headerStack = new StackLayout() { Orientation = StackOrientation.Horizontal, HorizontalOptions = LayoutOptions.FillAndExpand, BackgroundColor = @global.colorDarkGray };
+            StackLayout headerStack = new StackLayout() { Orientation = StackOrientation.Horizontal, HorizontalOptions = LayoutOptions.FillAndExpand, BackgroundColor = global.colorDarkGray };
 
-            LabelCustom headerLbl = new LabelCustom() { FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label)), FontFamily = @global.fontFamilyRegular, Text = _control.ConfigDetails.label, TextColor = Color.White, HorizontalOptions = LayoutOptions.StartAndExpand, VerticalTextAlignment = TextAlignment.Center, Margin = new Thickness(10, 0, 0, 0) };
+            LabelCustom headerLbl = new LabelCustom() { FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label)), FontFamily = global.fontFamilyRegular, Text = _control.ConfigDetails.label, TextColor = Color.White, HorizontalOptions = LayoutOptions.StartAndExpand, VerticalTextAlignment = TextAlignment.Center, Margin = new Thickness(10, 0, 0, 0) };
             // The button text is the toggle's state. ToggleAllRepeatedContents compares it
             // exactly, padding spaces included, so the literals must stay in step.
-            ButtonCustom toggleExpand = new ButtonCustom() { Text = "  Show All  ", FontFamily = @global.fontFamilyBold, TextColor = Color.White, CornerRadius = 0, HorizontalOptions = LayoutOptions.End, BackgroundColor = @global.colorDarkGray };
+            ButtonCustom toggleExpand = new ButtonCustom() { Text = "  Show All  ", FontFamily = global.fontFamilyBold, TextColor = Color.White, CornerRadius = 0, HorizontalOptions = LayoutOptions.End, BackgroundColor = global.colorDarkGray };
             toggleExpand.Clicked += ToggleAllRepeatedContents;
             headerStack.Children.Add(headerLbl);
             headerStack.Children.Add(toggleExpand);
@@ -99,7 +99,7 @@ namespace TorraLin.CustomControls
 
         public StackLayout CreateDynamic(ControlNew _control, ContentPage _parentPage)
         {
-            StackLayout mainStack = new StackLayout() { HorizontalOptions = LayoutOptions.FillAndExpand, BackgroundColor =  @global.colorWhiteWatermark};
+            StackLayout mainStack = new StackLayout() { HorizontalOptions = LayoutOptions.FillAndExpand, BackgroundColor =  global.colorWhiteWatermark};
             mainStack.Children.Add(AddHeader(_control, this.autocompleteTagsCustom.btnNrCol));
 
             return mainStack;
@@ -276,9 +276,9 @@ namespace TorraLin.CustomControls
         /// </summary>
         public StackLayout AddHeader(ControlNew _control, int index)
         {
-            StackLayout headerStack = new StackLayout() { Orientation = StackOrientation.Horizontal, BackgroundColor = @global.colorLightGray };
-            LabelCustom headerLbl = new LabelCustom() { FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label)), Name = "lbl" + index, Text = _control.ConfigDetails.label +" ("+index+")", TextColor = Color.White, FontFamily = @global.fontFamilyRegular, HorizontalOptions = LayoutOptions.StartAndExpand, VerticalTextAlignment = TextAlignment.Center, Margin = new Thickness(10, 0, 0, 0) };
-            ButtonCustom toggleExpand = new ButtonCustom() { Name = index.ToString(), Text = "  Show  ", FontFamily = @global.fontFamilyBold, TextColor = Color.White, CornerRadius = 0, BackgroundColor = Color.Transparent, HorizontalOptions = LayoutOptions.End };
+            StackLayout headerStack = new StackLayout() { Orientation = StackOrientation.Horizontal, BackgroundColor = global.colorLightGray };
+            LabelCustom headerLbl = new LabelCustom() { FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label)), Name = "lbl" + index, Text = _control.ConfigDetails.label +" ("+index+")", TextColor = Color.White, FontFamily = global.fontFamilyRegular, HorizontalOptions = LayoutOptions.StartAndExpand, VerticalTextAlignment = TextAlignment.Center, Margin = new Thickness(10, 0, 0, 0) };
+            ButtonCustom toggleExpand = new ButtonCustom() { Name = index.ToString(), Text = "  Show  ", FontFamily = global.fontFamilyBold, TextColor = Color.White, CornerRadius = 0, BackgroundColor = Color.Transparent, HorizontalOptions = LayoutOptions.End };
             toggleExpand.Clicked += ToggleRepeatedContent;
             headerStack.Children.Add(headerLbl);
             headerStack.Children.Add(toggleExpand);
@@ -289,8 +289,8 @@ namespace TorraLin.CustomControls
         {
             ButtonCustom collectionBtn = new ButtonCustom() { Name = "btnCollection" + this.autocompleteTagsCustom.btnNrCol, Text = "Add New " + _control.ConfigDetails.label, FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label)) };
             collectionBtn.Clicked += BtnAddCollection_Clicked;
-            collectionBtn.BackgroundColor = @global.colorOrangeTertiary;
-            collectionBtn.FontFamily = @global.fontFamilyBold;
+            collectionBtn.BackgroundColor = global.colorOrangeTertiary;
+            collectionBtn.FontFamily = global.fontFamilyBold;
             collectionBtn.TextColor = Color.White;
             collectionBtn.CornerRadius = 0;
             collectionBtn.IsVisible = false;
@@ -302,8 +302,8 @@ namespace TorraLin.CustomControls
         {
             ButtonCustom collectionBtn = new ButtonCustom() { Name = "btnRemoveCollection" + this.autocompleteTagsCustom.btnNrCol, Text = "Remove Last " + _control.ConfigDetails.label, FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label)) };
             collectionBtn.Clicked += BtnRemoveCollection_Clicked;
-            collectionBtn.BackgroundColor = @global.colorOrangeTertiary;
-            collectionBtn.FontFamily = @global.fontFamilyBold;
+            collectionBtn.BackgroundColor = global.colorOrangeTertiary;
+            collectionBtn.FontFamily = global.fontFamilyBold;
             collectionBtn.TextColor = Color.White;
             collectionBtn.CornerRadius = 0;
             collectionBtn.IsVisible = false;
@@ -988,7 +988,7 @@ namespace TorraLin.CustomControls
                             EntryCustom entryControl = ControlListPage.FindCustomControlByName<EntryCustom>(_container, control.CollectionControlName);
                             if (entryControl.mainContainer.IsVisible == true && !entryControl.IsValid())
                             {
-                                entryControl.BackgroundColor = @global.customInvalidBackgroundColor;
+                                entryControl.BackgroundColor = global.customInvalidBackgroundColor;
                                 retVal = false;
                             }
                             break;
@@ -1002,7 +1002,7 @@ namespace TorraLin.CustomControls
                                     EntryCustom numericControl = ControlListPage.FindCustomControlByName<EntryCustom>(_container, control.CollectionControlName);
                                     if (numericControl.mainContainer.IsVisible == true && !numericControl.IsValid())
                                     {
-                                        numericControl.BackgroundColor = @global.customInvalidBackgroundColor;
+                                        numericControl.BackgroundColor = global.customInvalidBackgroundColor;
                                         retVal = false;
                                     }
                                     break;
@@ -1014,7 +1014,7 @@ namespace TorraLin.CustomControls
                             EditorCustom editorControl = ControlListPage.FindCustomControlByName<EditorCustom>(_container, control.CollectionControlName);
                             if (editorControl.mainContainer.IsVisible == true && !editorControl.IsValid())
                             {
-                                editorControl.BackgroundColor = @global.customInvalidBackgroundColor;
+                                editorControl.BackgroundColor = global.customInvalidBackgroundColor;
                                 retVal = false;
                             }
                             break;
@@ -1031,7 +1031,7 @@ namespace TorraLin.CustomControls
                                 // required.
                                 if (comboControl.mainContainer.IsVisible == true && comboControl.IsValid() == false)
                                 {
-                                    comboControl.BackgroundColor = @global.customInvalidBackgroundColor;
+                                    comboControl.BackgroundColor = global.customInvalidBackgroundColor;
                                     retVal = false;
                                 }
                                 else
@@ -1042,7 +1042,7 @@ namespace TorraLin.CustomControls
                                         ComboCustom childPicker = comboControl.onlyChildPickers[i];
                                         if (((StackLayout)childPicker.Parent).IsVisible == true && control.IsRequired() == true && childPicker.SelectedIndex < 0)
                                         {
-                                            childPicker.BackgroundColor = @global.customInvalidBackgroundColor;
+                                            childPicker.BackgroundColor = global.customInvalidBackgroundColor;
                                             retVal = false;
                                         }
                                     }
@@ -1052,7 +1052,7 @@ namespace TorraLin.CustomControls
                             {
                                 if (comboControl.mainContainer.IsVisible == true && comboControl.IsValid() == false)
                                 {
-                                    comboControl.BackgroundColor = @global.customInvalidBackgroundColor;
+                                    comboControl.BackgroundColor = global.customInvalidBackgroundColor;
                                     retVal = false;
                                 }
                             }
@@ -1073,7 +1073,7 @@ namespace TorraLin.CustomControls
                             AutocompleteCustom autocompleteControl = ControlListPage.FindCustomControlByName<AutocompleteCustom>(_container, control.CollectionControlName);
                             if (autocompleteControl.mainContainer.IsVisible == true && !autocompleteControl.IsValid())
                             {
-                                autocompleteControl.BackgroundColor = @global.customInvalidBackgroundColor;
+                                autocompleteControl.BackgroundColor = global.customInvalidBackgroundColor;
                                 retVal = false;
                             }
                             break;
@@ -1083,7 +1083,7 @@ namespace TorraLin.CustomControls
                             ComputedLocallyCustom computedControl = ControlListPage.FindCustomControlByName<ComputedLocallyCustom>(_container, control.CollectionControlName);
                             if (computedControl.mainContainer.IsVisible == true && !computedControl.IsValid())
                             {
-                                computedControl.BackgroundColor = @global.customInvalidBackgroundColor;
+                                computedControl.BackgroundColor = global.customInvalidBackgroundColor;
                                 retVal = false;
                             }
                             break;

@@ -47,12 +47,12 @@ namespace TorraLin.CustomControls
                         fieldCollectionName = _fieldCollectionName,
                         fieldCollectionIndex = _fieldCollectionIndex,
                         BackgroundColor = Color.White,
-                        TextColor = @global.colorBlackText,
-                        mainContainer = new StackLayout { BackgroundColor = @global.colorWhiteWatermark, Padding = new Thickness(10, 12, 10, 10) },
-                        childContainer = new StackLayout { BackgroundColor = @global.colorWhiteWatermark }
+                        TextColor = global.colorBlackText,
+                        mainContainer = new StackLayout { BackgroundColor = global.colorWhiteWatermark, Padding = new Thickness(10, 12, 10, 10) },
+                        childContainer = new StackLayout { BackgroundColor = global.colorWhiteWatermark }
                     };
 
-                    Label labelDesc = new Label() { TextColor = @global.colorBlackText, FontFamily = @global.fontFamilyRegular, FontSize = Device.GetNamedSize(NamedSize.Small, typeof(Label)), IsVisible = false };
+                    Label labelDesc = new Label() { TextColor = global.colorBlackText, FontFamily = global.fontFamilyRegular, FontSize = Device.GetNamedSize(NamedSize.Small, typeof(Label)), IsVisible = false };
 
                     if (pickerCustom.customControl == null)
                     {
@@ -106,8 +106,8 @@ namespace TorraLin.CustomControls
                         Label labelInstruct = new Label()
                         {
                             Text = _control.ConfigDetails.description,
-                            TextColor = @global.colorPurpleText,
-                            FontFamily = @global.fontFamilyRegular,
+                            TextColor = global.colorPurpleText,
+                            FontFamily = global.fontFamilyRegular,
                             FontSize = Device.GetNamedSize(NamedSize.Small, typeof(Label))
                         };
                         pickerCustom.mainContainer.Children.Add(labelInstruct);
@@ -166,7 +166,7 @@ namespace TorraLin.CustomControls
                     var zerosCount = fieldCustom.fieldCollectionIndex.ToString().ToCharArray().Count();
                     name = fieldCustom.Name.Remove(fieldCustom.Name.Length - zerosCount); //Remove fields count
                 }
-                object dependence = @global.IsConditionedFromMainForm(((ControlListPage)_parentPage).controlsContainer, ((ControlListPage)_parentPage).controlsList, name);
+                object dependence = global.IsConditionedFromMainForm(((ControlListPage)_parentPage).controlsContainer, ((ControlListPage)_parentPage).controlsList, name);
 
                 if (dependence != null)
                 {
@@ -352,17 +352,17 @@ namespace TorraLin.CustomControls
                 // index appended to the name.
                 if (_comboCustom.customControl.CollectionControlName == null) //Main form conditions
                 {
-                    @global.ChangeFieldVisibility(_mainPage, _conditionedFields, _visibleState);
+                    global.ChangeFieldVisibility(_mainPage, _conditionedFields, _visibleState);
                 }
                 else //Field collection conditions
                 {
-                    object collectionObj = @global.FindCustomObjectByName(_mainPage.controlsContainer, _comboCustom.fieldCollectionName);
+                    object collectionObj = global.FindCustomObjectByName(_mainPage.controlsContainer, _comboCustom.fieldCollectionName);
                     if (collectionObj != null)
                     {
                         AutocompleteTagsCustom collectionTag = (AutocompleteTagsCustom)collectionObj;
                         foreach (var fieldName in _conditionedFields)
                         {
-                            @global.ShowOrHideCustomControl(@global.FindCustomObjectByName(collectionTag.mainContainer, fieldName + _comboCustom.fieldCollectionIndex.ToString()), _visibleState);
+                            global.ShowOrHideCustomControl(global.FindCustomObjectByName(collectionTag.mainContainer, fieldName + _comboCustom.fieldCollectionIndex.ToString()), _visibleState);
                         }
                     }
                 }
@@ -444,12 +444,12 @@ namespace TorraLin.CustomControls
                 // one option and that the groups appear in depth order.
                 if (pickerCustom.parentsHierList[i + 1].title.Length > 0)
                 {
-                    var labelInstruct = new Label { TextColor = @global.colorBlackText, FontSize = Device.GetNamedSize(NamedSize.Small, typeof(Label)), FontFamily = @global.fontFamilyRegular };
+                    var labelInstruct = new Label { TextColor = global.colorBlackText, FontSize = Device.GetNamedSize(NamedSize.Small, typeof(Label)), FontFamily = global.fontFamilyRegular };
                     stk.Children.Add(labelInstruct);
                     labelInstruct.Text = pickerCustom.parentsHierList[i + 1].title;
                 }
 
-                ComboCustom combo = new ComboCustom { BackgroundColor = Color.White, TextColor = @global.colorBlackText };
+                ComboCustom combo = new ComboCustom { BackgroundColor = Color.White, TextColor = global.colorBlackText };
                 combo.SelectedIndexChanged += PickerCustom_SelectedIndexChanged;
 
                 // Child pickers stay hidden until a parent selection fills them.

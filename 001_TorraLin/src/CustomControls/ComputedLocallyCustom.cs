@@ -38,8 +38,8 @@ namespace TorraLin.CustomControls
                 entryCustom.fieldCollectionIndex = _fieldCollectionIndex;
 
                 entryCustom.BackgroundColor = Color.White;
-                entryCustom.TextColor = @global.colorBlackText;
-                entryCustom.FontFamily = @global.fontFamilyRegular;
+                entryCustom.TextColor = global.colorBlackText;
+                entryCustom.FontFamily = global.fontFamilyRegular;
                 entryCustom.HorizontalOptions = LayoutOptions.FillAndExpand;
                 entryCustom.Keyboard = Keyboard.Text;
 
@@ -47,7 +47,7 @@ namespace TorraLin.CustomControls
                 entryCustom.mainContainer = new StackLayout
                 {
                     HorizontalOptions = LayoutOptions.FillAndExpand,
-                    BackgroundColor = @global.colorWhiteWatermark,
+                    BackgroundColor = global.colorWhiteWatermark,
                     Padding = new Thickness(10, 12, 10, 10)
                 };
                 // simple way to add controls to the layout (stacklayout in this case)
@@ -66,8 +66,8 @@ namespace TorraLin.CustomControls
 
                 ButtonCustom btnCalculate = new ButtonCustom
                 {
-                    BackgroundColor = @global.colorOrangeTertiary,
-                    FontFamily = @global.fontFamilyRegular,
+                    BackgroundColor = global.colorOrangeTertiary,
+                    FontFamily = global.fontFamilyRegular,
                     Text = "Calculate Result",
                     TextColor = Color.White,
                     HorizontalOptions = LayoutOptions.FillAndExpand,
@@ -89,8 +89,8 @@ namespace TorraLin.CustomControls
                     Label description = new Label
                     {
                         Text = _control.ConfigDetails.description,
-                        TextColor = @global.colorPurpleText,
-                        FontFamily = @global.fontFamilyRegular,
+                        TextColor = global.colorPurpleText,
+                        FontFamily = global.fontFamilyRegular,
                         FontSize = Device.GetNamedSize(NamedSize.Small, typeof(Label))
                     };
 
@@ -130,7 +130,7 @@ namespace TorraLin.CustomControls
                     machineNameWithoutIndex = fieldCustom.Name.Remove(fieldCustom.Name.Length - addition);
                 }
 
-                object mControl = @global.IsConditionedFromMainForm((_parentPage as ControlListPage).controlsContainer, (_parentPage as ControlListPage).controlsList, machineNameWithoutIndex);
+                object mControl = global.IsConditionedFromMainForm((_parentPage as ControlListPage).controlsContainer, (_parentPage as ControlListPage).controlsList, machineNameWithoutIndex);
 
                 if (mControl != null)
                 {
@@ -275,7 +275,7 @@ namespace TorraLin.CustomControls
 
                 // Only EntryCustom fields are searched. If none matches, the lookup result is
                 // dereferenced and the click handler says no valid variables were found.
-                EntryCustom replacerControl = @global.FindCustomControlByName<EntryCustom>(page.controlsContainer, clearVariable);
+                EntryCustom replacerControl = global.FindCustomControlByName<EntryCustom>(page.controlsContainer, clearVariable);
                 // Replaces every occurrence of the quoted token in one pass, so a repeated
                 // variable needs no second match.
                 formulaExpression = formulaExpression.Replace(matchedVariable.ToString(), (replacerControl).Text);
@@ -299,7 +299,7 @@ namespace TorraLin.CustomControls
                     result = Text != string.Empty && Text != null;
                 }
 
-                if (Text != string.Empty && TextColor == @global.customInvalidTextColor)
+                if (Text != string.Empty && TextColor == global.customInvalidTextColor)
                 {
                     result = false;
                 }

@@ -51,10 +51,10 @@ namespace TorraLin.CustomControls
                 dateTimeCustomContainer.parentPage = _parentPage;
                 dateTimeCustomContainer.fieldCollectionName = _fieldCollectionName;
                 dateTimeCustomContainer.fieldCollectionIndex = _fieldCollectionIndex;
-                dateTimeCustomContainer.BackgroundColor = @global.colorWhiteWatermark;
+                dateTimeCustomContainer.BackgroundColor = global.colorWhiteWatermark;
                 dateTimeCustomContainer.Padding = new Thickness(10, 12, 10, 10);
-                dateTimeCustomContainer.DateRef = new DatePicker { BackgroundColor = Color.White, TextColor = @global.colorBlackText };
-                dateTimeCustomContainer.TimeRef = new TimePicker { BackgroundColor = Color.White, TextColor = @global.colorBlackText };
+                dateTimeCustomContainer.DateRef = new DatePicker { BackgroundColor = Color.White, TextColor = global.colorBlackText };
+                dateTimeCustomContainer.TimeRef = new TimePicker { BackgroundColor = Color.White, TextColor = global.colorBlackText };
                 // An empty name falls back to the configured field name; a null name is kept as
                 // null because only the empty string is compared.
                 dateTimeCustomContainer.Name = _name != string.Empty ? _name : _control.ConfigDetails.field_name;
@@ -83,8 +83,8 @@ namespace TorraLin.CustomControls
                     Label descriptionLabel = new Label()
                     {
                         Text = _control.ConfigDetails.description,
-                        TextColor = @global.colorPurpleText,
-                        FontFamily = @global.fontFamilyRegular,
+                        TextColor = global.colorPurpleText,
+                        FontFamily = global.fontFamilyRegular,
                         FontSize = Device.GetNamedSize(NamedSize.Small, typeof(Label))
                     };
 
@@ -123,7 +123,7 @@ namespace TorraLin.CustomControls
                     conditionedFieldName = fieldCustom.Name.Remove(fieldCustom.Name.Length - conditionedFieldTotalCharNumber);
                 }
 
-                var fieldCustomToBeConditioned = @global.IsConditionedFromMainForm(((ControlListPage)_parentPage).controlsContainer, ((ControlListPage)_parentPage).controlsList, conditionedFieldName);
+                var fieldCustomToBeConditioned = global.IsConditionedFromMainForm(((ControlListPage)_parentPage).controlsContainer, ((ControlListPage)_parentPage).controlsList, conditionedFieldName);
 
                 if (fieldCustomToBeConditioned != null)
                 {

@@ -44,9 +44,9 @@ namespace TorraLin.CustomControls
                 editorCustom.fieldCollectionName = _fieldCollectionName;
                 editorCustom.fieldCollectionIndex = _fieldCollectionIndex;
                 editorCustom.BackgroundColor = Color.White;
-                editorCustom.TextColor = @global.colorBlackText;
-                editorCustom.FontFamily = @global.fontFamilyRegular;
-                editorCustom.mainContainer = new StackLayout { BackgroundColor = @global.colorWhiteWatermark, Padding = new Thickness(10, 12, 10, 10) };
+                editorCustom.TextColor = global.colorBlackText;
+                editorCustom.FontFamily = global.fontFamilyRegular;
+                editorCustom.mainContainer = new StackLayout { BackgroundColor = global.colorWhiteWatermark, Padding = new Thickness(10, 12, 10, 10) };
 
                 editorCustom.mainContainer.Children.Add(new LabelCustom().Create(_control, 0));
                 // An empty name falls back to the configured field name; a null name stays null.
@@ -80,8 +80,8 @@ namespace TorraLin.CustomControls
                     Label descriptionLabel = new Label()
                     {
                         Text = _control.ConfigDetails.description,
-                        TextColor = @global.colorPurpleText,
-                        FontFamily = @global.fontFamilyRegular,
+                        TextColor = global.colorPurpleText,
+                        FontFamily = global.fontFamilyRegular,
                         FontSize = Device.GetNamedSize(NamedSize.Small, typeof(Label))
                     };
 
@@ -120,7 +120,7 @@ namespace TorraLin.CustomControls
                     conditionedFieldName = fieldCustom.Name.Remove(fieldCustom.Name.Length - conditionedFieldTotalCharNumber);
                 }
 
-                var fieldCustomToBeConditioned = @global.IsConditionedFromMainForm(((ControlListPage)_parentPage).controlsContainer, ((ControlListPage)_parentPage).controlsList, conditionedFieldName);
+                var fieldCustomToBeConditioned = global.IsConditionedFromMainForm(((ControlListPage)_parentPage).controlsContainer, ((ControlListPage)_parentPage).controlsList, conditionedFieldName);
 
                 if (fieldCustomToBeConditioned != null)
                 {
@@ -210,7 +210,7 @@ namespace TorraLin.CustomControls
             {
                 EditorCustom editorCustom = sender as EditorCustom;
 
-                if (editorCustom.BackgroundColor == @global.customInvalidBackgroundColor)
+                if (editorCustom.BackgroundColor == global.customInvalidBackgroundColor)
                 {
                     editorCustom.BackgroundColor = Color.White;
                 }
@@ -255,10 +255,10 @@ namespace TorraLin.CustomControls
                 // Top-level fields are toggled across the whole page; inside a collection only the
                 // field in the same row, named with this editor's index suffix, is toggled.
                 if (_editor.customControl.CollectionControlName == null)
-                    @global.ChangeFieldVisibility(_list, _conditionedFields, _visibleState);
+                    global.ChangeFieldVisibility(_list, _conditionedFields, _visibleState);
                 else
                 {
-                    var currentCollectionMain = @global.FindCustomObjectByName(_list.controlsContainer, _editor.fieldCollectionName);
+                    var currentCollectionMain = global.FindCustomObjectByName(_list.controlsContainer, _editor.fieldCollectionName);
 
                     if (currentCollectionMain != null)
                     {
@@ -268,8 +268,8 @@ namespace TorraLin.CustomControls
 
                         foreach (var item in _conditionedFields)
                         {
-                            var editorField = @global.FindCustomObjectByName(collectionCustom.mainContainer, item + _editor.fieldCollectionIndex.ToString());
-                            @global.ShowOrHideCustomControl(editorField, _visibleState);
+                            var editorField = global.FindCustomObjectByName(collectionCustom.mainContainer, item + _editor.fieldCollectionIndex.ToString());
+                            global.ShowOrHideCustomControl(editorField, _visibleState);
 
                         }
                     }

@@ -42,13 +42,13 @@ namespace TorraLin.CustomControls
                 gpsCustom = new GpsCustom();
                 gpsCustom.parentPage = _parentPage;
 
-                gpsCustom.BackgroundColor = @global.colorWhiteWatermark;
+                gpsCustom.BackgroundColor = global.colorWhiteWatermark;
                 gpsCustom.Padding = new Thickness(10, 12, 10, 10);
 
                 gpsCustom.mainContainer = new StackLayout()
                 {
                     HorizontalOptions = LayoutOptions.FillAndExpand,
-                    BackgroundColor = @global.colorWhiteWatermark,
+                    BackgroundColor = global.colorWhiteWatermark,
                     Padding = new Thickness(10, 10, 10, 10),
                 };
 
@@ -62,8 +62,8 @@ namespace TorraLin.CustomControls
                 // button
                 this.gpsCustom.btnCurrentLocation = new ButtonCustom
                 {
-                    BackgroundColor = @global.colorOrangeTertiary,
-                    FontFamily = @global.fontFamilyBold,
+                    BackgroundColor = global.colorOrangeTertiary,
+                    FontFamily = global.fontFamilyBold,
                     Text = Enum.GetName(typeof(CurrentLocationButtonText), CurrentLocationButtonText.Capture),
                     TextColor = Color.White,
                     HorizontalOptions = LayoutOptions.FillAndExpand,
@@ -92,8 +92,8 @@ namespace TorraLin.CustomControls
                         new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) },
                     }
                 };
-                grid.Children.Add(new Label() { Text = "GPS Information", FontSize = Device.GetNamedSize(NamedSize.Small, typeof(Label)), FontFamily = @global.fontFamilyRegular }, 0, 0);
-                this.gpsCustom.lblLocationInfo = new Label() { Text = "N/A", FontSize = Device.GetNamedSize(NamedSize.Small, typeof(Label)), FontFamily = @global.fontFamilyRegular, TextColor = @global.colorPurpleText };
+                grid.Children.Add(new Label() { Text = "GPS Information", FontSize = Device.GetNamedSize(NamedSize.Small, typeof(Label)), FontFamily = global.fontFamilyRegular }, 0, 0);
+                this.gpsCustom.lblLocationInfo = new Label() { Text = "N/A", FontSize = Device.GetNamedSize(NamedSize.Small, typeof(Label)), FontFamily = global.fontFamilyRegular, TextColor = global.colorPurpleText };
                 grid.Children.Add(this.gpsCustom.lblLocationInfo, 0, 1);
                 grid.Children.Add(this.gpsCustom.searchIndicator, 0, 2);
 

@@ -33,7 +33,7 @@ namespace TorraLin.CustomControls
                     FontAttributes = FontAttributes.Bold,
                     HorizontalOptions = LayoutOptions.EndAndExpand,
                     VerticalOptions = LayoutOptions.CenterAndExpand,
-                    FontFamily = @global.fontFamilyRegular
+                    FontFamily = global.fontFamilyRegular
                 };
 
                 // formType title
@@ -48,7 +48,7 @@ namespace TorraLin.CustomControls
                         FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label)),
                         HorizontalOptions = LayoutOptions.StartAndExpand,
                         VerticalOptions = LayoutOptions.CenterAndExpand,
-                        FontFamily = @global.fontFamilyRegular
+                        FontFamily = global.fontFamilyRegular
                     };
                 }
 
@@ -64,7 +64,7 @@ namespace TorraLin.CustomControls
                 // stackLayout
                 StackLayout headerContainer = new StackLayout
                 {
-                    BackgroundColor = @global.colorWhiteWatermark,
+                    BackgroundColor = global.colorWhiteWatermark,
                     HorizontalOptions = LayoutOptions.FillAndExpand,
                     VerticalOptions = LayoutOptions.FillAndExpand,
                     Padding = new Thickness(20, 10, 20, 10),

@@ -111,8 +111,8 @@ namespace TorraLin.CustomControls
                         Label descriptionLabel = new Label
                         {
                             Text = _control.ConfigDetails.description,
-                            TextColor = @global.colorPurpleText,
-                            FontFamily = @global.fontFamilyRegular,
+                            TextColor = global.colorPurpleText,
+                            FontFamily = global.fontFamilyRegular,
                             FontSize = Device.GetNamedSize(NamedSize.Small, typeof(Label)),
                         };
                         this.hierarchicalCustom.mainContainer.Children.Add(descriptionLabel);
@@ -158,7 +158,7 @@ namespace TorraLin.CustomControls
                 }
                 // Looks up the main-form control that this field depends on; null means none was
                 // found.
-                var resultControlInfo = @global.IsConditionedFromMainForm((_parentPage as ControlListPage).controlsContainer, (_parentPage as ControlListPage).controlsList, currentFieldNameForFieldCollection);
+                var resultControlInfo = global.IsConditionedFromMainForm((_parentPage as ControlListPage).controlsContainer, (_parentPage as ControlListPage).controlsList, currentFieldNameForFieldCollection);
                 if (resultControlInfo != null)
                 {
                     // hide control container

@@ -130,7 +130,7 @@ namespace TorraLin.CustomControls
         }
         public StackLayout CreatePickerContainer()
         {
-            var container = new StackLayout() { BackgroundColor = @global.colorWhiteWatermark, Padding = new Thickness(10, 12, 10, 10) };
+            var container = new StackLayout() { BackgroundColor = global.colorWhiteWatermark, Padding = new Thickness(10, 12, 10, 10) };
             return container;
         }
         private Picker CreatePicker(ControlNew _control)
@@ -138,7 +138,7 @@ namespace TorraLin.CustomControls
             Picker myPicker = new Picker()
             {
                 BackgroundColor = Color.White,
-                TextColor = @global.colorBlackText,
+                TextColor = global.colorBlackText,
                 HorizontalOptions = LayoutOptions.FillAndExpand
             };
             // The handler is attached before any items are added. Adding items does not change
@@ -166,7 +166,7 @@ namespace TorraLin.CustomControls
             return new Label()
             {
                 Text = _control.ConfigDetails.label,
-                TextColor = @global.colorBlackText,
+                TextColor = global.colorBlackText,
                 FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label))
             };
         }
@@ -176,8 +176,8 @@ namespace TorraLin.CustomControls
             return new Label()
             {
                 Text = _control.ConfigDetails.description,
-                TextColor = @global.colorPurpleText,
-                FontFamily = @global.fontFamilyRegular,
+                TextColor = global.colorPurpleText,
+                FontFamily = global.fontFamilyRegular,
                 FontSize = Device.GetNamedSize(NamedSize.Small, typeof(Label))
             };
         }
@@ -888,7 +888,7 @@ namespace TorraLin.CustomControls
                             {
                                 if (customControl.mainContainer.IsVisible && !customControl.IsValid())
                                 {
-                                    customControl.BackgroundColor = @global.customInvalidBackgroundColor;
+                                    customControl.BackgroundColor = global.customInvalidBackgroundColor;
                                     ret = false;
                                 }
                             }
@@ -904,7 +904,7 @@ namespace TorraLin.CustomControls
         								{
         									if (customNumericControl.mainContainer.IsVisible && !customNumericControl.IsValid())
         									{
-        										customNumericControl.BackgroundColor = @global.customInvalidBackgroundColor;
+        										customNumericControl.BackgroundColor = global.customInvalidBackgroundColor;
         										ret = false;
         									}
         								}
@@ -917,7 +917,7 @@ namespace TorraLin.CustomControls
                             {
                                 if (customEditorControl.mainContainer.IsVisible && !customEditorControl.IsValid())
                                 {
-                                    customEditorControl.BackgroundColor = @global.customInvalidBackgroundColor;
+                                    customEditorControl.BackgroundColor = global.customInvalidBackgroundColor;
                                     ret = false;
                                 }
                             }
@@ -934,7 +934,7 @@ namespace TorraLin.CustomControls
                                     // that pass.
                                     if (customSelectOptionsControl.mainContainer.IsVisible && !customSelectOptionsControl.IsValid())
                                     {
-                                        customSelectOptionsControl.BackgroundColor = @global.customInvalidBackgroundColor;
+                                        customSelectOptionsControl.BackgroundColor = global.customInvalidBackgroundColor;
                                         ret = false;
                                         break;
                                     }
@@ -948,7 +948,7 @@ namespace TorraLin.CustomControls
                                         // selection then fails.
                                         if (pickersStackLayout.IsVisible && _control.IsRequired() && onlyChildPicker.SelectedIndex < 0)
                                         {
-                                            onlyChildPicker.BackgroundColor = @global.customInvalidBackgroundColor;
+                                            onlyChildPicker.BackgroundColor = global.customInvalidBackgroundColor;
                                             ret = false;
                                         }
                                     }
@@ -957,7 +957,7 @@ namespace TorraLin.CustomControls
                                 {
                                     if (customSelectOptionsControl.mainContainer.IsVisible && !customSelectOptionsControl.IsValid())
                                     {
-                                        customSelectOptionsControl.BackgroundColor = @global.customInvalidBackgroundColor;
+                                        customSelectOptionsControl.BackgroundColor = global.customInvalidBackgroundColor;
                                         ret = false;
                                     }
                                 }
@@ -981,7 +981,7 @@ namespace TorraLin.CustomControls
                             {
                                 if (customAutocompleteControl.mainContainer.IsVisible && !customAutocompleteControl.IsValid())
                                 {
-                                    customAutocompleteControl.BackgroundColor = @global.customInvalidBackgroundColor;
+                                    customAutocompleteControl.BackgroundColor = global.customInvalidBackgroundColor;
                                     ret = false;
                                 }
                             }
@@ -992,7 +992,7 @@ namespace TorraLin.CustomControls
 						{
 							if (customComputedControl.mainContainer.IsVisible && !customComputedControl.IsValid())
 							{
-								customComputedControl.BackgroundColor = @global.customInvalidBackgroundColor;
+								customComputedControl.BackgroundColor = global.customInvalidBackgroundColor;
 								ret = false;
 							}
 						}

@@ -16,7 +16,7 @@ namespace TorraLin.CustomControls
         /// Holds the term ids matching the items by index.
         /// </summary>
         public List<string> tidTerms = new List<string>();
-        public Label label = new Label() { FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label)), FontFamily = @global.fontFamilyRegular, TextColor = @global.colorBlueText };
+        public Label label = new Label() { FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label)), FontFamily = global.fontFamilyRegular, TextColor = global.colorBlueText };
         /// <summary>
         /// Create shows this inner picker, not this object itself.
         /// </summary>

@@ -297,9 +297,9 @@ namespace TorraLin.Data
         {
             try { 
                 Logs _log = new Logs();
-                if (@global.loggedUser != null)
+                if (global.loggedUser != null)
                 {
-                    _log.ActionMessage = "User '" + @global.loggedUser.Username + "' : " + _actionMessage;
+                    _log.ActionMessage = "User '" + global.loggedUser.Username + "' : " + _actionMessage;
                 }
                 else
                 {
@@ -323,9 +323,9 @@ namespace TorraLin.Data
             try
             {
                 Logs _log = new Logs();
-                if (@global.loggedUser != null)
+                if (global.loggedUser != null)
                 {
-                    _log.ErrorMessage = "User '" + @global.loggedUser.Username + "' : " + _errorMessage;
+                    _log.ErrorMessage = "User '" + global.loggedUser.Username + "' : " + _errorMessage;
                 }
                 else
                 {

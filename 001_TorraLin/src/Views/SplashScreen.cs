@@ -28,7 +28,7 @@ namespace TorraLin.Views
 				HorizontalOptions = LayoutOptions.FillAndExpand,
 				VerticalOptions = LayoutOptions.FillAndExpand,
 				FontSize = Device.GetNamedSize(NamedSize.Small, typeof(Label)),
-				FontFamily = @global.fontFamilyBold,
+				FontFamily = global.fontFamilyBold,
 				TextColor = Color.White,
 				HorizontalTextAlignment = TextAlignment.Center,
 				Text = "Connecting to server ..."
