@@ -85,9 +85,6 @@ namespace TorraLin
 
 		private NavigationPage OpenFormListPage(bool _firstTimeLoggedIn, Users _userFromLocalDB)
 		{
-			global.loggedUser = new Users();
-			// The new Users() above is overwritten here, so loggedUser always ends as the stored
-			// user.
 			global.loggedUser = _userFromLocalDB;
 			FormListPage formListPage = new FormListPage(database);
 			formListPage.firstTimeLoggedIn = _firstTimeLoggedIn;

@@ -196,18 +196,18 @@ namespace TorraLin
         /// </summary>
         public static string GetComboCustomSelectedID(string _comboSelectedItem)
         {
-            string reverseString = "";
+            string selectedID = "";
             try
             {
-                int startBracket = _comboSelectedItem.LastIndexOf("(") + 1;
-                // This is a length, not an index. A ")" before the last "(" gives a negative
-                // length, which throws and falls through to the empty result.
-                int endBracket = _comboSelectedItem.LastIndexOf(")") - startBracket;
-                reverseString = _comboSelectedItem.Substring(startBracket, endBracket);
+                int idStart = _comboSelectedItem.LastIndexOf("(") + 1;
+                // A ")" before the last "(" gives a negative length, which throws and falls
+                // through to the empty result.
+                int idLength = _comboSelectedItem.LastIndexOf(")") - idStart;
+                selectedID = _comboSelectedItem.Substring(idStart, idLength);
             }
             catch(Exception ex)
             {}
-            return reverseString;
+            return selectedID;
         }
 
         #endregion REUSE COMBO REFERENCES
@@ -296,11 +296,9 @@ namespace TorraLin
 
                     if (_visibleState == false)
                     {
-                        ControlNew myControl = new ControlNew();
                         // A found control without a customControl property yields null, and
-                        // reading ConditionalDetails then throws. The reassignment discards the
-                        // ControlNew created on the line above.
-                        myControl = (ControlNew)ReturnValueObjectForObjectAndProperty(myFoundObject, "customControl");
+                        // reading ConditionalDetails then throws.
+                        ControlNew myControl = (ControlNew)ReturnValueObjectForObjectAndProperty(myFoundObject, "customControl");
 
                         //Follows the next conditioned chain if control has conditioned details...
                         if (myControl.ConditionalDetails != null)
@@ -321,10 +319,9 @@ namespace TorraLin
             // Only properties declared on the object's own runtime type are checked, not inherited
             // ones, so a property declared on a base class returns null.
             IEnumerable<PropertyInfo> typeInfo = myObject.GetType().GetTypeInfo().DeclaredProperties;
-            var PropertyValue = new object();
             foreach (PropertyInfo prop in typeInfo)
             {
-                if (((Object)prop.Name).ToString() == property)
+                if (prop.Name == property)
 				{
 					return prop.GetValue(myObject);
 				}
@@ -335,7 +332,6 @@ namespace TorraLin
 
         public static AutocompleteTagsCustom FieldCollectionForFieldInControls (object field, StackLayout _container)
         {
-            IEnumerable<PropertyInfo> typeInfo = field.GetType().GetTypeInfo().DeclaredProperties;
 			// A field without a fieldCollectionName property gives a null name here, and the
 			// search then matches nothing unless a control's Name is also null.
 			string _fieldCollectionName = (string)ReturnValueObjectForObjectAndProperty(field, "fieldCollectionName");
@@ -408,7 +404,7 @@ namespace TorraLin
                                 // the catch turns that into the false result.
                                 foreach (PropertyInfo myChildProperty in controlObject.GetType().GetTypeInfo().DeclaredProperties)
                                 {
-                                    if (((Object)myChildProperty.Name).ToString() == "fieldCollectionName")
+                                    if (myChildProperty.Name == "fieldCollectionName")
                                     {
                                         if (myChildProperty.GetValue(controlObject) == null)
                                         {
