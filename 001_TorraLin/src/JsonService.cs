@@ -37,8 +37,8 @@ namespace TorraLin
                 var httpResponse = await httpClient.GetAsync(global.isServerOnlineURL);
 				if (httpResponse != null)
 				{
-					string isOnline = await httpResponse.Content.ReadAsStringAsync();
-					if (!string.IsNullOrEmpty(isOnline))
+					string sessionToken = await httpResponse.Content.ReadAsStringAsync();
+					if (!string.IsNullOrEmpty(sessionToken))
 					{
 						return true;
 					}
@@ -72,11 +72,11 @@ namespace TorraLin
 
                     if (httpResponse != null)
 				    {
-                	    string isUserValid = await httpResponse.Content.ReadAsStringAsync();
+                	    string userInfoJson = await httpResponse.Content.ReadAsStringAsync();
 
-                	    if (!string.IsNullOrEmpty(isUserValid))
+                	    if (!string.IsNullOrEmpty(userInfoJson))
 					    {
-                		    TorraLin.JsonClasses.UserInfoBasic uInfo = Newtonsoft.Json.JsonConvert.DeserializeObject<JsonClasses.UserInfoBasic>(isUserValid);
+                		    UserInfoBasic uInfo = JsonConvert.DeserializeObject<UserInfoBasic>(userInfoJson);
 
                 		    if (uInfo != null && !string.IsNullOrEmpty(uInfo.name))
                 		    {
@@ -116,8 +116,7 @@ namespace TorraLin
                     {
                         if (httpResponse != null)
                         {
-                            string strResponse = await httpResponse.Content.ReadAsStringAsync();
-                            return strResponse;
+                            return await httpResponse.Content.ReadAsStringAsync();
                         }
                     }
                 }
@@ -139,8 +138,7 @@ namespace TorraLin
 
                 if (_userInfoBasic != string.Empty)
                 {
-                    UserInfoBasic _uInfo = JsonConvert.DeserializeObject<UserInfoBasic>(_userInfoBasic);
-                    return _uInfo;
+                    return JsonConvert.DeserializeObject<UserInfoBasic>(_userInfoBasic);
                 }
             }
             catch (Exception)
@@ -156,12 +154,11 @@ namespace TorraLin
         {
             try
             {
-                string _userInfoBasic = await GetDataFromDrupalService(global.GetUserInfoURL(_uid));
+                string _userInfo = await GetDataFromDrupalService(global.GetUserInfoURL(_uid));
 
-                if (_userInfoBasic != string.Empty)
+                if (_userInfo != string.Empty)
                 {
-                    UserInfo _uInfo = JsonConvert.DeserializeObject<UserInfo>(_userInfoBasic);
-                    return _uInfo;
+                    return JsonConvert.DeserializeObject<UserInfo>(_userInfo);
                 }
             }
             catch (Exception)
@@ -223,9 +220,7 @@ namespace TorraLin
 
                 if (_content != string.Empty)
                 {
-                    IDictionary<string, ControlNew> _controls = JsonConvert.DeserializeObject<IDictionary<string, ControlNew>>(_content);
-
-                    return _controls;
+                    return JsonConvert.DeserializeObject<IDictionary<string, ControlNew>>(_content);
                 }
             }
             catch (Exception)
@@ -244,11 +239,9 @@ namespace TorraLin
             {
                 // Sorting happens before ToDictionary, so the weight order exists only in the
                 // insertion order of the new dictionary.
-                IDictionary<string, ControlNew> _controls =
-                               _controlsRaw.OrderBy(c => c.Value.weight)
+                return _controlsRaw.OrderBy(c => c.Value.weight)
                                .Where(c => c.Key.Contains("field"))
                                .ToDictionary(c => c.Key, c => c.Value);
-                return _controls;
             }
             catch (Exception)
             {
@@ -307,8 +300,7 @@ namespace TorraLin
                     // GetNodeResponse to tell success from failure.
                     if (httpResponse.Content != null)
                     {
-                        string strResponse = await httpResponse.Content.ReadAsStringAsync();
-                        return strResponse;
+                        return await httpResponse.Content.ReadAsStringAsync();
                     }
 
                 }
@@ -325,11 +317,10 @@ namespace TorraLin
             try
             {
                 // Null properties are left out of the payload rather than sent as JSON null.
-                string jsonData = JsonConvert.SerializeObject(_submitNode, Formatting.Indented, new JsonSerializerSettings
+                return JsonConvert.SerializeObject(_submitNode, Formatting.Indented, new JsonSerializerSettings
                 {
                     NullValueHandling = NullValueHandling.Ignore
                 });
-                return jsonData;
 
             }
             catch (Exception)
@@ -363,8 +354,7 @@ namespace TorraLin
                     var httpResponse = await httpClient.PostAsync(global.submitImageURL, content);
                     if (httpResponse.Content != null)
                     {
-                        string strResponse = await httpResponse.Content.ReadAsStringAsync();
-                        return strResponse;
+                        return await httpResponse.Content.ReadAsStringAsync();
                     }
 
                 }
@@ -380,11 +370,10 @@ namespace TorraLin
         {
             try
             {
-                string jsonData = JsonConvert.SerializeObject(_submitImage, Formatting.Indented, new JsonSerializerSettings
+                return JsonConvert.SerializeObject(_submitImage, Formatting.Indented, new JsonSerializerSettings
                 {
                     NullValueHandling = NullValueHandling.Ignore
                 });
-                return jsonData;
 
             }
             catch (Exception)
@@ -406,8 +395,7 @@ namespace TorraLin
                 // deserializer.
                 if (_json != string.Empty)
                 {
-                    ImageResponse _ImageResponse = JsonConvert.DeserializeObject<ImageResponse>(_json);
-                    return _ImageResponse;
+                    return JsonConvert.DeserializeObject<ImageResponse>(_json);
 
                 }
             }
@@ -423,8 +411,7 @@ namespace TorraLin
             {
                 if (_json != string.Empty)
                 {
-                    NodeResponse _NodeResponse = JsonConvert.DeserializeObject<NodeResponse>(_json);
-                    return _NodeResponse;
+                    return JsonConvert.DeserializeObject<NodeResponse>(_json);
 
                 }
             }
@@ -442,9 +429,7 @@ namespace TorraLin
 
                 // An empty or non-array body gives null, either from the deserializer or from the
                 // catch.
-                List<ParagraphMappings> _termObj = JsonConvert.DeserializeObject<List<ParagraphMappings>>(_terms);
-
-                return _termObj;
+                return JsonConvert.DeserializeObject<List<ParagraphMappings>>(_terms);
             }
             catch (Exception)
             {

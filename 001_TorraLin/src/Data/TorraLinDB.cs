@@ -32,23 +32,23 @@ namespace TorraLin.Data
 #region DebugWrites
         public async Task DebugWriteFormTypesCount()
         {
-            int test = await _connection.Table<FormTypes>().CountAsync();
-            await AddLogMessage("Number of records in local db Forms - " + test);
+            int count = await _connection.Table<FormTypes>().CountAsync();
+            await AddLogMessage("Number of records in local db Forms - " + count);
         }
         public async Task DebugWriteUsersCount()
         {
-            int test = await _connection.Table<Users>().CountAsync();
-            await AddLogMessage("Number of records in local db Users - " + test);
+            int count = await _connection.Table<Users>().CountAsync();
+            await AddLogMessage("Number of records in local db Users - " + count);
         }
         public async Task DebugWriteDraftTypesCount()
         {
-            int test = await _connection.Table<DraftTypes>().CountAsync();
-            await AddLogMessage("Number of records in local db Drafts - " + test);
+            int count = await _connection.Table<DraftTypes>().CountAsync();
+            await AddLogMessage("Number of records in local db Drafts - " + count);
         }
         public async Task DebugWriteSettingsCount()
         {
-            int test = await _connection.Table<Settings>().CountAsync();
-            await AddLogMessage("Number of records in local db Settings - " + test);
+            int count = await _connection.Table<Settings>().CountAsync();
+            await AddLogMessage("Number of records in local db Settings - " + count);
         }
         public async Task DebugWriteLogsCount()
         {
@@ -384,8 +384,6 @@ namespace TorraLin.Data
                     await _connection.InsertAsync(_setting);
                     await AddLogMessage("Setting '" + _setting.Key + "' was added.");
                 }
-
-                _savedSetting = null;
 
             }
             catch (Exception ex) { }

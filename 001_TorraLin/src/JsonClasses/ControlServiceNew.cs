@@ -31,10 +31,7 @@ namespace TorraLin.JsonClasses
 				// Autocomplete Tags
 				if (controlNew.type == "inline_entity_form_simple")
 				{
-					var returnValue = await new AutocompleteTagsCustom().PopulateControlsList(controlNew);
-					controlNew.CollectionBaseControls = returnValue;
-
-					returnValue = null;
+					controlNew.CollectionBaseControls = await new AutocompleteTagsCustom().PopulateControlsList(controlNew);
 				}
 				else if (controlNew.type == "entity_reference_paragraphs")
 				{
@@ -42,19 +39,9 @@ namespace TorraLin.JsonClasses
 
 					// Controls are loaded before mappings, and both use the same ParagraphCustom
 					// instance.
-					var returnValue = await paragraphCustomControl.PopulateParagraphControlsList(controlNew);
+					controlNew.CollectionBaseControls = await paragraphCustomControl.PopulateParagraphControlsList(controlNew);
 
-					controlNew.CollectionBaseControls = returnValue;
-
-					returnValue = null;
-
-					var returnValue2 = await paragraphCustomControl.ReadMappings(controlNew);
-
-					controlNew.paragraphMappings = returnValue2;
-
-					returnValue2 = null;
-
-					paragraphCustomControl = null;
+					controlNew.paragraphMappings = await paragraphCustomControl.ReadMappings(controlNew);
 				}
 			}
 			catch (Exception)
