@@ -232,7 +232,7 @@ namespace TorraLin.CustomControls
         {
             try
             {
-                Xamarin.Forms.Entry view = sender as Xamarin.Forms.Entry;
+                Entry view = sender as Entry;
                 if (view.BackgroundColor == global.customInvalidBackgroundColor)
                 {
                     view.BackgroundColor = Color.White;
@@ -266,8 +266,7 @@ namespace TorraLin.CustomControls
                     autocompleteCustom.autocompleteContainer.Children.Clear();
                     if (customerID != "")
                     {
-                        var result = await JsonService.GetDrupalNodeDetails(customerID);
-                        IDictionary<string, List<DrupalNodeDetails>> searchResult = result;
+                        IDictionary<string, List<DrupalNodeDetails>> searchResult = await JsonService.GetDrupalNodeDetails(customerID);
                         string targetBundleTypeFound = "";
                         if (searchResult != null)
                         {
@@ -307,7 +306,6 @@ namespace TorraLin.CustomControls
                                     FontFamily = global.fontFamilyRegular
                                 });
                             }
-                            targetBundleTypeFound = null;
                         }
                         else
                         {
@@ -318,7 +316,6 @@ namespace TorraLin.CustomControls
                                 FontFamily = global.fontFamilyRegular
                             });
                         }
-                        searchResult = null;
                     }
                 }
                 catch (Exception)
@@ -487,7 +484,7 @@ namespace TorraLin.CustomControls
 
             // The indicator starts hidden and is shown only while a lookup is running. Non-iOS
             // platforms draw it at half size.
-            ActivityIndicator ai = new ActivityIndicator
+            searchIndicator = new ActivityIndicator
             {
                 IsRunning = false,
                 IsVisible = false,
@@ -496,7 +493,6 @@ namespace TorraLin.CustomControls
                 Scale = Device.RuntimePlatform == "iOS" ? 1 : 0.5,
                 Color = global.colorBlueGarvetec
             };
-            searchIndicator = ai;
         }
     }
 }

@@ -668,23 +668,23 @@ namespace TorraLin.CustomControls
             {
                 foreach (Tuple<DraftTypes, List<DraftImage>> imageList in this.fieldCollectionsImages)
                 {
-                    foreach (List<DraftImage> image in imageList.Item2.GroupBy(img => img.name).Select(img => img.ToList()).ToList())
+                    foreach (List<DraftImage> sameNameImages in imageList.Item2.GroupBy(img => img.name).Select(img => img.ToList()).ToList())
                     {
                         // The search covers the whole mainContainer, not just one group, so the
                         // group number in the name is what picks the right selector.
-                        ImageSelectorCustom imageSelectorControl = ControlListPage.FindCustomControlByName<ImageSelectorCustom>(fieldCollectionControl.mainContainer, image[0].name);
+                        ImageSelectorCustom imageSelectorControl = ControlListPage.FindCustomControlByName<ImageSelectorCustom>(fieldCollectionControl.mainContainer, sameNameImages[0].name);
                         if (imageSelectorControl != null)
                         {
-                            if (image.Count > 1)
+                            if (sameNameImages.Count > 1)
                             {
                                 //Add new field collection image (image)
-                                for (int i = 1; i < image.Count; i++)
+                                for (int i = 1; i < sameNameImages.Count; i++)
                                 {
                                     imageSelectorControl.BtnAddNewImage_Clicked(null, null);
                                 }
                             }
 
-                            foreach (DraftImage img in image)
+                            foreach (DraftImage img in sameNameImages)
                             {
                                 ImageSelectorCustom.InvalidateImage(new ImageToDraw() { imageName = img.name, imageIndex = img.index, imagePath = img.imagePath }, imageSelectorControl);
                             }
@@ -762,8 +762,6 @@ namespace TorraLin.CustomControls
         //Read fields and return their data from each repeated control/collection
         private DraftNode ReadDraftFieldCollectionDataFromMobileControls(List<ControlNew> _controlsList, StackLayout _container)
         {
-            new StringBuilder();
-
             DraftNode retData = new DraftNode();
             try
             {
@@ -798,7 +796,7 @@ namespace TorraLin.CustomControls
                             if (dateTimeControl.IsVisible == true)
                             {
                                 //Strip the time off the Date object and convert the date to text => 2016-07-11
-                                string controlDate = ((DateTime)dateTimeControl.DateRef.Date).Date.ToString("yyyy-MM-dd");
+                                string controlDate = dateTimeControl.DateRef.Date.Date.ToString("yyyy-MM-dd");
                                 //Get time from Time object and convert the time to text => 12:17:07
                                 string controlTime = dateTimeControl.TimeRef.Time.ToString(@"hh\:mm\:ss");
 
@@ -854,17 +852,17 @@ namespace TorraLin.CustomControls
                             //HIERARCHICAL SELECT LIST
                             if (comboControl.IsHierarchicalCombo(control.ConfigOptions) == true)
                             {
-                                Tuple<string, string> tempText;
+                                Tuple<string, string> selectedEntry;
                                 DraftControlsDetails retControl = new DraftControlsDetails();
                                 // A hierarchical list is stored only when its top picker is valid
                                 // and has a selection. Each visible child picker with a selection
                                 // appends one more entry, in picker order.
                                 if (comboControl.mainContainer.IsVisible == true && comboControl.IsValid() == true && comboControl.SelectedIndex >= 0)
                                 {
-                                    tempText = new Tuple<string, string>(comboControl.Items[comboControl.SelectedIndex], comboControl.tidTerms[comboControl.SelectedIndex]);
+                                    selectedEntry = new Tuple<string, string>(comboControl.Items[comboControl.SelectedIndex], comboControl.tidTerms[comboControl.SelectedIndex]);
 
                                     retControl.type = control.type;
-                                    retControl.listValues = new List<Tuple<string, string>>() { tempText };
+                                    retControl.listValues = new List<Tuple<string, string>>() { selectedEntry };
 
                                     //iterate through the child pickers, starting after the already read parent list.
                                     for (int i = 0; i < comboControl.onlyChildPickers.Count; i++)
@@ -872,9 +870,9 @@ namespace TorraLin.CustomControls
                                         ComboCustom childPicker = comboControl.onlyChildPickers[i];
                                         if (((StackLayout)childPicker.Parent).IsVisible == true && childPicker.SelectedIndex >= 0)
                                         {
-                                            tempText = new Tuple<string, string>(childPicker.Items[childPicker.SelectedIndex], childPicker.tidTerms[childPicker.SelectedIndex]);
+                                            selectedEntry = new Tuple<string, string>(childPicker.Items[childPicker.SelectedIndex], childPicker.tidTerms[childPicker.SelectedIndex]);
 
-                                            retControl.listValues.Add(tempText);
+                                            retControl.listValues.Add(selectedEntry);
                                         }
                                     }
 
@@ -954,8 +952,8 @@ namespace TorraLin.CustomControls
                                     {
                                         if (image.ImageBase64 != string.Empty)
                                         {
-                                            DraftImage toDraw = new DraftImage(control.CollectionControlName, imageSelectorControl.customControl.imageCustomList.IndexOf(image), image);
-                                            retData.Add(toDraw);
+                                            DraftImage draftImage = new DraftImage(control.CollectionControlName, imageSelectorControl.customControl.imageCustomList.IndexOf(image), image);
+                                            retData.Add(draftImage);
                                         }
                                     }
                                 }

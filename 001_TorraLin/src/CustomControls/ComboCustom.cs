@@ -163,8 +163,8 @@ namespace TorraLin.CustomControls
                     // Collection fields are named base name plus the index, so the index's digit
                     // count is trimmed off; e.g. index 12 removes two characters from "colour12"
                     // to give "colour".
-                    var zerosCount = fieldCustom.fieldCollectionIndex.ToString().ToCharArray().Count();
-                    name = fieldCustom.Name.Remove(fieldCustom.Name.Length - zerosCount); //Remove fields count
+                    var indexLength = fieldCustom.fieldCollectionIndex.ToString().ToCharArray().Count();
+                    name = fieldCustom.Name.Remove(fieldCustom.Name.Length - indexLength); //Remove fields count
                 }
                 object dependence = global.IsConditionedFromMainForm(((ControlListPage)_parentPage).controlsContainer, ((ControlListPage)_parentPage).controlsList, name);
 
@@ -384,7 +384,7 @@ namespace TorraLin.CustomControls
             {
                 if (customControl.IsRequired())
                 {
-                    valid = (this.SelectedIndex >= 0);
+                    valid = this.SelectedIndex >= 0;
                 }
             }
             catch (Exception excp)

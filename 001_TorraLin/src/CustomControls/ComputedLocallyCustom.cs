@@ -216,14 +216,11 @@ namespace TorraLin.CustomControls
         {
             try
             {
-                // this is the factory instance; aux.entryCustom is the field that displays the
-                // result.
-                ComputedLocallyCustom aux = this;
-
+                // this is the factory instance; entryCustom is the field that displays the result.
                 // here we need to get the string value of the computed field
                 // checks html_message and default_value
                 // (in html_message if both exists precedes)
-                string vFormula = ReplaceMachineNamesWithFieldValues(aux.entryCustom);
+                string vFormula = ReplaceMachineNamesWithFieldValues(entryCustom);
 
                 // Empty only when no default value exists. A formula without variables is still
                 // evaluated.
@@ -232,11 +229,11 @@ namespace TorraLin.CustomControls
                     StringToFormula evaluator = new StringToFormula();
                     Double result = evaluator.Eval(vFormula);
                     // Formatted with the current culture.
-                    aux.entryCustom.Text = result.ToString();
+                    entryCustom.Text = result.ToString();
                 }
                 else
                 {
-                    await aux.entryCustom.parentPage.DisplayAlert("Error calculating", "No valid variables were found", "OK");
+                    await entryCustom.parentPage.DisplayAlert("Error calculating", "No valid variables were found", "OK");
                 }
             }
             catch (Exception)
@@ -263,7 +260,7 @@ namespace TorraLin.CustomControls
 
             // Quoted names in default_value are variables. For example ("a"+10)*2 with field a
             // holding 5 becomes (5+10)*2. Inside a collection at index 2, "a" is looked up as a2.
-            MatchCollection regexMatches = System.Text.RegularExpressions.Regex.Matches(defaultValue, "\"([^\"]*)\"");
+            MatchCollection regexMatches = Regex.Matches(defaultValue, "\"([^\"]*)\"");
             foreach (Match matchedVariable in regexMatches)
             {
                 string clearVariable = matchedVariable.ToString().Replace("\"", string.Empty);
@@ -278,7 +275,7 @@ namespace TorraLin.CustomControls
                 EntryCustom replacerControl = global.FindCustomControlByName<EntryCustom>(page.controlsContainer, clearVariable);
                 // Replaces every occurrence of the quoted token in one pass, so a repeated
                 // variable needs no second match.
-                formulaExpression = formulaExpression.Replace(matchedVariable.ToString(), (replacerControl).Text);
+                formulaExpression = formulaExpression.Replace(matchedVariable.ToString(), replacerControl.Text);
             }
 
             return formulaExpression;

@@ -357,9 +357,9 @@ namespace TorraLin.CustomControls
                             {
                                 case "float":
                                 case "decimal":
-                                    var nextDecustom = global.FindCustomControlByName<EntryCustom>(parentPage.controlsContainer, nextControl.ConfigDetails.field_name);
-                                    await parentPage.scrollPage.ScrollToAsync(nextDecustom, ScrollToPosition.Center, true);
-                                    nextDecustom.Focus();
+                                    var nextNumericCustom = global.FindCustomControlByName<EntryCustom>(parentPage.controlsContainer, nextControl.ConfigDetails.field_name);
+                                    await parentPage.scrollPage.ScrollToAsync(nextNumericCustom, ScrollToPosition.Center, true);
+                                    nextNumericCustom.Focus();
                                     break;
                             }
                             break;

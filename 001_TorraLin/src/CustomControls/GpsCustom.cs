@@ -118,7 +118,7 @@ namespace TorraLin.CustomControls
         {
             // The running state is read from the button text, so the text must match the enum name
             // exactly.
-            if((this.gpsCustom.btnCurrentLocation.Text == Enum.GetName(typeof(CurrentLocationButtonText), CurrentLocationButtonText.Stop)))
+            if(this.gpsCustom.btnCurrentLocation.Text == Enum.GetName(typeof(CurrentLocationButtonText), CurrentLocationButtonText.Stop))
             {
                 // Cancelling makes the pending position request throw, and the catch and finally
                 // below then reset the button.

@@ -284,8 +284,8 @@ namespace TorraLin.CustomControls
                 {
                     for (int i = 0; i < this.hierarchicalCustom.Children.Count; i++)
                     {
-                        var desired = (SecPickerCustom)this.hierarchicalCustom.Children[i];
-                        if (desired.SelectedIndex < 0)
+                        var secPicker = (SecPickerCustom)this.hierarchicalCustom.Children[i];
+                        if (secPicker.SelectedIndex < 0)
                         {
                             return false;
                         }

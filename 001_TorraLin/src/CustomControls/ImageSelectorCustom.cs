@@ -397,21 +397,20 @@ namespace TorraLin.CustomControls
                     var file = await CrossMedia.Current.TakePhotoAsync(new StoreCameraMediaOptions
                     {
                         PhotoSize = PhotoSize.Small,
-                        Name = string.Format("torralin_img_{0}.jpg", System.DateTime.Now.ToString("yyyy-MM-dd_hh-mm-ss-tt"))
+                        Name = string.Format("torralin_img_{0}.jpg", DateTime.Now.ToString("yyyy-MM-dd_hh-mm-ss-tt"))
                     });
 
                     if (file != null)
                     {
-                        // Despite its name, this variable holds the file path. It is read before
-                        // Dispose releases the MediaFile.
-                        var base64Img = file.Path;
+                        // The path is read before Dispose releases the MediaFile.
+                        var photoPath = file.Path;
                         file.Dispose();
 
-                        imageSelectorCustomRef.customControl.imageCustomList[picIndex].ImagePath = base64Img;
-                        imageSelectorCustomRef.customControl.imageCustomList[picIndex].ImageBase64 = ConvertToBase64(base64Img);
+                        imageSelectorCustomRef.customControl.imageCustomList[picIndex].ImagePath = photoPath;
+                        imageSelectorCustomRef.customControl.imageCustomList[picIndex].ImageBase64 = ConvertToBase64(photoPath);
                         // This sets the displayed Source. It also stores the path and base64
                         // again, so the entry ends up with the same values as the two lines above.
-                        InvalidateImage(new ImageToDraw { imageName = imageSelectorCustomRef.Name, imageIndex = picIndex, imagePath = base64Img }, imageSelectorCustomRef);
+                        InvalidateImage(new ImageToDraw { imageName = imageSelectorCustomRef.Name, imageIndex = picIndex, imagePath = photoPath }, imageSelectorCustomRef);
                     }
                 }
             }
@@ -441,18 +440,18 @@ namespace TorraLin.CustomControls
 
                 if (CrossMedia.Current.IsPickPhotoSupported)
                 {
-                    MediaFile file = await CrossMedia.Current.PickPhotoAsync(new PickMediaOptions { PhotoSize = Plugin.Media.Abstractions.PhotoSize.Small });
+                    MediaFile file = await CrossMedia.Current.PickPhotoAsync(new PickMediaOptions { PhotoSize = PhotoSize.Small });
 
                     if (file != null)
                     {
                         // The picked file is copied to a new timestamped name. The path returned
                         // by CopyFile is what gets stored, not the picker's own path.
-                        string base64Img = DependencyService.Get<IFileHelper>().CopyFile(file.Path, string.Format("torralin_img_{0}.jpg", System.DateTime.Now.ToString("yyyy-MM-dd_hh-mm-ss-tt")), true);
+                        string photoPath = DependencyService.Get<IFileHelper>().CopyFile(file.Path, string.Format("torralin_img_{0}.jpg", DateTime.Now.ToString("yyyy-MM-dd_hh-mm-ss-tt")), true);
                         file.Dispose();
 
-                        imageSelectorCustomRef.customControl.imageCustomList[picIndex].ImagePath = base64Img;
-                        imageSelectorCustomRef.customControl.imageCustomList[picIndex].ImageBase64 = ConvertToBase64(base64Img);
-                        InvalidateImage(new ImageToDraw { imageName = imageSelectorCustomRef.Name, imageIndex = picIndex, imagePath = base64Img }, imageSelectorCustomRef);
+                        imageSelectorCustomRef.customControl.imageCustomList[picIndex].ImagePath = photoPath;
+                        imageSelectorCustomRef.customControl.imageCustomList[picIndex].ImageBase64 = ConvertToBase64(photoPath);
+                        InvalidateImage(new ImageToDraw { imageName = imageSelectorCustomRef.Name, imageIndex = picIndex, imagePath = photoPath }, imageSelectorCustomRef);
                     }
                 }
             }
@@ -476,9 +475,9 @@ namespace TorraLin.CustomControls
             try
             {
                 _parentPage.canClearMemory = false;
-                Button pick = (Button)sender;
+                Button draw = (Button)sender;
 
-                var picIndex = imageSelectorCustomRef.DrawPhotoButtonRef.IndexOf(pick);
+                var picIndex = imageSelectorCustomRef.DrawPhotoButtonRef.IndexOf(draw);
 
                 if (imageSelectorCustomRef.customControl.imageCustomList[picIndex].ImagePath != string.Empty)
                 {
@@ -491,8 +490,6 @@ namespace TorraLin.CustomControls
                     // The grid is built before the page is pushed, so it opens already laid out.
                     await drawPage.BuildGrid();
                     await imageSelectorCustomRef.parentPage.Navigation.PushModalAsync(drawPage);
-
-                    drawPage = null;
                 }
             }
             catch (Exception)

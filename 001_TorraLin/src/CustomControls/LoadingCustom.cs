@@ -142,7 +142,7 @@ namespace TorraLin.CustomControls
 
             this.IsVisible = false;
             // Restores the back button only on iOS; on other platforms it stays hidden after Hide.
-            NavigationPage.SetHasBackButton(parentPage, (Device.RuntimePlatform == "iOS" ? true : false));
+            NavigationPage.SetHasBackButton(parentPage, Device.RuntimePlatform == "iOS" ? true : false);
             NavigationPage.SetBackButtonTitle(this, "");
         }
 	}

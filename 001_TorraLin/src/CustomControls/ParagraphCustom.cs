@@ -130,8 +130,7 @@ namespace TorraLin.CustomControls
         }
         public StackLayout CreatePickerContainer()
         {
-            var container = new StackLayout() { BackgroundColor = global.colorWhiteWatermark, Padding = new Thickness(10, 12, 10, 10) };
-            return container;
+            return new StackLayout() { BackgroundColor = global.colorWhiteWatermark, Padding = new Thickness(10, 12, 10, 10) };
         }
         private Picker CreatePicker(ControlNew _control)
         {
@@ -155,11 +154,10 @@ namespace TorraLin.CustomControls
         }
         public StackLayout CreateDynamic()
         {
-            StackLayout yourContainer = new StackLayout()
+            return new StackLayout()
             {
                 HorizontalOptions = LayoutOptions.FillAndExpand
             };
-            return yourContainer;
         }
         private Label CreateTitleLabel(ControlNew _control)
         {
@@ -381,7 +379,7 @@ namespace TorraLin.CustomControls
             try
             {
                 mappings = new List<ParagraphMappings>();
-                mappings = await JsonService.GetTerms(_control.term_details); ; 
+                mappings = await JsonService.GetTerms(_control.term_details);
             }
 
             catch (Exception ex)
@@ -644,7 +642,6 @@ namespace TorraLin.CustomControls
         /// </summary>
         private DraftNode ReadDraftParagraphDataFromMobileControls(List<ControlNew> _controlsList, StackLayout _container)
         {
-            StringBuilder sb = new StringBuilder();
             DraftNode nodeControls = new DraftNode();
             try
             {
@@ -703,11 +700,11 @@ namespace TorraLin.CustomControls
                                     // Written as date, then T, then a 24-hour time with seconds,
                                     // for example "yyyy-MM-ddT14:05:09". The restore step turns
                                     // the T back into a space.
-                                    string datedraf = date.Date.ToString("yyyy-MM-dd") + 'T' + customDateTimeControl.TimeRef.Time.ToString("hh\\:mm\\:ss");
+                                    string dateAndTimeValue = date.Date.ToString("yyyy-MM-dd") + 'T' + customDateTimeControl.TimeRef.Time.ToString("hh\\:mm\\:ss");
                                     nodeControls.draftControls.Add(_control.ConfigDetails.field_name, new DraftControlsDetails()
                                     {
                                         type = _control.type,
-                                        value = datedraf
+                                        value = dateAndTimeValue
                                     });
                                 }
                             }
@@ -721,11 +718,11 @@ namespace TorraLin.CustomControls
                                     bool _val = customBooleanControl.IsToggled;
                                     // Stored as "1" or "0", which the restore step parses through
                                     // Int16.
-                                    var valformVal = _val == true ? "1" : "0";
+                                    var switchValue = _val == true ? "1" : "0";
                                     nodeControls.draftControls.Add(_control.ConfigDetails.field_name, new DraftControlsDetails()
                                     {
                                         type = _control.type,
-                                        value = valformVal
+                                        value = switchValue
                                     });
                                 }
                             }
@@ -794,7 +791,7 @@ namespace TorraLin.CustomControls
                                         for (int i = 0; i < customSelectOptionsControl.onlyChildPickers.Count; i++)
                                         {
                                             ComboCustom onlyChildPicker = customSelectOptionsControl.onlyChildPickers[i];
-                                            StackLayout pickersStackLayout = (StackLayout)(onlyChildPicker.Parent);//any of the picker's parent will do
+                                            StackLayout pickersStackLayout = (StackLayout)onlyChildPicker.Parent;//any of the picker's parent will do
                                             if (pickersStackLayout.IsVisible && onlyChildPicker.SelectedIndex >= 0)
                                             {
                                                 hierarchicalSelectDraft.listValues.Add(new Tuple<string, string>(onlyChildPicker.Items[onlyChildPicker.SelectedIndex], onlyChildPicker.tidTerms[onlyChildPicker.SelectedIndex]));
@@ -942,7 +939,7 @@ namespace TorraLin.CustomControls
                                     {
 
                                         ComboCustom onlyChildPicker = customSelectOptionsControl.onlyChildPickers[i];
-                                        StackLayout pickersStackLayout = (StackLayout)(onlyChildPicker.Parent);//any of the picker's parent will do
+                                        StackLayout pickersStackLayout = (StackLayout)onlyChildPicker.Parent;//any of the picker's parent will do
                                         // Children are checked only on visible rows and only when
                                         // the parent control is required. A child with no
                                         // selection then fails.
