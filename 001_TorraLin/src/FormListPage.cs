@@ -300,7 +300,7 @@ namespace TorraLin
                 // 100%. With 4 templates each adds 0.225: 0.1, 0.325, 0.55, 0.775, 1.0. With no
                 // templates, size is 0, so the division gives positive infinity and the loop never
                 // runs.
-                double relativeProgressPercent = (double)0.9 / size;
+                double relativeProgressPercent = 0.9 / size;
                 // The first 10% is shown once the template list has come back from the server,
                 // before any template is saved.
                 double progressPercent = 0.1;
@@ -324,9 +324,6 @@ namespace TorraLin
                     // always takes at least a quarter second per template on top of the downloads.
                     progressText.Text = (progressPercent * 100).ToString() + "%";
                 }
-
-                progress = null;
-                progressText = null;
             }
             catch (Exception) {}
         }

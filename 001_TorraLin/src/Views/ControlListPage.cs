@@ -95,9 +95,7 @@ namespace TorraLin.Views
             {
                 // The timestamp to the second doubles as the draft Guid, so two forms opened
                 // within the same second would share drafts.
-                DateTime today = DateTime.Now;
-                string dateName = today.ToString("yyyy-MM-dd HH:mm:ss");
-                autoSaveDraftTitle = dateName;
+                autoSaveDraftTitle = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
             }
             else
             {
@@ -159,18 +157,18 @@ namespace TorraLin.Views
             mainContainer.Children.Add(scrollPage, 0, 1);
 
 
-            //Configuring the Relative Layout
-            AbsoluteLayout relativeLayout = new AbsoluteLayout
+            //Configuring the Absolute Layout
+            AbsoluteLayout absoluteLayout = new AbsoluteLayout
             {
                 HorizontalOptions = LayoutOptions.FillAndExpand,
                 VerticalOptions = LayoutOptions.FillAndExpand,
             };
 
-            relativeLayout.Children.Add(mainContainer, new Rectangle(0, 0, 1d, 1d), AbsoluteLayoutFlags.All);
+            absoluteLayout.Children.Add(mainContainer, new Rectangle(0, 0, 1d, 1d), AbsoluteLayoutFlags.All);
 
 
             // Setting the full layout
-            Content = relativeLayout;
+            Content = absoluteLayout;
             Content.BackgroundColor = Color.White;
      
             //Attach events
@@ -336,7 +334,7 @@ namespace TorraLin.Views
                 {
 
                     //Add first GPS Stacklayout
-                    StackLayout stackLayout1 = new StackLayout { BackgroundColor = global.colorWhiteWatermark, Padding = new Thickness(10, 12, 10, 10) };
+                    StackLayout gpsLayout = new StackLayout { BackgroundColor = global.colorWhiteWatermark, Padding = new Thickness(10, 12, 10, 10) };
                     Label lblLocationTitle = new Label
                     {
                         FontSize = Device.GetNamedSize(NamedSize.Medium, typeof(Label)),
@@ -352,10 +350,10 @@ namespace TorraLin.Views
                         TextColor = global.colorBlackText
                     };
 
-                    stackLayout1.Children.Add(lblLocationTitle);
-                    stackLayout1.Children.Add(searchIndicator);
-                    stackLayout1.Children.Add(gpsDataLabel);
-                    submitContainer.Children.Add(stackLayout1);
+                    gpsLayout.Children.Add(lblLocationTitle);
+                    gpsLayout.Children.Add(searchIndicator);
+                    gpsLayout.Children.Add(gpsDataLabel);
+                    submitContainer.Children.Add(gpsLayout);
 
                     submitContainer.Padding = new Thickness(0, 20, 0, 0);
                 }
@@ -585,8 +583,7 @@ namespace TorraLin.Views
                     section.Children.Add(new ComputedLocallyCustom().Create(control, "", this, null, 0));
                     break;
                 case "entity_reference_paragraphs":
-                    ParagraphCustom autoTagsP = new ParagraphCustom();
-                    section.Children.Add(autoTagsP.CreateMain(control, this, database));
+                    section.Children.Add(new ParagraphCustom().CreateMain(control, this, database));
                     break;
                 default:
                     break;
@@ -995,7 +992,7 @@ namespace TorraLin.Views
                     {
                         // Commas are turned into dots so the coordinates use a decimal point even
                         // in cultures that format numbers with a comma.
-                        value = (currentPosition.Latitude).ToString().Replace(",", ".") + ", " + (currentPosition.Longitude).ToString().Replace(",", "."),
+                        value = currentPosition.Latitude.ToString().Replace(",", ".") + ", " + currentPosition.Longitude.ToString().Replace(",", "."),
                     }
                     });
                 }
@@ -1179,17 +1176,17 @@ namespace TorraLin.Views
 
                             break;
                         case "entity_reference_paragraphs":
-                            ParagraphCustom autocompleteParagraphsCustom = FindCustomControlByName<ParagraphCustom>(this.controlsContainer, control.ConfigDetails.field_name);
+                            ParagraphCustom paragraphCustom = FindCustomControlByName<ParagraphCustom>(this.controlsContainer, control.ConfigDetails.field_name);
 
-                            if (autocompleteParagraphsCustom.mainContainer.IsVisible == true)
+                            if (paragraphCustom.mainContainer.IsVisible == true)
                             {
-                                if (autocompleteParagraphsCustom.paragraphPicker.SelectedIndex >= 0)
+                                if (paragraphCustom.paragraphPicker.SelectedIndex >= 0)
                                 {
                                     //We need this because all collection items have a new node when submit is processed
 
-                                    await autocompleteParagraphsCustom.SaveParagraphDraftFields();
+                                    await paragraphCustom.SaveParagraphDraftFields();
 
-                                    Dictionary<string, object> readData = await autocompleteParagraphsCustom.ReadSubmitParagraphData();
+                                    Dictionary<string, object> readData = await paragraphCustom.ReadSubmitParagraphData();
 
                                     string jsonString = JsonConvert.SerializeObject(readData, Formatting.Indented, new JsonSerializerSettings
                                     {
@@ -1383,7 +1380,7 @@ namespace TorraLin.Views
         }
 
         //Returns the ids of the submitted repeated content nodes
-        async Task<List<string>> SubmitAutocompleteTag(string fieldCollectioName, List<List<ControlNew>> _ctrlitemsListAutocompleteTag)
+        async Task<List<string>> SubmitAutocompleteTag(string fieldCollectionName, List<List<ControlNew>> _ctrlitemsListAutocompleteTag)
         {
             var hud = CrossHud.Current;
 
@@ -1400,9 +1397,9 @@ namespace TorraLin.Views
                 // Only collection drafts whose FieldCollectionMachineName equals this control's
                 // name are submitted for it. Other repeated contents in the form have their own
                 // lists.
-                List<Tuple<DraftTypes, DraftNode>> collectionData = fieldCollectionsData.Where(dt => dt.Item1.FieldCollectionMachineName == fieldCollectioName).ToList();
+                List<Tuple<DraftTypes, DraftNode>> collectionData = fieldCollectionsData.Where(dt => dt.Item1.FieldCollectionMachineName == fieldCollectionName).ToList();
 
-                List<Tuple<DraftTypes, List<DraftImage>>> collectionImages = fieldCollectionsImages.Where(dt => dt.Item1.FieldCollectionMachineName == fieldCollectioName).ToList();
+                List<Tuple<DraftTypes, List<DraftImage>>> collectionImages = fieldCollectionsImages.Where(dt => dt.Item1.FieldCollectionMachineName == fieldCollectionName).ToList();
 
                 int counter = 0;
 
@@ -1437,8 +1434,7 @@ namespace TorraLin.Views
 
                                 if (submitNode.submitedControls.Keys.Contains(submitImage.Name))
                                 {
-                                    List<SubmitNodeControlDetails> imageListSend = new List<SubmitNodeControlDetails>();
-                                    imageListSend = (List<SubmitNodeControlDetails>)submitNode.submitedControls[submitImage.Name];
+                                    List<SubmitNodeControlDetails> imageListSend = (List<SubmitNodeControlDetails>)submitNode.submitedControls[submitImage.Name];
 
                                     imageListSend.Add(new SubmitNodeControlDetails
                                     {
@@ -1467,10 +1463,10 @@ namespace TorraLin.Views
                     }
                
                     string responseSubmit = await JsonService.SubmitNode(submitNode);
-                    List<NodeResponseDetails> fid = JsonService.GetNodeResponse(responseSubmit).nid;
+                    List<NodeResponseDetails> nids = JsonService.GetNodeResponse(responseSubmit).nid;
                     // The server node id of each created collection item becomes a target_id in
                     // the main node. If the response has no nid, this throws and the submit stops.
-                    autocompleteTagControlTids.Add(fid[0].value);
+                    autocompleteTagControlTids.Add(nids[0].value);
 
                     hud.Show("Submitting Repeated Content: " + (counter + 1).ToString() + " of " + _ctrlitemsListAutocompleteTag.Count().ToString(), -1f, MaskType.Black);
                     counter++;
@@ -1518,7 +1514,7 @@ namespace TorraLin.Views
                 // The draft is read after draftTypeDetails has been replaced, so later calls that
                 // use draftTypeDetails.Guid read back this title.
                 DraftNode draftNodeData = await ReadDraftDataFromMobileControls(_controlsList, draftTypeDetails);
-                string submitAsString = JsonConvert.SerializeObject(draftNodeData, new Newtonsoft.Json.Converters.KeyValuePairConverter());
+                string submitAsString = JsonConvert.SerializeObject(draftNodeData, new KeyValuePairConverter());
                 draftTypeDetails.JsonControlsListWithData = submitAsString;
                 await database.AddDraftType(draftTypeDetails);
              
@@ -1757,41 +1753,41 @@ namespace TorraLin.Views
             {
                 foreach (var item in fieldDraft.Item2.draftControls.Keys)
                 {
-                    int counter = fieldDraft.Item1.FieldCollectionItemIndex;
+                    int itemIndex = fieldDraft.Item1.FieldCollectionItemIndex;
 
                     if (fieldDraft.Item2.draftControls[item].type == "options_select")
                     {
                         if (fieldDraft.Item2.draftControls[item].listValues == null)
                         {
-                           string indexwithName = item.ToString();
+                           string indexwithName = item;
 
-                             string indexNameOptions = fieldDraft.Item2.draftControls[indexwithName].target_id;
+                             string targetId = fieldDraft.Item2.draftControls[indexwithName].target_id;
 
                             // Field collection keys are stored as the field name with the item
                             // index appended. Removing as many trailing characters as the index
                             // has digits gives back the server field name: "field_x12" with index
                             // 12 becomes "field_x". The names must really end in that index for
                             // this to hold.
-                            submitNode.submitedControls.Add(indexwithName.Remove(indexwithName.Length - (counter.ToString().Length)), new List<object> { new SubmitNodeControlDetails { target_id = indexNameOptions } });
+                            submitNode.submitedControls.Add(indexwithName.Remove(indexwithName.Length - itemIndex.ToString().Length), new List<object> { new SubmitNodeControlDetails { target_id = targetId } });
                         }
                         else
                         {
-                            string indexwithName = item.ToString();
+                            string indexwithName = item;
 
                             // For hierarchical combos the deepest selected child's term id is
                             // submitted, matching the main form rule.
                             string lastChildOption = fieldDraft.Item2.draftControls[indexwithName].listValues.LastOrDefault().Item2;
 
-                            submitNode.submitedControls.Add(indexwithName.Remove(indexwithName.Length - (counter.ToString().Length)), new List<object> { new SubmitNodeControlDetails { target_id = lastChildOption } });
+                            submitNode.submitedControls.Add(indexwithName.Remove(indexwithName.Length - itemIndex.ToString().Length), new List<object> { new SubmitNodeControlDetails { target_id = lastChildOption } });
 
                         }
                     }
                     else
                     { 
-                        string indexwithName = item.ToString();
-                        string indexName = fieldDraft.Item2.draftControls[indexwithName].value;
+                        string indexwithName = item;
+                        string fieldValue = fieldDraft.Item2.draftControls[indexwithName].value;
 
-                        submitNode.submitedControls.Add(indexwithName.Remove(indexwithName.Length - (counter.ToString().Length)), new List<object> { new SubmitNodeControlDetails { value = indexName } });
+                        submitNode.submitedControls.Add(indexwithName.Remove(indexwithName.Length - itemIndex.ToString().Length), new List<object> { new SubmitNodeControlDetails { value = fieldValue } });
                     }
                 }              
             }
@@ -1800,7 +1796,7 @@ namespace TorraLin.Views
             return submitNode;
         }
 
-        List<SubmitImage> ReadFieldCollectionImagesFromMobileControls(int _counter, List<Tuple<DraftTypes, List<DraftImage>>> _tempFieldColletionImages)
+        List<SubmitImage> ReadFieldCollectionImagesFromMobileControls(int _itemIndex, List<Tuple<DraftTypes, List<DraftImage>>> _fieldCollectionImages)
         {
             /// Images
             List<SubmitImage> listItems = new List<SubmitImage>();
@@ -1809,7 +1805,7 @@ namespace TorraLin.Views
             {
                 // At most one image row per item index is used; other rows with the same index are
                 // ignored.
-                List<Tuple<DraftTypes, List<DraftImage>>> filteredImagesForIndex = _tempFieldColletionImages.Select(line => line).Where(dt => dt.Item1.FieldCollectionItemIndex == _counter).ToList();
+                List<Tuple<DraftTypes, List<DraftImage>>> filteredImagesForIndex = _fieldCollectionImages.Select(line => line).Where(dt => dt.Item1.FieldCollectionItemIndex == _itemIndex).ToList();
 
                 if (filteredImagesForIndex != null)
                 {
@@ -1822,7 +1818,7 @@ namespace TorraLin.Views
                             // Image names follow the same rule: the digits of
                             // FieldCollectionItemIndex are cut from the end to get the server
                             // field name. The position in the list becomes the image index.
-                            SubmitImage collectionImage = new SubmitImage(wholeName.Remove(wholeName.Length - (filteredImagesForIndex[0].Item1.FieldCollectionItemIndex.ToString().Length)), filteredImagesForIndex[0].Item2[idx].imageBase64, idx);
+                            SubmitImage collectionImage = new SubmitImage(wholeName.Remove(wholeName.Length - filteredImagesForIndex[0].Item1.FieldCollectionItemIndex.ToString().Length), filteredImagesForIndex[0].Item2[idx].imageBase64, idx);
 
                             listItems.Add(collectionImage);
                         }
@@ -2093,8 +2089,8 @@ namespace TorraLin.Views
         {
             foreach (List<Tuple<DraftTypes, DraftNode>> item in fieldCollectionsData.GroupBy(fc => fc.Item1.FieldCollectionMachineName).Select(fc => fc.ToList()).ToList())
             {
-                var AutocompleteTagsCustom = FindCustomControlByName<AutocompleteTagsCustom>(this.controlsContainer, item[0].Item1.FieldCollectionMachineName);
-                if (AutocompleteTagsCustom != null)
+                var autocompleteTagsCustom = FindCustomControlByName<AutocompleteTagsCustom>(this.controlsContainer, item[0].Item1.FieldCollectionMachineName);
+                if (autocompleteTagsCustom != null)
                 {
                     if (item.Count > 1)
                     {
@@ -2102,7 +2098,7 @@ namespace TorraLin.Views
                         // only N-1 are added here. Their values are not filled in by this method.
                         for (int i = 1; i < item.Count; i++)
                         {
-                            AutocompleteTagsCustom.BtnAddCollection_Clicked(null, null);
+                            autocompleteTagsCustom.BtnAddCollection_Clicked(null, null);
                         }
                     }
                 }
@@ -2120,7 +2116,7 @@ namespace TorraLin.Views
                     // reflection, so any type of control with a Name works. Items of type T
                     // without Name are searched through when they are StackLayouts, so the first
                     // match found depth-first is returned.
-                    PropertyInfo propName = (PropertyInfo)item.GetType().GetRuntimeProperty("Name");
+                    PropertyInfo propName = item.GetType().GetRuntimeProperty("Name");
                     if (item is T && propName != null)
                     {
                         // A null Name value throws here, and the outer catch then ends the search

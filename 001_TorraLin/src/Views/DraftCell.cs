@@ -92,8 +92,6 @@ namespace TorraLin.Views
                         // collection.
                         DraftPage.draftsListView.ItemsSource = DraftPage.draftItems.Reverse();
                     }
-
-                    draftItem = null;
                 }
             }
             catch (Exception)

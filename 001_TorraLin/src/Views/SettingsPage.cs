@@ -176,7 +176,7 @@ namespace TorraLin.Views
                 Settings debugSetting = new Settings()
                 {
                     Key = "debugMode",
-                    Value = (debugSwitch.IsToggled ? "1" : "2")
+                    Value = debugSwitch.IsToggled ? "1" : "2"
                 };
 
                 // The server address is written before the debug flag; if the second write fails,
