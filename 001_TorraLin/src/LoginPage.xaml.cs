@@ -360,7 +360,7 @@ namespace TorraLin
             mainAbsoluteLayout.Children.Add(browserContainer, new Rectangle(0,0,1,1), AbsoluteLayoutFlags.All);
         }
 
-        private void WebViewNavigated(System.Object sender, System.EventArgs e)
+        private void WebViewNavigated(object sender, EventArgs e)
         {
             browserContainer.Children.Remove(loadingLabel);
             browserContainer.Children.Remove(loadingIndicator);
@@ -425,7 +425,7 @@ namespace TorraLin
 
                             await database.DeleteUsers();
 
-                            int _resultAdd = await database.AddUser(global.loggedUser);
+                            await database.AddUser(global.loggedUser);
 
                             await database.AddLogMessage("The user '" + global.loggedUser.Username + "' was added.");
 
@@ -447,7 +447,6 @@ namespace TorraLin
                         _loading.Dismiss();
                         return;
                     }
-                    userInfoBasic = null;
                 }
                 else
                 {
