@@ -66,7 +66,7 @@ namespace TorraLin.Droid
 
             try
             {  
-                var imageBytes = System.IO.File.ReadAllBytes(_imagePath);
+                var imageBytes = File.ReadAllBytes(_imagePath);
                 base64ImageString = Convert.ToBase64String(imageBytes);
             }
             catch (Exception)

@@ -17,7 +17,7 @@ namespace TorraLin.Droid
         public async Task<string> LoadTextAsync(string filename)
         {
             var documentsPath = System.Environment.GetFolderPath(Environment.SpecialFolder.Personal);
-            var fullPath = (Path.Combine(documentsPath, filename));
+            var fullPath = Path.Combine(documentsPath, filename);
 
             using (var reader = File.OpenText(fullPath))
                 return await reader.ReadToEndAsync();

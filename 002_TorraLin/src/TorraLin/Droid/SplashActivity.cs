@@ -37,7 +37,7 @@ namespace TorraLin.Droid
             TaskScheduler.FromCurrentSynchronizationContext()
             );
 
-            startupWork.Start(); ;
+            startupWork.Start();
         }
 
     }

@@ -22,8 +22,7 @@ namespace TorraLin.Droid.CustomClasses
             var documentsPath = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
             var path = Path.Combine(documentsPath, sqliteFilename);
             // The true argument stores DateTime values as ticks.
-            var conn = new SQLiteAsyncConnection(path, true);
-            return conn;
+            return new SQLiteAsyncConnection(path, true);
         }
     }
 }

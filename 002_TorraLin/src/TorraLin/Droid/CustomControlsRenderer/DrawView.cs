@@ -104,14 +104,14 @@ namespace TorraLin.Droid.CustomControlsRenderer
             if (bitmapWidth <= bitmapHeight)
             {
                 // scale using height as start point
-                float viewHeightScaleFactor = (float)viewHeight / (float)bitmapHeight;
-                float width = bitmapWidth * (float)viewHeightScaleFactor;
+                float viewHeightScaleFactor = (float)viewHeight / bitmapHeight;
+                float width = bitmapWidth * viewHeightScaleFactor;
                 // When height-first fitting overflows the width, the width is clamped to the view
                 // instead.
                 if (width > viewWidth)
                 {
-                    float newWidthScaleFactor = (float)viewWidth / (float)width;
-                    float newHeight = viewHeight * (float)newWidthScaleFactor;
+                    float newWidthScaleFactor = viewWidth / width;
+                    float newHeight = viewHeight * newWidthScaleFactor;
                     CanvasBitmap = Bitmap.CreateScaledBitmap(bitmap, viewWidth, (int)newHeight, false);
                 }
                 else
@@ -122,14 +122,14 @@ namespace TorraLin.Droid.CustomControlsRenderer
             else
             {
                 // scale using width as start point
-                float viewWidthScaleFactor = (float)viewWidth / (float)bitmapWidth;
-                float height = bitmapHeight * (float)viewWidthScaleFactor;
+                float viewWidthScaleFactor = (float)viewWidth / bitmapWidth;
+                float height = bitmapHeight * viewWidthScaleFactor;
                 // When width-first fitting overflows the height, the height is clamped to the view
                 // instead.
                 if (height > viewHeight) 
                 {
-                    float newHeightScaleFactor = (float)viewHeight / (float)height;
-                    float newWidth = viewWidth *(float) newHeightScaleFactor;
+                    float newHeightScaleFactor = viewHeight / height;
+                    float newWidth = viewWidth * newHeightScaleFactor;
                     CanvasBitmap = Bitmap.CreateScaledBitmap(bitmap, (int)newWidth, viewHeight, false);
                 }
                 else {                    
