@@ -55,6 +55,7 @@ namespace TorraLin.Tests
         {
             using (var app = new AppRun(withServer: true))
             {
+                app.RestartServer(json => json["bundles"]["audit_visit"]["fields"]["field_rating"]["ConfigDetails"]["settings"]["max"] = "");
                 app.LogIn("auditor", "secret2");
                 var audit = app.OpenNewForm("Audit visit", "<Submit Form>");
                 Assert.Contains("Follow-up visit needed", audit);
